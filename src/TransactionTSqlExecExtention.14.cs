@@ -1,0 +1,147 @@
+using Alpata.Data;
+using Alpata.Helper.Services.Options;
+using Alpata.Model.General;
+using Dapper;
+using Microsoft.EntityFrameworkCore;
+using GalbeLor.Stock.Model;
+
+namespace GalbeLor.Stock.Context
+{
+    /// <summary>
+    /// TransactionModel'ların Database'e gönderilmeleri sırasında gerçekleştirilen diðer database işlemleri
+    /// </summary>
+    public static partial class TransactionTSqlExecExtention
+    {
+        /// <summary>
+        /// Hareket Master ile birlikte cari - stok hareket ve Bakiye'lerinin TSqlExec listesi
+        /// </summary>
+        /// <typeparam name="Tentity"></typeparam>
+        /// <typeparam name="Tentity3"></typeparam>
+        /// <param name="tentity"></param>
+        /// <param name="tokenInfo"></param>
+        /// <param name="dbcontext"></param>
+        /// <param name="details"></param>
+        /// <returns></returns>
+        public static async Task<List<TSqlExec>?> ToTSqlExecListAsync<Tentity, Tentity3>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext, List<Tentity3> details)
+            where Tentity : TransactionMasterBase
+            where Tentity3 : TransactionDetailBase
+        {
+            // The stored row is read before anything is changed, because its customer ledger entry
+            // is the one deleted further down and replaced with the one built from the incoming
+            // values.
+            var tentityold = await dbcontext.FirstAsync<Tentity>(new { Id = tentity.Id });
+
+            var list = new List<TSqlExec>();
+
+            // Insert-style token stamping is used even though an update command is built; the same
+            // call is made for the lines, stock movements and balances.
+            tentity.SetTokenForInsert(tokenInfo);
+
+            list.Add(
+                new TSqlExec
+                {
+                    Command = tentity.TakeUpdateCommand(),
+                    Item = tentity,
+                });
+
+            var paramsx = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+
+            var master = await tentity.TransactionMasterToCustomerHareket();
+            var masterOld = await tentityold.TransactionMasterToCustomerHareket();
+
+            // The old ledger entry is deleted and the new one inserted, so a change of customer or
+            // amount moves the entry in one pass instead of being patched in place.
+            var deleteCustomerHareket = masterOld;
+            var insertCustomerHareket = master;
+
+            var bakiyeList = new List<ModelToCustomerBakiye>();
+
+            deleteCustomerHareket.SetTokenForDelete<ModelToCustomerHareket>(tokenInfo);
+
+            list.Add(
+                new TSqlExec
+                {
+                    Command = deleteCustomerHareket.TakeDeleteCommand(),
+                    Item = deleteCustomerHareket,
+                });
+
+            insertCustomerHareket.SetTokenForInsert<ModelToCustomerHareket>(tokenInfo);
+
+            list.Add(
+                new TSqlExec
+                {
+                    Command = insertCustomerHareket.TakeInsertCommand(),
+                    Item = insertCustomerHareket,
+                });
+
+            // Balance rows from the new entry are gathered here with flag false; when the entry
+            // has a customer and a non-zero Bakiye, the same entry contributes again below with
+            // true and false.
+            bakiyeList.AddRange(await CariHareketExtentions.CustomerHareketToBakiye(insertCustomerHareket, false));
+
+            var stkHareketList = new List<StockHareket>();
+            //HER BIR DETAYI DATABASE'E YAZDIRIYORUZ
+            if (details is not null)
+                foreach (var _detail in details)
+                {
+                    _detail.SetTokenForInsert(tokenInfo);
+                    list.Add(
+                        new TSqlExec
+                        {
+                            Command = _detail.TakeUpdateCommand(),
+                            Item = _detail,
+                        });
+
+                    // Each line becomes one stock movement, taking master values from tentity, and
+                    // is sent as an update like the line itself.
+                    var stkHareket = await _detail.TransactionMasterDetayToStockHareket(tentity);
+
+                    stkHareket.SetTokenForInsert(tokenInfo);
+
+                    list.Add(
+                        new TSqlExec
+                        {
+                            Command = stkHareket.TakeUpdateCommand(),
+                            Item = stkHareket,
+                        });
+
+                    stkHareketList.Add(stkHareket);
+                }
+
+            // Bakiye is debit minus credit, e.g. Borc 150 and Alacak 100 give 50; a zero result
+            // skips the extra balance rows.
+            master.Bakiye = master.Borc - master.Alacak;
+
+            if (insertCustomerHareket.CariId > 0 && insertCustomerHareket.Bakiye != 0)
+            {
+                bakiyeList.AddRange(await CariHareketExtentions.CustomerHareketToBakiye(insertCustomerHareket, true));
+
+                bakiyeList.AddRange(await CariHareketExtentions.CustomerHareketToBakiye(insertCustomerHareket, false));
+            }
+
+            // Rows are summed before commands are built, so each balance key is written by one
+            // combined command.
+            var bakiyeList2 = await CariHareketExtentions.CustomerBakiyeToSumBakiye(bakiyeList);
+
+            foreach (var bakiye in bakiyeList2)
+            {
+                bakiye.SetTokenForInsert(tokenInfo);
+
+                bakiye.OlusturanId = tokenInfo.UserId;
+
+                // The command adds @Bakiye to an existing row matching CariId, IsletmeId, FirmaId,
+                // SubeId and RiskId, or inserts it as the opening amount when none matches.
+                list.Add(
+                    new TSqlExec
+                    {
+                        //BAKIYE TABLOSUNDAKI BAKIYYEYÝ ARTIRIR YADA YAZAR
+                        Command =
+                        "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                        Item = bakiye,
+                    });
+            }
+
+            return list;
+        }
+    }
+}

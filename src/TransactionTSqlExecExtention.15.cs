@@ -1,0 +1,1198 @@
+using Telvenor.Data;
+using Telvenor.Exceptions;
+using Telvenor.Helper.Services.Options;
+using Telvenor.Model.General;
+using GalbeLor.Customer.Model;
+using GalbeLor.Finance.Model;
+using GalbeLor.General.Model.Entities;
+using GalbeLor.General.Model.EntitiesStatics;
+using GalbeLor.General.Model.EntityServices;
+using GalbeLor.Stock.Model;
+using GalbeLor.Stock.Model.Entities;
+using GalbeLor.Stock.Model.EntityServices;
+using GalbeLor.Stock.Model.FileModel;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace GalbeLor.Stock.Context;
+
+public static class TransactionTSqlExecExtention
+{
+    /// <summary>
+    /// Rewrites one edited detail line of a stock document and its side effects as one list of SQL
+    /// commands, run together at the end. The befvaldetay argument is the line as it was before the
+    /// edit; when null it is read from the database by the line's Id, so the caller must not have
+    /// saved the new values yet. The returned long is whatever ExecuteAsync reports for the whole
+    /// batch.
+    /// </summary>
+    public static async Task<long> StokHareketleriSaveSqlExec<Tentity, Tentity2>(this Fenbenix_StockContext dbcontext, Tentity tentity, TokenInfo tokenInfo, Tentity befvaldetay = null)
+    where Tentity : TransactionDetailBase
+    where Tentity2 : TransactionMasterBase
+    {
+
+
+        // The master is read before anything is queued because its TipId, IslemTipId and
+        // option-dependent branches decide every later step.
+        var oldmaster = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
+
+        // Reading the stored line here only gives the old values if tentity has not been persisted
+        // yet; otherwise the reversal would cancel the new values instead of the old ones.
+        if (befvaldetay == null)
+            befvaldetay = await dbcontext.FirstAsync<Tentity>(new { tentity.Id });
+
+
+        // Nothing is written until the end; every step only appends to this list, so the order of
+        // Add calls is the order the commands run in.
+        List<TSqlExec> list = new List<TSqlExec>();
+
+        //insert edilecek olanın token bilgisi setleniyor
+        tentity.SetTokenForInsert(tokenInfo);
+        // The detail update is queued first so the line row carries the new values before any
+        // balance is adjusted from it.
+        list.Add(new TSqlExec
+        {
+            Command = DatabaseCommandHelper.TakeUpdateCommand(tentity),
+            Item = tentity as ModelCoreBase
+        });
+
+
+        //silinmeli bakiye detayını oluşturuyor
+        #region silinmeli bakiye detayını oluşturuyor
+
+        FenbenixStockOptions opt = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+
+        // The same options object is also used under this name in the customer-account part below.
+        var stockoptions = opt as FenbenixStockOptions;
+
+        // The stock movement built from the old line values is what gets reversed in the balance
+        // tables.
+        var stockhareket = await befvaldetay.TransactionMasterDetayToStockHareketForDelete(oldmaster);
+
+        // TipId 5 flips the sign direction: the old movement is reversed with false here and the
+        // new one booked with true, the opposite of every other TipId.
+        if (oldmaster.TipId == 5)
+        {
+            // Each balance row is an upsert keyed on stock, unit, depot and the three tenant ids;
+            // adding a negative or positive Bakiye avoids reading the current balance first.
+            foreach (var item in await stockhareket.StockHareketToBakiye(false))
+            {
+                item.SetTokenForInsert(tokenInfo);
+                list.Add(new TSqlExec
+                {
+                    Command = "if exists (select Id from TblStockBakiye \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId)\nbegin\n\tupdate \n\t\tTblStockBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId\nend\nelse\nbegin\n   insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)\n   values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)\nend",
+                    Item = item
+                });
+            }
+
+            // Expiry-date balances are kept only when this option is on; with it off
+            // TblStockBakiyeSkt is never touched.
+            if (opt.SktKullanilsin)
+            {
+                // The stock master gives the default unit, because expiry balances are kept in
+                // that unit rather than in the unit of the line.
+                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket.StockId });
+                // The conversion row from the line's unit to the default unit drives the quantity
+                // conversion; VarsayilanBirimId must be set or the .Value call below throws.
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket.StockId, BirimId = stockhareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
+
+                // The boolean passed here must stay the opposite of the one used for the new
+                // movement, or the old and new amounts would add up instead of cancelling.
+                foreach (var item in await stockhareket.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, false))
+                {
+
+                    item.SetTokenForInsert(tokenInfo);
+                    // Expiry dates need two commands because SQL equality never matches null; rows
+                    // without a date are found with "Skt is null". Amounts are rounded to 4
+                    // decimals on both update and insert so that repeated reversals of the same
+                    // value cancel exactly.
+                    list.Add(new TSqlExec
+                    {
+                        Command = item.Skt.HasValue
+                            ? "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt = @Skt)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt = @Skt\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend"
+                            : "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt is null)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt is null\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend",
+                        Item = item
+                    });
+                };
+
+            }
+
+        }
+        else
+        {
+            // For every TipId other than 5 the old movement is reversed with true.
+            foreach (var item in await stockhareket.StockHareketToBakiye(true))
+            {
+                item.SetTokenForInsert(tokenInfo);
+                list.Add(new TSqlExec
+                {
+                    Command = "if exists (select Id from TblStockBakiye \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId)\nbegin\n\tupdate \n\t\tTblStockBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId\nend\nelse\nbegin\n   insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)\n   values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)\nend",
+                    Item = item
+                });
+            }
+
+            // Same expiry-date handling as above, with the sign of the non-5 branch.
+            if (opt.SktKullanilsin)
+            {
+                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket.StockId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket.StockId, BirimId = stockhareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
+
+                // The true flag here pairs with the false used when the new movement is booked
+                // further down.
+                foreach (var item in await stockhareket.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, true))
+                {
+
+                    item.SetTokenForInsert(tokenInfo);
+                    list.Add(new TSqlExec
+                    {
+                        Command = item.Skt.HasValue
+                            ? "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt = @Skt)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt = @Skt\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend"
+                            : "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt is null)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt is null\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend",
+                        Item = item
+                    });
+                };
+
+            }
+
+
+        }
+
+        #endregion
+
+
+        //////yeni hareket detayını oluşturuyor
+        #region yeni hareket detayını oluşturuyor
+
+        var stockhareket1 = await tentity.TransactionMasterDetayToStockHareketForDelete(oldmaster);
+
+        // The new movement replaces the stored one through a detail-only update rather than a
+        // delete and insert, so the movement row keeps its identity.
+        stockhareket1.SetTokenForInsert(tokenInfo);
+        list.Add(new TSqlExec
+        {
+            Command = DatabaseCommandHelper.TakeUpdateCommand(stockhareket1, UpdateSource.DetailOnly),
+            Item = stockhareket1 as ModelCoreBase
+        });
+
+        // The new movement is booked with the sign opposite to the reversal above, so for an
+        // unchanged line the two steps add up to zero.
+        if (oldmaster.TipId == 5)
+        {
+            foreach (var item in await stockhareket1.StockHareketToBakiye(true))
+            {
+                item.SetTokenForInsert(tokenInfo);
+                list.Add(new TSqlExec
+                {
+                    Command = "if exists (select Id from TblStockBakiye \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId)\nbegin\n\tupdate \n\t\tTblStockBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId\nend\nelse\nbegin\n   insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)\n   values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)\nend",
+                    Item = item
+                });
+            }
+
+            // Expiry-date balances for the new movement, only when the option is on.
+            if (opt.SktKullanilsin)
+            {
+                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket1.StockId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
+
+                // Must use the same default unit and conversion row as the reversal so the two
+                // amounts land in the same TblStockBakiyeSkt row.
+                foreach (var item in await stockhareket1.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, true))
+                {
+
+                    item.SetTokenForInsert(tokenInfo);
+                    list.Add(new TSqlExec
+                    {
+                        Command = item.Skt.HasValue
+                            ? "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt = @Skt)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt = @Skt\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend"
+                            : "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt is null)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt is null\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend",
+                        Item = item
+                    });
+                };
+
+            }
+        }
+        else
+        {
+            // Non-5 TipId books the new movement with false, mirroring the true used for its
+            // reversal.
+            foreach (var item in await stockhareket1.StockHareketToBakiye(false))
+            {
+                item.SetTokenForInsert(tokenInfo);
+                list.Add(new TSqlExec
+                {
+                    Command = "if exists (select Id from TblStockBakiye \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId)\nbegin\n\tupdate \n\t\tTblStockBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId\nend\nelse\nbegin\n   insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)\n   values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)\nend",
+                    Item = item
+                });
+            }
+
+            // Same expiry-date booking for the non-5 TipId branch.
+            if (opt.SktKullanilsin)
+            {
+                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket1.StockId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
+
+                // Uses false to mirror the true of the expiry reversal above.
+                foreach (var item in await stockhareket1.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, false))
+                {
+
+                    item.SetTokenForInsert(tokenInfo);
+                    list.Add(new TSqlExec
+                    {
+                        Command = item.Skt.HasValue
+                            ? "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt = @Skt)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt = @Skt\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend"
+                            : "if exists (select Id from TblStockBakiyeSkt \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n                Skt is null)\nbegin\n\tupdate \n\t\tTblStockBakiyeSkt \n\tset \n\t\tBakiye = Bakiye + ROUND(@Bakiye,4)  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId AND\n        Skt is null\nend\nelse\nbegin\n   insert into TblStockBakiyeSkt (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId,Skt)\n   values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)\nend",
+                        Item = item
+                    });
+                };
+
+            }
+
+        }
+
+        #endregion
+
+        //Cari hareket deletedilerini getiriyor
+        #region Cari hareket deletedilerini getiriyor
+
+
+
+        List<ModelToCustomerBakiye> customerhareketbakiye = new List<ModelToCustomerBakiye>();
+
+        // Only IslemTipId 3 and 4 can be blocked from the customer account by the waybill option;
+        // all other types go to the else branch further down.
+        if (oldmaster.IslemTipId == 3 || oldmaster.IslemTipId == 4)
+        {
+            // When this option is set, no customer account entries are written at all for
+            // IslemTipId 3 or 4.
+            if (!stockoptions.IrsaliyelerCariHareketeIslenmesin)
+            {
+
+                // TipId 1 documents can also be excluded by the closed-invoice option checked
+                // next.
+                if (oldmaster.TipId == 1)
+                {
+                    // With the closed-invoice option set, TipId 1 documents of these types leave
+                    // the customer account untouched.
+                    if (!stockoptions.KapaliFaturalarCariHareketeIslenmesin)
+                    {
+                        // With brand risk on, the document total is split by brand, and each
+                        // brand's risk group gets its own customer entry and balance.
+                        if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                        {
+                            // The list is filtered again in memory by IslemDetayId and IslemTipiId
+                            // so only movements of this document are grouped, whatever the query
+                            // itself returns.
+                            var oldhareket = (await dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo)).Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                            // The edited line is added as an extra movement so its new amount
+                            // counts in its brand's total. Example: price 10, quantity 3, discount
+                            // 5 and VAT 5 give NetFiyat 25 and Tutar 30. CikisDepoId and
+                            // GirisDepoId must both have values or .Value throws.
+                            StockHareket shmodelold = new StockHareket()
+                            {
+                                StockId = tentity.StockId,
+                                IslemId = tentity.MasterId,
+                                IslemTipiId = oldmaster.IslemTipId,
+                                IslemDetayId = tentity.Id,
+                                BirimId = tentity.BirimId,
+                                CikisDepoId = tentity.CikisDepoId.Value,
+                                GirisDepoId = tentity.GirisDepoId.Value,
+                                Miktar = tentity.Miktar,
+                                Tarih = oldmaster.Tarih,
+                                BirimFiyat = tentity.Fiyat,
+                                NetFiyat = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam,
+                                Kdv = tentity.KdvTutar,
+                                Tutar = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam + tentity.KdvTutar,
+                                FisNo = oldmaster.EntegreSeri + oldmaster.EntegreNo,
+                                Aciklama = oldmaster.Aciklama,
+                                Aciklama2 = oldmaster.Aciklama2,
+                                Aciklama3 = oldmaster.Aciklama3,
+                                MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
+                            };
+                            oldhareket.Add(shmodelold);
+                            // One group per MarkaId; GenelToplam is the sum of Tutar for that
+                            // brand, e.g. lines of 30 and 20 in one brand give 50.
+                            var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+
+                            List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
+                            foreach (var item in enaoldhareket)
+                            {
+                                // The detail created here only carries the risk group of the brand
+                                // so the later steps can pick the lines of that group.
+                                var td = new TransactionDetailBase();
+                                TransactionMasterBase m = oldmaster;
+                                m.GenelToplam = item.GenelToplam;
+                                m.transactionDetailBases = new List<TransactionDetailBase>();
+                                // A brand without a StockRiskMarka row falls into risk group 0.
+                                var stockRiskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+
+                                if (stockRiskMarka != null)
+                                    td.RiskId = stockRiskMarka.RiskId;
+                                else
+                                    td.RiskId = 0;
+
+                                m.transactionDetailBases.Add(td);
+                                oldHareketListesi.Add(m);
+                            }
+
+
+
+                            // All customer entries already written for this document are fetched
+                            // so that each can be removed and its balance reversed.
+                            var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+
+                            if (enaoldcariler.Any())
+                            {
+                                foreach (var item in enaoldcariler)
+                                {
+                                    // A temporary master is built from each stored entry so the
+                                    // usual conversion produces an entry matching the stored one,
+                                    // which the delete command then targets.
+                                    TransactionMasterBase m = new TransactionMasterBase
+                                    {
+                                        IslemTipId = 3,
+                                        Id = tentity.Id,
+                                        CariId = item.CariId,
+                                        Tarih = item.Tarih,
+                                        VadeTarih = item.VadeTarih,
+                                        KisiId = item.KisiId,
+                                        ProjeId = item.ProjeId,
+                                        Onaylandi = item.Onaylandi,
+                                        GenelToplam = item.Bakiye,
+                                        RiskId = tentity.RiskId
+                                    };
+                                    var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+
+                                    // Entries without a customer or with a zero amount are
+                                    // skipped, since nothing was booked for them.
+                                    if (oldcarihareket.CariId > 0 && oldcarihareket.Bakiye != 0)
+                                    {
+                                        oldcarihareket.SetTokenForInsert(tokenInfo);
+                                        list.Add(new TSqlExec
+                                        {
+                                            Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
+                                            Item = oldcarihareket as ModelCoreBase
+                                        });
+
+                                        // Passing true produces the reversing amounts for
+                                        // TblCustomerBakiye, keyed by customer, tenant ids and
+                                        // risk group.
+                                        foreach (var item2 in await oldcarihareket.CustomerHareketToBakiye(true))
+                                        {
+                                            item2.SetTokenForInsert(tokenInfo);
+                                            list.Add(new TSqlExec
+                                            {
+                                                Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                                Item = item2
+                                            });
+
+                                        }
+                                    }
+                                }
+                            }
+
+                            // Each risk group's document is recalculated from the stored lines of
+                            // that group plus the edited line.
+                            foreach (var item in oldHareketListesi)
+                            {
+                                var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                                item.transactionDetailBases = new List<TransactionDetailBase>();
+                                foreach (var item2 in enadetaylar)
+                                    item.transactionDetailBases.Add(item2);
+
+                                // The edited line is appended after the stored lines so its new
+                                // amounts take part in the totals.
+                                item.transactionDetailBases.Add(tentity);
+
+                                // Recalculation runs on the in-memory lines only; the master
+                                // update below writes the resulting totals.
+                                await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+                                item.SetTokenForInsert(tokenInfo);
+                                list.Add(new TSqlExec
+                                {
+                                    Command = DatabaseCommandHelper.TakeUpdateCommand(item),
+                                    Item = item
+                                });
+
+
+                                // The new customer entry is created for the risk group of this
+                                // pass, so each group gets its own entry.
+                                var newcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
+
+                                if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                                {
+                                    newcarihareket.SetTokenForInsert(tokenInfo);
+                                    list.Add(new TSqlExec
+                                    {
+                                        Command = DatabaseCommandHelper.TakeInsertCommand(newcarihareket).Replace("@IslemId", tentity.MasterId.ToString()),
+                                        Item = newcarihareket
+                                    });
+
+                                    // False books the new amount, the opposite of the true used
+                                    // when the old entries were reversed.
+                                    foreach (var item2 in await newcarihareket.CustomerHareketToBakiye(false))
+                                    {
+                                        item2.SetTokenForInsert(tokenInfo);
+                                        list.Add(new TSqlExec
+                                        {
+                                            Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                            Item = item2
+                                        });
+
+                                    }
+
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // Without brand risk there is a single customer entry; it is built
+                            // from the master before recalculation, so it still holds the old
+                            // total and can be reversed.
+                            var newcarihareket = await oldmaster.TransactionMasterToCustomerHareket();
+
+                            if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                            {
+                                // The reversal amounts are collected instead of queued, so they
+                                // can be summed with the new amounts into one command per balance
+                                // row.
+                                customerhareketbakiye.AddRange(await newcarihareket.CustomerHareketToBakiye(true));
+                            }
+
+                            // Only stored lines with the same risk group as the customer entry
+                            // take part in the recalculation.
+                            var enddetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == newcarihareket.RiskId).ToList();
+                            oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
+                            foreach (var item in enddetaylar)
+                                oldmaster.transactionDetailBases.Add(item);
+
+                            // The edited line is added so the recalculated totals include its new
+                            // values.
+                            oldmaster.transactionDetailBases.Add(tentity);
+
+                            await oldmaster.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+                            oldmaster.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster),
+                                Item = oldmaster
+                            });
+
+
+                            // After recalculation the same conversion yields the entry with the
+                            // new total.
+                            var z1 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
+                            if (z1.CariId > 0 && z1.Bakiye != 0 && z1.CariId > 0 && z1.Bakiye != 0)
+                            {
+                                z1.SetTokenForInsert(tokenInfo);
+                                // The existing entry is updated in place (detail only) rather than
+                                // deleted and inserted again.
+                                list.Add(new TSqlExec
+                                {
+                                    Command = DatabaseCommandHelper.TakeUpdateCommand(z1, UpdateSource.DetailOnly),
+                                    Item = z1 as ModelCoreBase
+                                });
+
+                                // New amounts join the reversed ones; CustomerBakiyeToSumBakiye
+                                // merges them so an unchanged total yields a zero net change.
+                                customerhareketbakiye.AddRange(await z1.CustomerHareketToBakiye(false));
+                            }
+
+                            // One upsert per summed balance row.
+                            foreach (var item2 in await customerhareketbakiye.CustomerBakiyeToSumBakiye())
+                            {
+                                item2.SetTokenForInsert(tokenInfo);
+                                list.Add(new TSqlExec
+                                {
+                                    Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                    Item = item2
+                                });
+                            }
+
+                        }
+                    }
+                }
+                else
+                {
+                    // Brand-risk split for TipId other than 1 within IslemTipId 3 and 4; same
+                    // steps as the TipId 1 branch above.
+                    if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                    {
+                        // Document movements filtered again in memory before grouping by brand.
+                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+
+                        // The edited line counts in its brand's total with Tutar = price ×
+                        // quantity − discount + VAT; both depot ids must be set.
+                        StockHareket shmodelold = new StockHareket()
+                        {
+                            StockId = tentity.StockId,
+                            IslemId = tentity.MasterId,
+                            IslemTipiId = oldmaster.IslemTipId,
+                            IslemDetayId = tentity.Id,
+                            BirimId = tentity.BirimId,
+                            CikisDepoId = tentity.CikisDepoId.Value,
+                            GirisDepoId = tentity.GirisDepoId.Value,
+                            Miktar = tentity.Miktar,
+                            Tarih = oldmaster.Tarih,
+                            BirimFiyat = tentity.Fiyat,
+                            NetFiyat = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam,
+                            Kdv = tentity.KdvTutar,
+                            Tutar = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam + tentity.KdvTutar,
+                            FisNo = oldmaster.EntegreSeri + oldmaster.EntegreNo,
+                            Aciklama = oldmaster.Aciklama,
+                            Aciklama2 = oldmaster.Aciklama2,
+                            Aciklama3 = oldmaster.Aciklama3,
+                            MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
+                        };
+                        oldhareket.Add(shmodelold);
+                        // Totals per brand, one later customer entry each.
+                        var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+
+                        List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
+                        foreach (var item in enaoldhareket)
+                        {
+                            var td = new TransactionDetailBase();
+                            TransactionMasterBase m = (TransactionMasterBase)oldmaster;
+                            m.GenelToplam = item.GenelToplam;
+                            m.transactionDetailBases = new List<TransactionDetailBase>();
+                            // Brands without a risk row use risk group 0.
+                            var stockRiskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+
+                            if (stockRiskMarka != null)
+                                td.RiskId = stockRiskMarka.RiskId;
+                            else
+                                td.RiskId = 0;
+
+                            m.transactionDetailBases.Add(td);
+                            oldHareketListesi.Add(m);
+                        }
+
+
+
+                        // Existing customer entries of this document, removed and reversed below.
+                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+
+                        if (enaoldcariler.Any())
+                        {
+                            foreach (var item in enaoldcariler)
+                            {
+                                // Rebuilds each stored entry so the delete command and the
+                                // reversing balance match it.
+                                TransactionMasterBase m = new TransactionMasterBase
+                                {
+                                    IslemTipId = 3,
+                                    Id = tentity.Id,
+                                    CariId = item.CariId,
+                                    Tarih = item.Tarih,
+                                    VadeTarih = item.VadeTarih,
+                                    KisiId = item.KisiId,
+                                    ProjeId = item.ProjeId,
+                                    Onaylandi = item.Onaylandi,
+                                    GenelToplam = item.Bakiye,
+                                    RiskId = tentity.RiskId
+                                };
+                                var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+
+                                // Zero-amount or customerless entries were never booked and are
+                                // skipped.
+                                if (oldcarihareket.CariId > 0 && oldcarihareket.Bakiye != 0)
+                                {
+                                    oldcarihareket.SetTokenForInsert(tokenInfo);
+                                    list.Add(new TSqlExec
+                                    {
+                                        Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
+                                        Item = oldcarihareket as ModelCoreBase
+                                    });
+
+                                    // True reverses the stored amount in the balance table.
+                                    foreach (var item2 in await oldcarihareket.CustomerHareketToBakiye(true))
+                                    {
+                                        item2.SetTokenForInsert(tokenInfo);
+                                        list.Add(new TSqlExec
+                                        {
+                                            Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                            Item = item2
+                                        });
+
+                                    }
+                                }
+                            }
+                        }
+
+                        // Recalculates each risk group's totals from its stored lines plus the
+                        // edited line, then writes a fresh entry for it.
+                        foreach (var item in oldHareketListesi)
+                        {
+                            var endnewdeteylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                            item.transactionDetailBases = new List<TransactionDetailBase>();
+                            foreach (var item2 in endnewdeteylar)
+                                item.transactionDetailBases.Add(item2);
+
+                            item.transactionDetailBases.Add(tentity);
+
+                            //Tutarlar belge deatylardan hsp ediliyor
+                            await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+
+                            item.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = DatabaseCommandHelper.TakeUpdateCommand(item),
+                                Item = item
+                            });
+
+
+                            var endnewcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
+
+                            if (endnewcarihareket.CariId > 0 && endnewcarihareket.Bakiye != 0)
+                            {
+                                endnewcarihareket.SetTokenForInsert(tokenInfo);
+                                list.Add(new TSqlExec
+                                {
+                                    Command = DatabaseCommandHelper.TakeInsertCommand(endnewcarihareket).Replace("@IslemId", tentity.MasterId.ToString()),
+                                    Item = endnewcarihareket
+                                });
+
+                                // False books the new amount against the reversals queued above.
+                                foreach (var item2 in await endnewcarihareket.CustomerHareketToBakiye(false))
+                                {
+                                    item2.SetTokenForInsert(tokenInfo);
+                                    list.Add(new TSqlExec
+                                    {
+                                        Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                        Item = item2
+                                    });
+
+                                }
+
+                            }
+                        }
+                    }
+                    else
+                    {
+                        // Single entry from the master before recalculation, holding the old total
+                        // to reverse.
+                        var newcarihareket = await oldmaster.TransactionMasterToCustomerHareket();
+
+                        if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                        {
+                            // Collected rather than queued so reversal and new amount merge per
+                            // balance row.
+                            customerhareketbakiye.AddRange(await newcarihareket.CustomerHareketToBakiye(true));
+                        }
+
+                        //Tutarlar belge deatylardan hsp ediliyor
+
+                        var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId != newcarihareket.RiskId).ToList();
+                        oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
+                        foreach (var item in messy)
+                            oldmaster.transactionDetailBases.Add(item);
+
+                        // Adds the edited line with its new values to the totals.
+                        oldmaster.transactionDetailBases.Add(tentity);
+
+                        await oldmaster.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+
+                        oldmaster.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec
+                        {
+                            Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster),
+                            Item = oldmaster
+                        });
+
+
+                        // Entry with the recalculated total, written over the existing one.
+                        var newcarihareket2 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
+
+                        if (newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0 && newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0)
+                        {
+                            newcarihareket2.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = DatabaseCommandHelper.TakeUpdateCommand(newcarihareket2, UpdateSource.DetailOnly),
+                                Item = newcarihareket2 as ModelCoreBase
+                            });
+
+                            // New amounts join the reversal; the merge below nets them per
+                            // customer and risk group.
+                            customerhareketbakiye.AddRange(await newcarihareket2.CustomerHareketToBakiye(false));
+                        }
+
+                        // One upsert per merged balance row.
+                        foreach (var item2 in await customerhareketbakiye.CustomerBakiyeToSumBakiye())
+                        {
+                            item2.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                Item = item2
+                            });
+                        }
+                    }
+                }
+            }
+        }
+        else
+        {
+
+            // All IslemTipId values other than 3 and 4; the waybill option does not apply here.
+            if (oldmaster.TipId == 1)
+            {
+                // When closed invoices are excluded, TipId 1 documents only have their existing
+                // entry removed, in the else branch below.
+                if (!stockoptions.KapaliFaturalarCariHareketeIslenmesin)
+                {
+                    // Brand-risk split, same steps as in the 3/4 branch.
+                    if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                    {
+                        // Movements of this document, filtered again in memory.
+                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                        // Adds the edited line to its brand's total; both depot ids must have
+                        // values.
+                        StockHareket shmodelold = new StockHareket()
+                        {
+                            StockId = tentity.StockId,
+                            IslemId = tentity.MasterId,
+                            IslemTipiId = oldmaster.IslemTipId,
+                            IslemDetayId = tentity.Id,
+                            BirimId = tentity.BirimId,
+                            CikisDepoId = tentity.CikisDepoId.Value,
+                            GirisDepoId = tentity.GirisDepoId.Value,
+                            Miktar = tentity.Miktar,
+                            Tarih = oldmaster.Tarih,
+                            BirimFiyat = tentity.Fiyat,
+                            NetFiyat = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam,
+                            Kdv = tentity.KdvTutar,
+                            Tutar = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam + tentity.KdvTutar,
+                            FisNo = oldmaster.EntegreSeri + oldmaster.EntegreNo,
+                            Aciklama = oldmaster.Aciklama,
+                            Aciklama2 = oldmaster.Aciklama2,
+                            Aciklama3 = oldmaster.Aciklama3,
+                            MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
+                        };
+                        oldhareket.Add(shmodelold);
+                        // One total per brand.
+                        var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+
+                        List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
+                        foreach (var item in enaoldhareket)
+                        {
+                            var td = new TransactionDetailBase();
+                            TransactionMasterBase m = (TransactionMasterBase)oldmaster;
+                            m.GenelToplam = item.GenelToplam;
+                            m.transactionDetailBases = new List<TransactionDetailBase>();
+                            // Missing brand risk rows mean risk group 0.
+                            var stockRiskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+
+                            if (stockRiskMarka != null)
+                                td.RiskId = stockRiskMarka.RiskId;
+                            else
+                                td.RiskId = 0;
+
+                            m.transactionDetailBases.Add(td);
+                            oldHareketListesi.Add(m);
+                        }
+
+                        // Stored customer entries to delete and reverse.
+                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+
+                        if (enaoldcariler.Any())
+                        {
+                            foreach (var item in enaoldcariler)
+                            {
+                                // Rebuilt entry matching the stored one for the delete and the
+                                // reversal.
+                                TransactionMasterBase m = new TransactionMasterBase
+                                {
+                                    IslemTipId = 3,
+                                    Id = tentity.Id,
+                                    CariId = item.CariId,
+                                    Tarih = item.Tarih,
+                                    VadeTarih = item.VadeTarih,
+                                    KisiId = item.KisiId,
+                                    ProjeId = item.ProjeId,
+                                    Onaylandi = item.Onaylandi,
+                                    GenelToplam = item.Bakiye,
+                                    RiskId = tentity.RiskId
+                                };
+                                var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+
+                                if (oldcarihareket.CariId > 0 && oldcarihareket.Bakiye != 0)
+                                {
+                                    oldcarihareket.SetTokenForInsert(tokenInfo);
+                                    list.Add(new TSqlExec
+                                    {
+                                        Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
+                                        Item = oldcarihareket as ModelCoreBase
+                                    });
+
+                                    // True reverses the stored amount.
+                                    foreach (var item2 in await oldcarihareket.CustomerHareketToBakiye(true))
+                                    {
+                                        item2.SetTokenForInsert(tokenInfo);
+                                        list.Add(new TSqlExec
+                                        {
+                                            Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                            Item = item2
+                                        });
+
+                                    }
+                                }
+                            }
+                        }
+
+                        // Per risk group: recalculate, update master, insert new entry and book
+                        // its balance.
+                        foreach (var item in oldHareketListesi)
+                        {
+                            var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                            item.transactionDetailBases = new List<TransactionDetailBase>();
+                            foreach (var item2 in enadetaylar)
+                                item.transactionDetailBases.Add(item2);
+
+                            item.transactionDetailBases.Add(tentity);
+
+                            //Tutarlar belge deatylardan hsp ediliyor
+                            await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+                            item.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = DatabaseCommandHelper.TakeUpdateCommand(item),
+                                Item = item
+                            });
+
+
+                            var newcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
+
+                            if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                            {
+                                newcarihareket.SetTokenForInsert(tokenInfo);
+                                list.Add(new TSqlExec
+                                {
+                                    Command = DatabaseCommandHelper.TakeInsertCommand(newcarihareket).Replace("@IslemId", tentity.MasterId.ToString()),
+                                    Item = newcarihareket
+                                });
+
+                                // False books the new amount.
+                                foreach (var item2 in await newcarihareket.CustomerHareketToBakiye(false))
+                                {
+                                    item2.SetTokenForInsert(tokenInfo);
+                                    list.Add(new TSqlExec
+                                    {
+                                        Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                        Item = item2
+                                    });
+
+                                }
+
+                            }
+                        }
+                    }
+                    else
+                    {
+                        // Single entry before recalculation, used for the reversal.
+                        var newcarihareket = await oldmaster.TransactionMasterToCustomerHareket();
+
+                        if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                        {
+                            customerhareketbakiye.AddRange(await newcarihareket.CustomerHareketToBakiye(true));
+                        }
+
+                        // Only stored lines of the entry's risk group are recalculated, plus the
+                        // edited line.
+                        var ennewdetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == newcarihareket.RiskId).ToList();
+                        oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
+                        foreach (var item in ennewdetaylar)
+                            oldmaster.transactionDetailBases.Add(item);
+
+                        oldmaster.transactionDetailBases.Add(tentity);
+
+                        //Tutarlar belge deatylardan hsp ediliyor
+                        await oldmaster.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+                        oldmaster.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec
+                        {
+                            Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster),
+                            Item = oldmaster
+                        });
+
+                        // Entry with the new total, updated in place.
+                        var newcarihareket2 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
+                        if (newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0 && newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0)
+                        {
+                            newcarihareket2.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = DatabaseCommandHelper.TakeUpdateCommand(newcarihareket2, UpdateSource.DetailOnly),
+                                Item = newcarihareket2 as ModelCoreBase
+                            });
+
+                            customerhareketbakiye.AddRange(await newcarihareket2.CustomerHareketToBakiye(false));
+                        }
+
+                        // Reversal and new amounts merged into one upsert per balance row.
+                        foreach (var item2 in await customerhareketbakiye.CustomerBakiyeToSumBakiye())
+                        {
+                            item2.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                Item = item2
+                            });
+                        }
+
+                    }
+                }
+                else
+                {
+                    // Closed invoices excluded: the existing entry is removed and its balance
+                    // reversed, and no new entry is written.
+                    var newcarihareket = await oldmaster.TransactionMasterToCustomerHareket();
+                    var ilkCariBakiye = new List<ModelToCustomerBakiye>();
+                    // Only approved documents had an entry booked, so only those are removed.
+                    if (oldmaster.Onaylandi && newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                    {
+                        newcarihareket.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec
+                        {
+                            Command = DatabaseCommandHelper.TakeDeleteCommand(newcarihareket),
+                            Item = newcarihareket
+                        });
+
+                        ilkCariBakiye.AddRange(await newcarihareket.CustomerHareketToBakiye(true));
+
+                    }
+
+                    // When nothing was removed the list is empty and no balance command is queued.
+                    foreach (var item2 in await ilkCariBakiye.CustomerBakiyeToSumBakiye())
+                    {
+                        item2.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec
+                        {
+                            Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                            Item = item2
+                        });
+                    }
+                }
+
+            }
+            else
+            {
+                // Brand-risk split for the remaining TipId values.
+                if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                {
+                    // Movements of this document, filtered again in memory.
+                    var oldhareket = dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo).Result.AsEnumerable().Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+
+                    // The edited line's new amount joins its brand's total; depot ids must both be
+                    // set.
+                    StockHareket shmodelold = new StockHareket()
+                    {
+                        StockId = tentity.StockId,
+                        IslemId = tentity.MasterId,
+                        IslemTipiId = oldmaster.IslemTipId,
+                        IslemDetayId = tentity.Id,
+                        BirimId = tentity.BirimId,
+                        CikisDepoId = tentity.CikisDepoId.Value,
+                        GirisDepoId = tentity.GirisDepoId.Value,
+                        Miktar = tentity.Miktar,
+                        Tarih = oldmaster.Tarih,
+                        BirimFiyat = tentity.Fiyat,
+                        NetFiyat = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam,
+                        Kdv = tentity.KdvTutar,
+                        Tutar = (tentity.Fiyat * tentity.Miktar) - tentity.IskontoToplam + tentity.KdvTutar,
+                        FisNo = oldmaster.EntegreSeri + oldmaster.EntegreNo,
+                        Aciklama = oldmaster.Aciklama,
+                        Aciklama2 = oldmaster.Aciklama2,
+                        Aciklama3 = oldmaster.Aciklama3,
+                        MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
+                    };
+                    oldhareket.Add(shmodelold);
+                    // One total per brand.
+                    var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+
+                    List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
+                    foreach (var item in enaoldhareket)
+                    {
+                        var td = new TransactionDetailBase();
+                        TransactionMasterBase m = (TransactionMasterBase)oldmaster;
+                        m.GenelToplam = item.GenelToplam;
+                        m.transactionDetailBases = new List<TransactionDetailBase>();
+                        // No brand risk row means risk group 0.
+                        var stockRiskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+
+                        if (stockRiskMarka != null)
+                            td.RiskId = stockRiskMarka.RiskId;
+                        else
+                            td.RiskId = 0;
+
+                        m.transactionDetailBases.Add(td);
+                        oldHareketListesi.Add(m);
+                    }
+
+                    // Stored customer entries of this document, removed and reversed below.
+                    var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+
+                    if (enaoldcariler.Any())
+                    {
+                        foreach (var item in enaoldcariler)
+                        {
+                            // Rebuilt entry matching the stored one.
+                            TransactionMasterBase m = new TransactionMasterBase
+                            {
+                                IslemTipId = 3,
+                                Id = tentity.Id,
+                                CariId = item.CariId,
+                                Tarih = item.Tarih,
+                                VadeTarih = item.VadeTarih,
+                                KisiId = item.KisiId,
+                                ProjeId = item.ProjeId,
+                                Onaylandi = item.Onaylandi,
+                                GenelToplam = item.Bakiye,
+                                RiskId = tentity.RiskId
+                            };
+                            var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+
+                            if (oldcarihareket.CariId > 0 && oldcarihareket.Bakiye != 0)
+                            {
+                                oldcarihareket.SetTokenForInsert(tokenInfo);
+                                list.Add(new TSqlExec
+                                {
+                                    Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
+                                    Item = oldcarihareket as ModelCoreBase
+                                });
+
+                                // True reverses the stored balance.
+                                foreach (var item2 in await oldcarihareket.CustomerHareketToBakiye(true))
+                                {
+                                    item2.SetTokenForInsert(tokenInfo);
+                                    list.Add(new TSqlExec
+                                    {
+                                        Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                        Item = item2
+                                    });
+
+                                }
+                            }
+                        }
+                    }
+
+                    // Per risk group: recalculate, update master, insert new entry, book balance.
+                    foreach (var item in oldHareketListesi)
+                    {
+                        var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                        item.transactionDetailBases = new List<TransactionDetailBase>();
+                        foreach (var item2 in enadetaylar)
+                            item.transactionDetailBases.Add(item2);
+
+                        item.transactionDetailBases.Add(tentity);
+
+                        //Tutarlar belge deatylardan hsp ediliyor
+                        await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+                        item.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec
+                        {
+                            Command = DatabaseCommandHelper.TakeUpdateCommand(item),
+                            Item = item
+                        });
+
+
+                        var newcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
+
+                        if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                        {
+                            newcarihareket.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec
+                            {
+                                Command = DatabaseCommandHelper.TakeInsertCommand(newcarihareket).Replace("@IslemId", tentity.MasterId.ToString()),
+                                Item = newcarihareket
+                            });
+
+                            // False books the new amount.
+                            foreach (var item2 in await newcarihareket.CustomerHareketToBakiye(false))
+                            {
+                                item2.SetTokenForInsert(tokenInfo);
+                                list.Add(new TSqlExec
+                                {
+                                    Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                                    Item = item2
+                                });
+
+                            }
+
+                        }
+                    }
+                }
+                else
+                {
+                    // Single entry before recalculation, holding the old total to reverse.
+                    var newcarihareket = await oldmaster.TransactionMasterToCustomerHareket();
+
+                    if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
+                    {
+                        customerhareketbakiye.AddRange(await newcarihareket.CustomerHareketToBakiye(true));
+                    }
+
+                    // Lines whose risk group differs from the entry's are used for recalculation
+                    // here.
+                    var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId != newcarihareket.RiskId).ToList();
+                    oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
+                    foreach (var item in messy)
+                        oldmaster.transactionDetailBases.Add(item);
+
+                    // The edited line joins the recalculation with its new values.
+                    oldmaster.transactionDetailBases.Add(tentity);
+
+                    //Tutarlar belge deatylardan hsp ediliyor
+                    await oldmaster.Hsp_BelgeTumHesaplamalariYapAsync(null);
+
+                    oldmaster.SetTokenForInsert(tokenInfo);
+                    list.Add(new TSqlExec
+                    {
+                        Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster),
+                        Item = oldmaster
+                    });
+
+                    // Entry with the recalculated total, updated in place.
+                    var newcarihareket2 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
+                    if (newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0 && newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0)
+                    {
+                        newcarihareket2.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec
+                        {
+                            Command = DatabaseCommandHelper.TakeUpdateCommand(newcarihareket2, UpdateSource.DetailOnly),
+                            Item = newcarihareket2 as ModelCoreBase
+                        });
+
+                        customerhareketbakiye.AddRange(await newcarihareket2.CustomerHareketToBakiye(false));
+                    }
+
+                    // Reversal and new amounts netted per customer and risk group.
+                    foreach (var item2 in await customerhareketbakiye.CustomerBakiyeToSumBakiye())
+                    {
+                        item2.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec
+                        {
+                            Command = "if exists (select Id from TblCustomerBakiye \n\t\t\twhere \n\t\t\t\tCariId = @CariId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId AND\n\t\t        RiskId = @RiskId)\nbegin\n\tupdate \n\t\tTblCustomerBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tCariId = @CariId AND\n        IsletmeId = @IsletmeId AND\n\t\tFirmaId = @FirmaId AND\n\t\tSubeId = @SubeId AND\n\t\tRiskId = @RiskId\nend\nelse\nbegin\n   insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)\n   values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)\nend",
+                            Item = item2
+                        });
+                    }
+                }
+            }
+        }
+
+        #endregion
+
+        // The whole list runs as one batch in the order built above; the true flag is passed
+        // through to ExecuteAsync.
+        return await dbcontext.ExecuteAsync(list, true);
+    }
+}

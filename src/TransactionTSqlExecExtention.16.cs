@@ -1,0 +1,6 @@
+namespace GalbeLor.Stock.Context
+{
+    public static partial class TransactionTSqlExecExtention
+    {
+    }
+}
