@@ -1,12 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 using GalbeLor.Stock.Model;
+using Telvenor.Data;
 
 namespace GalbeLor.Stock.Context;
 
 /// <summary>
 /// EF Core context for the stock price report table.
 /// </summary>
-public class GalbeLorStockDatabaseContext : DbContext
+public class GalbeLorStockDatabaseContext : TSqlContext
 {
     public GalbeLorStockDatabaseContext(DbContextOptions<GalbeLorStockDatabaseContext> options) : base(options) { }
 

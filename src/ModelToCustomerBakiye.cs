@@ -1,4 +1,3 @@
-using Telvenor.Data.Attribute;
 using GalbeLor.Customer.Model;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

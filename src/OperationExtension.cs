@@ -4,7 +4,6 @@ using Telvenor.Model.General;
 using GalbeLor.Customer.Model;
 using GalbeLor.Stock.Model;
 using Microsoft.EntityFrameworkCore;
-using GalbeLor.Finance.Model;
 
 using System;
 using System.Collections.Generic;
@@ -109,7 +108,7 @@ end",
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = sthar.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
-                    new { StockId = sthar.StockId, BirimId = sthar.BirimId, DonusecekBirimId = stock.VarsayilanBirimId }
+                    new { StockId = sthar.StockId, BirimId = sthar.BirimId, ToBirimId = stock.VarsayilanBirimId }
                     );
                 var stbakSkt = await sthar.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, donusum, tersMi);
                 foreach(var item in stbakSkt)
@@ -269,7 +268,7 @@ end",
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = sthar.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
-                    new { StockId = sthar.StockId, BirimId = sthar.BirimId, DonusecekBirimId = stock.VarsayilanBirimId }
+                    new { StockId = sthar.StockId, BirimId = sthar.BirimId, ToBirimId = stock.VarsayilanBirimId }
                     );
                 var stbakSkt = await sthar.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, donusum, tersMi);
                 foreach (var item in stbakSkt)
@@ -425,7 +424,7 @@ end",
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHarketi.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
-                    new { StockId = stockHarketi.StockId, BirimId = stockHarketi.BirimId, DonusecekBirimId = stock.VarsayilanBirimId }
+                    new { StockId = stockHarketi.StockId, BirimId = stockHarketi.BirimId, ToBirimId = stock.VarsayilanBirimId }
                     );
                 var stbakSkt = await stockHarketi.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, donusum, tersMi);
                 foreach (var item in stbakSkt)
@@ -558,7 +557,7 @@ end",
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHarketi.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
-                    new { StockId = stockHarketi.StockId, BirimId = stockHarketi.BirimId, DonusecekBirimId = stock.VarsayilanBirimId }
+                    new { StockId = stockHarketi.StockId, BirimId = stockHarketi.BirimId, ToBirimId = stock.VarsayilanBirimId }
                     );
                 var stbakSkt = await stockHarketi.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, donusum, tersMi);
                 foreach (var item in stbakSkt)
@@ -689,7 +688,7 @@ end",
                         // A side writes movements only if a row exists linking this document type
                         // to that warehouse.
                         var gd = await dbcontext.FirstAsync<StockDepoHareketEvrakTip>(
-                            new { EvrakTipId = modulesEntities.IslemTipId, DepoId = modulesEntities.transactionDetailBases[0].GirisDepoId });
+                            new { IslemTipId = modulesEntities.IslemTipId, DepoId = modulesEntities.transactionDetailBases[0].GirisDepoId });
                         if (gd != null)
                         {
                             modulesEntities.transactionDetailBases[0].GirisStockHareketeYaz = true;
@@ -705,7 +704,7 @@ end",
                     if (modulesEntities.transactionDetailBases[0].CikisDepoId > 0)
                     {
                         var cd = await dbcontext.FirstAsync<StockDepoHareketEvrakTip>(
-                            new { EvrakTipId = modulesEntities.IslemTipId, DepoId = modulesEntities.transactionDetailBases[0].CikisDepoId });
+                            new { IslemTipId = modulesEntities.IslemTipId, DepoId = modulesEntities.transactionDetailBases[0].CikisDepoId });
                         if (cd != null)
                         {
                             modulesEntities.transactionDetailBases[0].CikisStockHareketeYaz = true;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using Alpata.Data;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Model.General;
 using GalbeLor.Stock.Api.ViewModels;
 using GalbeLor.Stock.Context.Helpers;
 using System.Linq;

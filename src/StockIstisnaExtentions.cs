@@ -1,6 +1,6 @@
 using GalbeLor.Stock.Model;
 using System.Threading.Tasks;
-using Alpata.Data;
+using Telvenor.Data;
 using Dapper;
 
 namespace GalbeLor.Stock.Context

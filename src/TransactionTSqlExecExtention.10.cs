@@ -15,7 +15,7 @@ namespace GalbeLor.Stock.Context
     using GalbeLor.Stock.Model.Entities;
     using Telvenor.Helper.Services.Options;
 
-    public static class TransactionTSqlExecExtention
+    public static partial class TransactionTSqlExecExtention
     {
         /// <summary>
         /// Builds, in execution order, every command needed to save one stock document: the header,
@@ -164,7 +164,7 @@ end",
                                 new
                                 {
                                     StockId = odSkt.StockId,
-                                    FromBirimId = odSkt.BirimId,
+                                    BirimId = odSkt.BirimId,
                                     ToBirimId = stockMaster.VarsayilanBirimId
                                 });
 
@@ -673,7 +673,7 @@ end",
                             var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new
                             {
                                 StockId = odSkt.StockId,
-                                FromBirimId = odSkt.BirimId,
+                                BirimId = odSkt.BirimId,
                                 ToBirimId = stockMaster.VarsayilanBirimId
                             });
 
@@ -1169,7 +1169,7 @@ end",
                         var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new
                         {
                             StockId = odSkt.StockId,
-                            FromBirimId = odSkt.BirimId,
+                            BirimId = odSkt.BirimId,
                             ToBirimId = stockMaster.VarsayilanBirimId
                         });
 

@@ -17,7 +17,7 @@ using Telvenor.Exceptions;
 
 namespace GalbeLor.Stock.Context
 {
-    public static class TransactionTSqlExecExtention
+    public static partial class TransactionTSqlExecExtention
     {
 
         /// <summary>

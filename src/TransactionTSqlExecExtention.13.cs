@@ -9,7 +9,7 @@ namespace GalbeLor.Stock.Context;
 ///     SP Naming Convention
 ///     [spo_TransactionType_Verb]
 /// </summary>
-public static class TransactionTSqlExecExtention
+public static partial class TransactionTSqlExecExtention
 {
     /// <summary>
     ///     In case of master only expect Order Number, leave Order Item as null.

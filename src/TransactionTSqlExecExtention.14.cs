@@ -1,6 +1,6 @@
-using Alpata.Data;
-using Alpata.Helper.Services.Options;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Helper.Services.Options;
+using Telvenor.Model.General;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
 using GalbeLor.Stock.Model;

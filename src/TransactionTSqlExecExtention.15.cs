@@ -3,14 +3,8 @@ using Telvenor.Exceptions;
 using Telvenor.Helper.Services.Options;
 using Telvenor.Model.General;
 using GalbeLor.Customer.Model;
-using GalbeLor.Finance.Model;
-using GalbeLor.General.Model.Entities;
-using GalbeLor.General.Model.EntitiesStatics;
-using GalbeLor.General.Model.EntityServices;
 using GalbeLor.Stock.Model;
 using GalbeLor.Stock.Model.Entities;
-using GalbeLor.Stock.Model.EntityServices;
-using GalbeLor.Stock.Model.FileModel;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -20,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace GalbeLor.Stock.Context;
 
-public static class TransactionTSqlExecExtention
+public static partial class TransactionTSqlExecExtention
 {
     /// <summary>
     /// Rewrites one edited detail line of a stock document and its side effects as one list of SQL
@@ -29,7 +23,7 @@ public static class TransactionTSqlExecExtention
     /// saved the new values yet. The returned long is whatever ExecuteAsync reports for the whole
     /// batch.
     /// </summary>
-    public static async Task<long> StokHareketleriSaveSqlExec<Tentity, Tentity2>(this Fenbenix_StockContext dbcontext, Tentity tentity, TokenInfo tokenInfo, Tentity befvaldetay = null)
+    public static async Task<long> StokHareketleriSaveSqlExec<Tentity, Tentity2>(this GalbeLorStockDatabaseContext dbcontext, Tentity tentity, TokenInfo tokenInfo, Tentity befvaldetay = null)
     where Tentity : TransactionDetailBase
     where Tentity2 : TransactionMasterBase
     {
@@ -97,7 +91,7 @@ public static class TransactionTSqlExecExtention
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket.StockId });
                 // The conversion row from the line's unit to the default unit drives the quantity
                 // conversion; VarsayilanBirimId must be set or the .Value call below throws.
-                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket.StockId, BirimId = stockhareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = stockhareket.StockId, BirimId = stockhareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
 
                 // The boolean passed here must stay the opposite of the one used for the new
                 // movement, or the old and new amounts would add up instead of cancelling.
@@ -138,7 +132,7 @@ public static class TransactionTSqlExecExtention
             if (opt.SktKullanilsin)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket.StockId });
-                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket.StockId, BirimId = stockhareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = stockhareket.StockId, BirimId = stockhareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
 
                 // The true flag here pairs with the false used when the new movement is booked
                 // further down.
@@ -195,7 +189,7 @@ public static class TransactionTSqlExecExtention
             if (opt.SktKullanilsin)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket1.StockId });
-                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
 
                 // Must use the same default unit and conversion row as the reversal so the two
                 // amounts land in the same TblStockBakiyeSkt row.
@@ -232,7 +226,7 @@ public static class TransactionTSqlExecExtention
             if (opt.SktKullanilsin)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket1.StockId });
-                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Id = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
 
                 // Uses false to mirror the true of the expiry reversal above.
                 foreach (var item in await stockhareket1.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, false))

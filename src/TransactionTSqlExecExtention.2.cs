@@ -1,7 +1,7 @@
-using Alpata.Data;
-using Alpata.Exceptions;
-using Alpata.Helper.Services.Options;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Exceptions;
+using Telvenor.Helper.Services.Options;
+using Telvenor.Model.General;
 using GalbeLor.Stock.Model;
 using System;
 using System.Collections.Generic;
@@ -422,7 +422,7 @@ end",
             if (befvaldetay is not null && befvaldetay.StockId == modulesEntities.StockId && befvaldetay.CikisDepoId == modulesEntities.CikisDepoId)
             {
                 var stockbef = await dbcontext.FirstAsync<StockMaster>(new { befvaldetay.StockId });
-                var donusumbef = await dbcontext.FirstAsync<StockBirimDonusum>(new { befvaldetay.StockId, befvaldetay.BirimId, stockbef.VarsayilanBirimId });
+                var donusumbef = await dbcontext.FirstAsync<StockBirimDonusum>(new { befvaldetay.StockId, befvaldetay.BirimId, ToBirimId = stockbef.VarsayilanBirimId });
                 var vallist = await befvaldetay.SonKulQuantities.SonKulQuantitiesToBakiyeSkt();
                 foreach (var item in vallist)
                 {
@@ -448,7 +448,7 @@ end",
             #endregion Eski Belge Bakiye İşlemleri
 
             var stock = await dbcontext.FirstAsync<StockMaster>(new { modulesEntities.StockId });
-            var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { modulesEntities.StockId, modulesEntities.BirimId, stock.VarsayilanBirimId });
+            var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { modulesEntities.StockId, modulesEntities.BirimId, ToBirimId = stock.VarsayilanBirimId });
             // The line quantity, including MFMiktar, is divided by the conversion factor. For
             // example, 24 with factor 12 gives 2.
             double totalmik = Math.Round((modulesEntities.Miktar + modulesEntities.MFMiktar) / donusum.Deger, 4);

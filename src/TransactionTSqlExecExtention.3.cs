@@ -6,7 +6,6 @@ using Telvenor.Helper.Services.Options;
 
 using Telvenor.Model.General;
 
-using GalbeLor.Finance.Model;
 
 using GalbeLor.Stock.Model;
 

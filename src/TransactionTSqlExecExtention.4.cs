@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Alpata.Data;
-using Alpata.Exceptions;
-using Alpata.Helper.Services.Options;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Exceptions;
+using Telvenor.Helper.Services.Options;
+using Telvenor.Model.General;
 
 using GalbeLor.Stock.Model;
 
@@ -22,7 +22,7 @@ public static partial class TransactionTSqlExecExtention
 	public static async Task<long> TransactionMasterDetayToStockHareketForDeleteExec<Tentity, Tentity2>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext) where Tentity : TransactionDetailBase where Tentity2 : TransactionMasterBase
 	{
 		// Loads the master of this line; its TipId decides the sign of the balance reversal.
-		var master = await dbcontext.FirstAsync<Tentity2>(new p<long>(tentity.MasterId));
+		var master = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
 
 		var commands = new List<TSqlExec>();
 
@@ -33,7 +33,7 @@ public static partial class TransactionTSqlExecExtention
 		hareket.SetTokenForInsert(tokenInfo);
 		// The movement is queued before the line it comes from. Keep this order if the movement
 		// references the line.
-		commands.Add(new TSqlExec { Command = hareket.TakeDeleteCommand(Alpata.Data.DeleteSource.User), Item = hareket });
+		commands.Add(new TSqlExec { Command = hareket.TakeDeleteCommand(Telvenor.Data.DeleteSource.User), Item = hareket });
 
 		tentity.SetTokenForInsert(tokenInfo);
 
@@ -85,8 +85,8 @@ end", Item = item });
 			// TblStockBakiye changes.
 			if (octaloptions.SktKullanilsin)
 			{
-				var stokmaster = await dbcontext.FirstAsync<Model.StockMaster>(new p<long>(hareket.StockId));
-				var birimdonusum = await dbcontext.FirstAsync<Model.StockBirimDonusum>(new p<long, long, long?>(hareket.StockId, hareket.BirimId, stokmaster.VarsayilanBirimId));
+				var stokmaster = await dbcontext.FirstAsync<Model.StockMaster>(new { Id = hareket.StockId });
+				var birimdonusum = await dbcontext.FirstAsync<Model.StockBirimDonusum>(new { StockId = hareket.StockId, BirimId = hareket.BirimId, ToBirimId = stokmaster.VarsayilanBirimId });
 				// The expiry-date balance is kept in the stock's default unit. The conversion row
 				// from the line's unit to that unit must exist, and VarsayilanBirimId must be set,
 				// or Value throws.
@@ -193,8 +193,8 @@ end", Item = item });
 
 			if (octaloptions.SktKullanilsin)
 			{
-				var stokmaster = await dbcontext.FirstAsync<Model.StockMaster>(new p<long>(hareket.StockId));
-				var birimdonusum = await dbcontext.FirstAsync<Model.StockBirimDonusum>(new p<long, long, long?>(hareket.StockId, hareket.BirimId, stokmaster.VarsayilanBirimId));
+				var stokmaster = await dbcontext.FirstAsync<Model.StockMaster>(new { Id = hareket.StockId });
+				var birimdonusum = await dbcontext.FirstAsync<Model.StockBirimDonusum>(new { StockId = hareket.StockId, BirimId = hareket.BirimId, ToBirimId = stokmaster.VarsayilanBirimId });
 				var gidenskt = await hareket.StockHareketToBakiyeSktDonusum(stokmaster.VarsayilanBirimId.Value, birimdonusum, true);
 				foreach (var item in gidenskt)
 				{

@@ -84,7 +84,7 @@ end",
             {
                 var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Value = modelStockHareket.StockId });
                 // The conversion is looked up from the movement's unit to the default unit.
-                var birimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { Value1 = modelStockHareket.StockId, Value2 = modelStockHareket.BirimId, Value3 = stockMaster.VarsayilanBirimId });
+                var birimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = modelStockHareket.StockId, BirimId = modelStockHareket.BirimId, ToBirimId = stockMaster.VarsayilanBirimId });
 
                 // Expiry-date balances are kept in the item's default unit, so the movement's
                 // quantity is converted with the unit conversion loaded above.

@@ -5,13 +5,11 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Telvenor.Data;
 using Telvenor.Model.General;
-using GalbeLor.Finance.Model;
-using GalbeLor.General.Model;
 using GalbeLor.Stock.Model;
 
 namespace GalbeLor.Stock.Context
 {
-    public static class TransactionTSqlExecExtention
+    public static partial class TransactionTSqlExecExtention
     {
         /// <summary>
         /// Replaces the stock movements of one transaction and queues every matching balance
@@ -105,7 +103,7 @@ end",
                         // entered in another unit is converted through the StockBirimDonusum row
                         // that links its unit to that default.
                         var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = itemHareket.StockId });
-                        var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimDonusenId = itemHareket.BirimId, BirimBaseId = stockMaster.VarsayilanBirimId });
+                        var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimId = itemHareket.BirimId, ToBirimId = stockMaster.VarsayilanBirimId });
                         // VarsayilanBirimId.Value throws InvalidOperationException when the stock
                         // has no default unit, so with expiry tracking on, every stock that is
                         // moved needs one.
@@ -231,7 +229,7 @@ end",
                     if (param.SktKullanilsin)
                     {
                         var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = itemHareket.StockId });
-                        var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimDonusenId = itemHareket.BirimId, BirimBaseId = stockMaster.VarsayilanBirimId });
+                        var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimId = itemHareket.BirimId, ToBirimId = stockMaster.VarsayilanBirimId });
                         // The reversal converts with the same unit and conversion row as the new
                         // movements, so the reversed amount matches what was added.
                         var bakiyeDonusumSkt = (await itemHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, stockBirimDonusum, true))
@@ -406,7 +404,7 @@ end",
                             // Each movement is looked up separately, because the conversion
                             // depends on that movement's own stock and unit.
                             var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = itemHareket.StockId });
-                            var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimDonusenId = itemHareket.BirimId, BirimBaseId = stockMaster.VarsayilanBirimId });
+                            var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimId = itemHareket.BirimId, ToBirimId = stockMaster.VarsayilanBirimId });
                             var bakiyeDonusumSkt = (await itemHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, stockBirimDonusum, true))
 
                                 .ToList();
@@ -528,7 +526,7 @@ end",
                         foreach (var itemHareket in stockHareketItems)
                         {
                             var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = itemHareket.StockId });
-                            var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimDonusenId = itemHareket.BirimId, BirimBaseId = stockMaster.VarsayilanBirimId });
+                            var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimId = itemHareket.BirimId, ToBirimId = stockMaster.VarsayilanBirimId });
                             var bakiyeDonusumSkt = (await itemHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, stockBirimDonusum, false))
 
                                 .ToList();

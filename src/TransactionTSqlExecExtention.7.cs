@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using GalbeLor.Stock.Model;
 using Telvenor.Data;
+using Telvenor.Model.General;
 using GalbeLor.Customer.Model;
 using GalbeLor.Stock.Model.Entities;
 using GalbeLor.Stock.Model.ViewModel;
@@ -19,7 +20,7 @@ namespace GalbeLor.Stock.Context
         /// order in which they run. Later commands read the output parameters that earlier ones
         /// produce. The returned value is whatever ExecuteAsync reports for the whole batch.
         /// </summary>
-        public static async Task<long> TransactionMasterKaydet<Tentity, Tentity2>(this StockDbContext dbcontext, Tentity tentity, List<Tentity2> details, TokenInfo tokenInfo) where Tentity : TransactionMasterBase where Tentity2 : TransactionDetailBase
+        public static async Task<long> TransactionMasterKaydet<Tentity, Tentity2>(this GalbeLorStockDatabaseContext dbcontext, Tentity tentity, List<Tentity2> details, TokenInfo tokenInfo) where Tentity : TransactionMasterBase where Tentity2 : TransactionDetailBase
         {
             // Order matters in this list. The master insert must come first because it fills the
             // RMasterId output parameter. Detail and movement inserts further down read that
@@ -145,8 +146,8 @@ end",
                                 var stokBirimDonusumu = await dbcontext.FirstAsync<StockBirimDonusum>(new
                                 {
                                     StockId = stockHareket.StockId,
-                                    KaynakBirimId = stockHareket.BirimId,
-                                    HedefBirimId = stockMaster.VarsayilanBirimId
+                                    BirimId = stockHareket.BirimId,
+                                    ToBirimId = stockMaster.VarsayilanBirimId
                                 });
 
                                 // VarsayilanBirimId.Value throws if the stock card has no default
@@ -274,8 +275,8 @@ end",
                                 var stokBirimDonusumu = await dbcontext.FirstAsync<StockBirimDonusum>(new
                                 {
                                     StockId = stockHareket.StockId,
-                                    KaynakBirimId = stockHareket.BirimId,
-                                    HedefBirimId = stockMaster.VarsayilanBirimId
+                                    BirimId = stockHareket.BirimId,
+                                    ToBirimId = stockMaster.VarsayilanBirimId
                                 });
 
                                 // The flag here mirrors the one used above for the plain stock
@@ -780,8 +781,8 @@ end",
                             var stokBirimDonusumu = await dbcontext.FirstAsync<StockBirimDonusum>(new
                             {
                                 StockId = stockHareket.StockId,
-                                KaynakBirimId = stockHareket.BirimId,
-                                HedefBirimId = stockMaster.VarsayilanBirimId
+                                BirimId = stockHareket.BirimId,
+                                ToBirimId = stockMaster.VarsayilanBirimId
                             });
 
                             // The flag true keeps the expiry-date reversal in step with the plain
@@ -1290,8 +1291,8 @@ end",
                             var stokBirimDonusumu = await dbcontext.FirstAsync<StockBirimDonusum>(new
                             {
                                 StockId = stockHareket.StockId,
-                                KaynakBirimId = stockHareket.BirimId,
-                                HedefBirimId = stockMaster.VarsayilanBirimId
+                                BirimId = stockHareket.BirimId,
+                                ToBirimId = stockMaster.VarsayilanBirimId
                             });
 
                             // The count-document expiry balance uses the same flag as its plain
@@ -1414,8 +1415,8 @@ end",
                             var stokBirimDonusumu = await dbcontext.FirstAsync<StockBirimDonusum>(new
                             {
                                 StockId = stockHareket.StockId,
-                                KaynakBirimId = stockHareket.BirimId,
-                                HedefBirimId = stockMaster.VarsayilanBirimId
+                                BirimId = stockHareket.BirimId,
+                                ToBirimId = stockMaster.VarsayilanBirimId
                             });
 
 

@@ -1,14 +1,10 @@
-using Alpata.Data;
-using Alpata.Exceptions;
-using Alpata.Helper.Services.Options;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Exceptions;
+using Telvenor.Helper.Services.Options;
+using Telvenor.Model.General;
 using GalbeLor.Customer.Model;
-using GalbeLor.Customer.Model.Migrations;
-using GalbeLor.General.Model;
-using GalbeLor.General.Model.Entities;
 using GalbeLor.Stock.Model;
 using GalbeLor.Stock.Model.Entities;
-using GalbeLor.Stock.Model.Migrations;
 using GalbeLor.Stock.Model.ViewModel;
 using System;
 using System.Collections.Generic;
@@ -22,7 +18,7 @@ namespace GalbeLor.Stock.Context
     /// to the database in one call at the end. Everything before that call only reads, so an
     /// exception thrown while the list is being built leaves the database unchanged.
     /// </summary>
-    public static class TransactionTSqlExecExtention
+    public static partial class TransactionTSqlExecExtention
     {
         /// <summary>
         /// The header must carry IslemTipId, TipId, Onaylandi, CariId and Tarih. IrsaliyeId must
@@ -33,8 +29,8 @@ namespace GalbeLor.Stock.Context
             this Tentity tentity
             , List<Tentity2> details
             , List<Tentity3> detailssofor
-            , TokenInfoBase tokenInfo
-            , FenbenixStockDBContext dbcontext) 
+            , TokenInfo tokenInfo
+            , GalbeLorStockDatabaseContext dbcontext) 
             where Tentity : TransactionMasterBase 
             where Tentity2 : TransactionDetailBase
             where Tentity3 : TransactionMasterSoforBase
@@ -181,7 +177,7 @@ end",
                             // This is the conversion from the movement's unit to the stock's
                             // default unit. It is passed on as found, including when no conversion
                             // row exists.
-                            var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, Bas = item.BirimId, Son = stock.VarsayilanBirimId });
+                            var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
                             // true marks this as a reversal, as in the plain stock balances above.
                             List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, dnm, true);
                             foreach (var bakiye in sktBakiyes)
@@ -642,7 +638,7 @@ end",
                             // The stock card and its default unit are required, or Value throws.
                             // This costs two reads per movement.
                             var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                            var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, Bas = item.BirimId, Son = stock.VarsayilanBirimId });
+                            var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
                             // true marks reversal, and the quantity is converted to the default
                             // unit with the conversion row found above.
                             List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, dnm, true);
@@ -1107,7 +1103,7 @@ end",
                         // The stock card must exist with a default unit, or Value throws. This
                         // costs two reads per line.
                         var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                        var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, Bas = item.BirimId, Son = stock.VarsayilanBirimId });
+                        var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
                         // false marks new movements. The quantity is converted to the default unit
                         // with the conversion row found above.
                         List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, dnm, false);

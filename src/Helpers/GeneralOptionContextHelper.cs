@@ -1,5 +1,5 @@
-using Alpata.Data;
-using Alpata.Model.General;
+using Telvenor.Data;
+using Telvenor.Model.General;
 using System.Threading.Tasks;
 
 namespace GalbeLor.Stock.Context.Helpers

@@ -2,9 +2,9 @@ using Telvenor.Data;
 using Telvenor.EnumLibrary;
 using Telvenor.Exceptions;
 using Telvenor.Helper;
+using Telvenor.Helper.Services.Options;
 using Telvenor.Model.General;
 using GalbeLor.Customer.Model;
-using GalbeLor.General.Model.Enums;
 using GalbeLor.Stock.Model;
 using GalbeLor.Stock.Model.Entities;
 
@@ -78,9 +78,9 @@ public static partial class TMDSB_Operations
                 ReferansId = tentity.ReferansId,
                 Tarih = tentity.Tarih,
                 Vade = tentity.VadeTarih,
-                IslemTipId = tentity.IslemTipId,
+                IslemTipiId = tentity.IslemTipId,
                 IslemId = tentity.Id,
-                IslemDetailId = det.Id,
+                IslemDetayId = det.Id,
                 TeslimMiktar = det.TeslimMiktar,
                 BakiyeMiktar = det.BakiyeMiktar,
                 CariBakiye = det.CariBakiye,
@@ -102,7 +102,7 @@ public static partial class TMDSB_Operations
         // method returns just the stock and driver commands.
         if (tentity.IslemTipId == 3 || tentity.IslemTipId == 4)
         {
-            var p = await dbcontext.GetStockOptionsAsync(tokenInfo);
+            var p = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
             // Both branches look up the linked delivery note by IrsaliyeId, so a missing value
             // stops the whole build with an exception before any account command is added.
             if (!tentity.IrsaliyeId.HasIntValue()) throw new TelvenorException("Irsaliye Id Bos Olamaz,");
@@ -346,9 +346,9 @@ public static partial class TMDSB_Operations
             ReferansId = tentity.transactionMaster.ReferansId,
             Tarih = tentity.transactionMaster.Tarih,
             Vade = tentity.transactionMaster.VadeTarih,
-            IslemTipId = tentity.transactionMaster.IslemTipId,
+            IslemTipiId = tentity.transactionMaster.IslemTipId,
             IslemId = tentity.MasterId,
-            IslemDetailId = tentity.Id,
+            IslemDetayId = tentity.Id,
             TeslimMiktar = tentity.TeslimMiktar,
             BakiyeMiktar = tentity.BakiyeMiktar,
             CariBakiye = tentity.CariBakiye,
