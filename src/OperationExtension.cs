@@ -375,13 +375,6 @@ end",
                 return new List<TSqlExec>();
 
             stockHarketi.SetTokenForInsert(tokenInfo);
-            sqlExec.Add(
-                    new TSqlExec
-                    {
-                        Command = DatabaseCommandHelper.TakeDeleteCommand(stockHarketi),
-                        Item = stockHarketi
-                    }
-                );
             var stbak = await stockHarketi.StockHareketToBakiye(tersMi);
             foreach (var item in stbak)
             {

@@ -70,13 +70,13 @@ namespace GalbeLor.Stock.Context
             {
 
                 // This looks up the movements earlier recorded against the linked note
-                // (IrsaliyeId) under irsaliyeTipi 3. If none are found, there is nothing to
+                // (IrsaliyeId) under IslemTipiId 3. If none are found, there is nothing to
                 // reverse, and no delete or balance commands are added for them.
                 var dbStockList = await dbcontext.Listele<StockHareket>(
                     new
                     {
-                        odpId = tentity.IrsaliyeId,
-                        irsaliyeTipi = 3
+                        IslemId = tentity.IrsaliyeId,
+                        IslemTipiId = 3
                     }, tokenInfo);
 
                 if (dbStockList.Any())
@@ -262,13 +262,13 @@ end",
                         if (!odoptions.IrsaliyelerCariHareketeIslenmesin && !odoptions.KapaliFaturalarCariHareketeIslenmesin)
                         {
                             // The customer movement previously posted for the linked note is
-                            // matched on OdpId and IrsaliyeTipi 3, and only the first match is
+                            // matched on IslemId and IslemTipiId 3, and only the first match is
                             // used. If nothing matches, no customer reversal is queued.
                             var customerHareket =
                                 await dbcontext.FirstAsync<CustomerHareket>(new
                                 {
-                                    OdpId = tentity.IrsaliyeId,
-                                    IrsaliyeTipi = 3
+                                    IslemId = tentity.IrsaliyeId,
+                                    IslemTipiId = 3
                                 },tokenInfo);
                             if (customerHareket != null)
                             {
@@ -363,8 +363,8 @@ end",
                             var customerHareket =
                                 await dbcontext.FirstAsync<CustomerHareket>(new
                                 {
-                                    OdpId = tentity.IrsaliyeId,
-                                    IrsaliyeTipi = 3
+                                    IslemId = tentity.IrsaliyeId,
+                                    IslemTipiId = 3
                                 }, tokenInfo);
                             if (customerHareket != null)
                             {
@@ -444,8 +444,8 @@ end",
                             var customerHareket =
                                 await dbcontext.FirstAsync<CustomerHareket>(new
                                 {
-                                    OdpId = tentity.IrsaliyeId,
-                                    IrsaliyeTipi = 3
+                                    IslemId = tentity.IrsaliyeId,
+                                    IslemTipiId = 3
                                 }, tokenInfo);
                             if (customerHareket != null)
                             {
@@ -521,8 +521,8 @@ end",
                         var customerHareket =
                             await dbcontext.FirstAsync<CustomerHareket>(new
                             {
-                                OdpId = tentity.IrsaliyeId,
-                                IrsaliyeTipi = 3
+                                IslemId = tentity.IrsaliyeId,
+                                IslemTipiId = 3
                             }, tokenInfo);
                         if (customerHareket != null)
                         {
@@ -596,15 +596,15 @@ end",
             {
 
                 // This branch repeats the reversal for IslemTipId 2. The only differences are that
-                // it uses irsaliyeTipi 4 for the lookups and IslemTipId 4 on the reversal headers.
+                // it uses IslemTipiId 4 for the lookups and IslemTipId 4 on the reversal headers.
                 var dbStockList = await dbcontext.Listele<StockHareket>(
                     new
                     {
-                        odpId = tentity.IrsaliyeId,
-                        irsaliyeTipi = 4
+                        IslemId = tentity.IrsaliyeId,
+                        IslemTipiId = 4
                     }, tokenInfo);
 
-                // If the linked note has no movements under irsaliyeTipi 4, the stock and
+                // If the linked note has no movements under IslemTipiId 4, the stock and
                 // expiry-date reversal is skipped, but the customer reversal below is still
                 // evaluated.
                 if (dbStockList.Any())
@@ -755,13 +755,13 @@ end",
                     {
                         if (!odoptions.IrsaliyelerCariHareketeIslenmesin && !odoptions.KapaliFaturalarCariHareketeIslenmesin)
                         {
-                            // The customer movement lookup uses IrsaliyeTipi 4 in this branch. A
+                            // The customer movement lookup uses IslemTipiId 4 in this branch. A
                             // movement stored under 3 is not found here.
                             var customerHareket =
                                 await dbcontext.FirstAsync<CustomerHareket>(new
                                 {
-                                    OdpId = tentity.IrsaliyeId,
-                                    IrsaliyeTipi = 4
+                                    IslemId = tentity.IrsaliyeId,
+                                    IslemTipiId = 4
                                 }, tokenInfo);
                             if (customerHareket != null)
                             {
@@ -838,8 +838,8 @@ end",
                             var customerHareket =
                                 await dbcontext.FirstAsync<CustomerHareket>(new
                                 {
-                                    OdpId = tentity.IrsaliyeId,
-                                    IrsaliyeTipi = 4
+                                    IslemId = tentity.IrsaliyeId,
+                                    IslemTipiId = 4
                                 }, tokenInfo);
                             if (customerHareket != null)
                             {
@@ -917,8 +917,8 @@ end",
                             var customerHareket =
                                 await dbcontext.FirstAsync<CustomerHareket>(new
                                 {
-                                    OdpId = tentity.IrsaliyeId,
-                                    IrsaliyeTipi = 4
+                                    IslemId = tentity.IrsaliyeId,
+                                    IslemTipiId = 4
                                 }, tokenInfo);
                             if (customerHareket != null)
                             {
@@ -991,8 +991,8 @@ end",
                         var customerHareket =
                             await dbcontext.FirstAsync<CustomerHareket>(new
                             {
-                                OdpId = tentity.IrsaliyeId,
-                                IrsaliyeTipi = 4
+                                IslemId = tentity.IrsaliyeId,
+                                IslemTipiId = 4
                             }, tokenInfo);
                         if (customerHareket != null)
                         {

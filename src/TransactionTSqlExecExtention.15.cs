@@ -276,10 +276,10 @@ public static partial class TransactionTSqlExecExtention
                         // brand's risk group gets its own customer entry and balance.
                         if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
                         {
-                            // The list is filtered again in memory by IslemDetayId and IslemTipiId
+                            // The list is filtered again in memory by IslemId and IslemTipiId
                             // so only movements of this document are grouped, whatever the query
                             // itself returns.
-                            var oldhareket = (await dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo)).Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                            var oldhareket = (await dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo)).Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
                             // The edited line is added as an extra movement so its new amount
                             // counts in its brand's total. Example: price 10, quantity 3, discount
                             // 5 and VAT 5 give NetFiyat 25 and Tutar 30. CikisDepoId and
@@ -335,7 +335,7 @@ public static partial class TransactionTSqlExecExtention
 
                             // All customer entries already written for this document are fetched
                             // so that each can be removed and its balance reversed.
-                            var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+                            var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
                             if (enaoldcariler.Any())
                             {
@@ -517,7 +517,7 @@ public static partial class TransactionTSqlExecExtention
                     if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
                     {
                         // Document movements filtered again in memory before grouping by brand.
-                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
 
                         // The edited line counts in its brand's total with Tutar = price ×
                         // quantity − discount + VAT; both depot ids must be set.
@@ -568,7 +568,7 @@ public static partial class TransactionTSqlExecExtention
 
 
                         // Existing customer entries of this document, removed and reversed below.
-                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
                         if (enaoldcariler.Any())
                         {
@@ -745,7 +745,7 @@ public static partial class TransactionTSqlExecExtention
                     if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
                     {
                         // Movements of this document, filtered again in memory.
-                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
                         // Adds the edited line to its brand's total; both depot ids must have
                         // values.
                         StockHareket shmodelold = new StockHareket()
@@ -793,7 +793,7 @@ public static partial class TransactionTSqlExecExtention
                         }
 
                         // Stored customer entries to delete and reverse.
-                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
                         if (enaoldcariler.Any())
                         {
@@ -983,7 +983,7 @@ public static partial class TransactionTSqlExecExtention
                 if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
                 {
                     // Movements of this document, filtered again in memory.
-                    var oldhareket = dbcontext.Listele<StockHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo).Result.AsEnumerable().Where(x => x.IslemDetayId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                    var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.AsEnumerable().Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
 
                     // The edited line's new amount joins its brand's total; depot ids must both be
                     // set.
@@ -1032,7 +1032,7 @@ public static partial class TransactionTSqlExecExtention
                     }
 
                     // Stored customer entries of this document, removed and reversed below.
-                    var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemDetayId = tentity.MasterId, IslemTipId = oldmaster.IslemTipId }, tokenInfo);
+                    var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
                     if (enaoldcariler.Any())
                     {

@@ -421,7 +421,7 @@ end",
             // it held before.
             if (befvaldetay is not null && befvaldetay.StockId == modulesEntities.StockId && befvaldetay.CikisDepoId == modulesEntities.CikisDepoId)
             {
-                var stockbef = await dbcontext.FirstAsync<StockMaster>(new { befvaldetay.StockId });
+                var stockbef = await dbcontext.FirstAsync<StockMaster>(new { Id = befvaldetay.StockId });
                 var donusumbef = await dbcontext.FirstAsync<StockBirimDonusum>(new { befvaldetay.StockId, befvaldetay.BirimId, ToBirimId = stockbef.VarsayilanBirimId });
                 var vallist = await befvaldetay.SonKulQuantities.SonKulQuantitiesToBakiyeSkt();
                 foreach (var item in vallist)
@@ -447,7 +447,7 @@ end",
 
             #endregion Eski Belge Bakiye İşlemleri
 
-            var stock = await dbcontext.FirstAsync<StockMaster>(new { modulesEntities.StockId });
+            var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = modulesEntities.StockId });
             var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { modulesEntities.StockId, modulesEntities.BirimId, ToBirimId = stock.VarsayilanBirimId });
             // The line quantity, including MFMiktar, is divided by the conversion factor. For
             // example, 24 with factor 12 gives 2.
@@ -487,7 +487,7 @@ end",
             // The master record is loaded only when the caller did not pass one in.
             if (master is null)
             {
-                master = await dbcontext.FirstAsync<Tentity2>(new { modulesEntities.MasterId });
+                master = await dbcontext.FirstAsync<Tentity2>(new { Id = modulesEntities.MasterId });
             }
             if (param.SktKullanilsin)
             {

@@ -12,7 +12,7 @@ namespace GalbeLor.Stock.Context
     {
         public static async Task<List<TSqlExec>> TransactionDeleteSqlExec<Tentity, Tentity2>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext) where Tentity : TransactionDetailBase where Tentity2 : TransactionMasterBase
         {
-            var entityMaster = await dbcontext.FirstAsync<Tentity2>(new { Value = tentity.MasterId });
+            var entityMaster = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
 
             var tret = new List<TSqlExec>();
 
@@ -82,7 +82,7 @@ end",
             // tracking on.
             if (options.SktKullanilsin)
             {
-                var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Value = modelStockHareket.StockId });
+                var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = modelStockHareket.StockId });
                 // The conversion is looked up from the movement's unit to the default unit.
                 var birimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = modelStockHareket.StockId, BirimId = modelStockHareket.BirimId, ToBirimId = stockMaster.VarsayilanBirimId });
 

@@ -80,14 +80,14 @@ namespace GalbeLor.Stock.Context
             var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
 
 
-            // Purchase document. The movements of a purchase delivery note (EntegreTip 3) that
+            // Purchase document. The movements of a purchase delivery note (IslemTipiId 3) that
             // this document replaces are reversed before the new lines are written.
             if (tentity.IslemTipId == 1)// alım ise
             {
                 // When no earlier delivery note exists, this returns no rows and no stock reversal
                 // is added.
                 var cikanirsaliye = await dbcontext
-                    .Listele<StockHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 3 }, tokenInfo);
+                    .Listele<StockHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
 
                 // The note's old stock movements are deleted and their effect on the balances is
                 // backed out. The invoice lines added later then carry the quantities instead, so
@@ -95,7 +95,7 @@ namespace GalbeLor.Stock.Context
                 if (cikanirsaliye.Any()) // alım fatura öncesi irsaliye girilmiş ise çıkan irsaliye stok hareketleri fatura ile değiştirilecek
                 {
                     // This is only a key carrier. Id is the delivery note id and IslemTipId 3
-                    // matches EntegreTip 3 in the query above, so the delete targets the note's
+                    // matches IslemTipiId 3 in the query above, so the delete targets the note's
                     // movements and not this document's. Value throws if IrsaliyeId is null, which
                     // requires a linked note whenever rows were found.
                     var master = new TransactionMasterBase()
@@ -227,7 +227,7 @@ end",
                 //cari varsa cari bakiyeyi de cıkan irsaliyenin tersine cevir
                 if (tentity.TipId == 1)
                 {
-                    // The customer movement of the delivery note (EntegreTip 3) is reversed only
+                    // The customer movement of the delivery note (IslemTipiId 3) is reversed only
                     // when both options allow delivery notes and closed invoices on the account.
                     // Those options decide whether the note ever wrote a movement here.
                     if (tentity.IslemTipId == 3 || tentity.IslemTipId == 4)
@@ -238,7 +238,7 @@ end",
                             // Only the first customer movement of the note is read. A null result
                             // means the note wrote nothing to the account, and nothing is
                             // reversed.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 3 }, tokenInfo);
+                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
                             if (irshr != null)
                             {
                                 // This rebuilds the note as a header from its stored customer
@@ -325,7 +325,7 @@ end",
                         {
                             // This reads the same first customer movement of the purchase note. A
                             // null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 3 }, tokenInfo);
+                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
                             if (irshr != null)
                             {
                                 // The rebuilt note copies amount, dates and customer from the
@@ -408,8 +408,8 @@ end",
                         // movement, so there is nothing to reverse.
                         if (options.IrsaliyelerCariHareketeIslenmesin == false)
                         {
-                            // Purchase note, EntegreTip 3. A null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 3 }, tokenInfo);
+                            // Purchase note, IslemTipiId 3. A null result skips the reversal.
+                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
                             if (irshr != null)
                             {
                                 // This is the same rebuild as the invoice path. Amount and dates
@@ -485,7 +485,7 @@ end",
                     {
                         // This path reverses without checking any option. It reads the note's
                         // first customer movement, and a null result skips the reversal.
-                        var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 3 }, tokenInfo);
+                        var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
                         if (irshr != null)
                         {
                             // This rebuilds the note from its stored movement for the delete and
@@ -560,15 +560,15 @@ end",
             else if (tentity.IslemTipId == 2) // satış ise
             {
                 // Sales document. It mirrors the purchase branch, but uses sales delivery notes
-                // (EntegreTip 4 and IslemTipId 4) throughout.
+                // (IslemTipiId 4 and IslemTipId 4) throughout.
                 var cikanirsaliye = await dbcontext
-                   .Listele<StockHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 4 }, tokenInfo);
+                   .Listele<StockHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
 
                 // The sales note's old stock movements are deleted and backed out of the balances,
                 // so the invoice lines added below replace them.
                 if (cikanirsaliye.Any()) // satış fatura öncesi irsaliye girilmiş ise çıkan irsaliye stok hareketleri fatura ile değiştirilecek
                 {
-                    // This is a key carrier for the delete. IslemTipId 4 matches EntegreTip 4
+                    // This is a key carrier for the delete. IslemTipId 4 matches IslemTipiId 4
                     // above. Value throws if IrsaliyeId is null.
                     var master = new TransactionMasterBase()
                     {
@@ -694,8 +694,8 @@ end",
                         // Both flags must be false.
                         if (options.IrsaliyelerCariHareketeIslenmesin == false && options.KapaliFaturalarCariHareketeIslenmesin == false)
                         {
-                            // Sales note, EntegreTip 4. A null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 4 }, tokenInfo);
+                            // Sales note, IslemTipiId 4. A null result skips the reversal.
+                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
                             if (irshr != null)
                             {
                                 // This rebuilds the note with IslemTipId 4, so the delete targets
@@ -776,7 +776,7 @@ end",
                         {
                             // This reads the sales note's first customer movement. A null result
                             // skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 4 }, tokenInfo);
+                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
                             if (irshr != null)
                             {
                                 // Amount and dates come from the stored movement, so the reversal
@@ -857,8 +857,8 @@ end",
                         // nothing is reversed.
                         if (options.IrsaliyelerCariHareketeIslenmesin == false)
                         {
-                            // Sales note, EntegreTip 4. A null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 4 }, tokenInfo);
+                            // Sales note, IslemTipiId 4. A null result skips the reversal.
+                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
                             if (irshr != null)
                             {
                                 // This rebuilds the note from its stored customer movement.
@@ -932,7 +932,7 @@ end",
                     {
                         // This path reverses without checking any option. A null result skips the
                         // reversal.
-                        var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { EntegreNo = tentity.IrsaliyeId, EntegreTip = 4 }, tokenInfo);
+                        var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
                         if (irshr != null)
                         {
                             // This rebuilds the note from its stored customer movement.

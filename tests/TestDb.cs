@@ -37,7 +37,7 @@ static class TestDb
         }).ToList(), true);
 
     public static Task Option(this DbContext db, string name, object value, string modul = "GalbeLor.Stock") =>
-        db.Insert(new OptionsModel { Modul = modul, Name = name, ParamValue = value.ToString()!.ToLowerInvariant() });
+        db.Insert(new OptionsModel { Modul = modul, Name = name, ParamValue = value is bool b ? (b ? "true" : "false") : value.ToString() });
 
     public static Task<T> Value<T>(this DbContext db, string sql, object param = null) => db.QueryFirstOrDefaultAsync<T>(sql, param);
 }

@@ -114,7 +114,7 @@ public static partial class TMDSB_Operations
                     // delete commands are queued after the new rows' inserts in the list.
                     var stokHarl = await dbcontext.Listele<StockHareket>(new
                     {
-                        IslemId = tentity.IrsaliyeId, IslemTipId = 3
+                        IslemId = tentity.IrsaliyeId, IslemTipiId = 3
                     }, tokenInfo, false);
                     if (stokHarl.Any())
                     {
@@ -133,7 +133,7 @@ public static partial class TMDSB_Operations
                     {
                         var existing = await dbcontext.FirstAsync<CustomerHareket>(new
                         {
-                            IslemId = tentity.IrsaliyeId, IslemTipId = 3
+                            IslemId = tentity.IrsaliyeId, IslemTipiId = 3
                         }, tokenInfo, false);
                         if (existing != null)
                         {
@@ -201,7 +201,7 @@ public static partial class TMDSB_Operations
                             {
                                 // This runs one query per stock line, and it expects the stock to
                                 // exist, because MarkaId is read without a null check.
-                                var stock = await dbcontext.FirstAsync<StockMaster>(new { sh.StockId });
+                                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = sh.StockId });
                                 brandRows.Add((stock.MarkaId ?? 0, sh.Tutar));
                             }
 

@@ -1,6 +1,9 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace GalbeLor.Stock.Model;
 
 /// <summary>A stock balance delta per stock, unit and warehouse, for the TblStockBakiye upsert.</summary>
+[Table("TblStockBakiye")]
 public class ModelToStockBakiye
 {
     public long StockId { get; set; }
