@@ -7,16 +7,14 @@ public static class StockHareketExtentions
     /// <summary>
     /// The stock movement of a document line: the line's stock, unit, quantity, warehouses (in and
     /// out), amounts and expiry batches, linked to the document by IslemId, IslemTipiId and
-    /// IslemDetayId. A line with no warehouse on either side moves no stock and gives null.
+    /// IslemDetayId, which also key its update and delete. A line with no warehouse on either
+    /// side moves no stock and gives null.
     /// </summary>
-    public static Task<StockHareket> TransactionMasterDetayToStockHareket<TDetail, TMaster>(this TDetail detail, TMaster master)
+    public static async Task<StockHareket> TransactionMasterDetayToStockHareket<TDetail, TMaster>(this TDetail detail, TMaster master)
         where TDetail : TransactionDetailBase where TMaster : TransactionMasterBase
-        => Task.FromResult(Fill(new StockHareket(), detail, master));
+        => await detail.TransactionMasterDetayToStockHareketForDelete(master);
 
-    /// <summary>
-    /// The same movement, keyed by IslemId, IslemTipiId and IslemDetayId, so that its delete and
-    /// update commands find the stored row of the line.
-    /// </summary>
+    /// <summary>The same movement, typed with its keys for the delete and update of the stored row.</summary>
     public static Task<ModelToStockHareket> TransactionMasterDetayToStockHareketForDelete<TDetail, TMaster>(this TDetail detail, TMaster master)
         where TDetail : TransactionDetailBase where TMaster : TransactionMasterBase
         => Task.FromResult(Fill(new ModelToStockHareket(), detail, master));
@@ -25,7 +23,7 @@ public static class StockHareketExtentions
     public static Task<ModelToStockHareket> TransactionMasterToStockHareket<TMaster>(this TMaster master) where TMaster : TransactionMasterBase
         => Task.FromResult(new ModelToStockHareket { IslemId = master.Id, IslemTipiId = master.IslemTipId, Tarih = master.Tarih });
 
-    static T Fill<T>(T hareket, TransactionDetailBase detail, TransactionMasterBase master) where T : StockHareket
+    static ModelToStockHareket Fill(ModelToStockHareket hareket, TransactionDetailBase detail, TransactionMasterBase master)
     {
         if (!(detail.GirisDepoId > 0) && !(detail.CikisDepoId > 0))
             return null;

@@ -74,10 +74,9 @@ namespace GalbeLor.Stock.Context
                     Item = insertCustomerHareket,
                 });
 
-            // Balance rows from the new entry are gathered here with flag false; when the entry
-            // has a customer and a non-zero Bakiye, the same entry contributes again below with
-            // true and false.
-            bakiyeList.AddRange(await CariHareketExtentions.CustomerHareketToBakiye(insertCustomerHareket, false));
+            // The old entry's balance is reversed here (flag true); when the new entry has a
+            // customer and a non-zero Bakiye, it adds its amount below (flag false).
+            bakiyeList.AddRange(await CariHareketExtentions.CustomerHareketToBakiye(deleteCustomerHareket, true));
 
             var stkHareketList = new List<StockHareket>();
             //HER BIR DETAYI DATABASE'E YAZDIRIYORUZ
@@ -114,8 +113,6 @@ namespace GalbeLor.Stock.Context
 
             if (insertCustomerHareket.CariId > 0 && insertCustomerHareket.Bakiye != 0)
             {
-                bakiyeList.AddRange(await CariHareketExtentions.CustomerHareketToBakiye(insertCustomerHareket, true));
-
                 bakiyeList.AddRange(await CariHareketExtentions.CustomerHareketToBakiye(insertCustomerHareket, false));
             }
 

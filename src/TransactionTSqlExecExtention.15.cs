@@ -391,7 +391,7 @@ public static partial class TransactionTSqlExecExtention
                             // that group plus the edited line.
                             foreach (var item in oldHareketListesi)
                             {
-                                var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                                var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
                                 item.transactionDetailBases = new List<TransactionDetailBase>();
                                 foreach (var item2 in enadetaylar)
                                     item.transactionDetailBases.Add(item2);
@@ -458,7 +458,7 @@ public static partial class TransactionTSqlExecExtention
 
                             // Only stored lines with the same risk group as the customer entry
                             // take part in the recalculation.
-                            var enddetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == newcarihareket.RiskId).ToList();
+                            var enddetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                             oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
                             foreach (var item in enddetaylar)
                                 oldmaster.transactionDetailBases.Add(item);
@@ -621,7 +621,7 @@ public static partial class TransactionTSqlExecExtention
                         // edited line, then writes a fresh entry for it.
                         foreach (var item in oldHareketListesi)
                         {
-                            var endnewdeteylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                            var endnewdeteylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
                             item.transactionDetailBases = new List<TransactionDetailBase>();
                             foreach (var item2 in endnewdeteylar)
                                 item.transactionDetailBases.Add(item2);
@@ -681,7 +681,7 @@ public static partial class TransactionTSqlExecExtention
 
                         //Tutarlar belge deatylardan hsp ediliyor
 
-                        var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId != newcarihareket.RiskId).ToList();
+                        var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                         oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
                         foreach (var item in messy)
                             oldmaster.transactionDetailBases.Add(item);
@@ -844,7 +844,7 @@ public static partial class TransactionTSqlExecExtention
                         // its balance.
                         foreach (var item in oldHareketListesi)
                         {
-                            var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                            var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
                             item.transactionDetailBases = new List<TransactionDetailBase>();
                             foreach (var item2 in enadetaylar)
                                 item.transactionDetailBases.Add(item2);
@@ -900,7 +900,7 @@ public static partial class TransactionTSqlExecExtention
 
                         // Only stored lines of the entry's risk group are recalculated, plus the
                         // edited line.
-                        var ennewdetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == newcarihareket.RiskId).ToList();
+                        var ennewdetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                         oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
                         foreach (var item in ennewdetaylar)
                             oldmaster.transactionDetailBases.Add(item);
@@ -1081,7 +1081,7 @@ public static partial class TransactionTSqlExecExtention
                     // Per risk group: recalculate, update master, insert new entry, book balance.
                     foreach (var item in oldHareketListesi)
                     {
-                        var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
+                        var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
                         item.transactionDetailBases = new List<TransactionDetailBase>();
                         foreach (var item2 in enadetaylar)
                             item.transactionDetailBases.Add(item2);
@@ -1135,9 +1135,9 @@ public static partial class TransactionTSqlExecExtention
                         customerhareketbakiye.AddRange(await newcarihareket.CustomerHareketToBakiye(true));
                     }
 
-                    // Lines whose risk group differs from the entry's are used for recalculation
-                    // here.
-                    var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.RiskId != newcarihareket.RiskId).ToList();
+                    // Only the other stored lines of the entry's risk group are used for
+                    // recalculation here.
+                    var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                     oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
                     foreach (var item in messy)
                         oldmaster.transactionDetailBases.Add(item);

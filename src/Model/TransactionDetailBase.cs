@@ -13,7 +13,7 @@ public class TransactionDetailBase : ModelCoreBase
     public long? DepoId { get; set; }
     public long? GirisDepoId { get; set; }
     public long? CikisDepoId { get; set; }
-    public long? RiskId { get; set; }
+    public long RiskId { get; set; }
     public long? StockSeriId { get; set; }
     public double Miktar { get; set; }
     public double MFMiktar { get; set; }
