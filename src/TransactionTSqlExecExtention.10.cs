@@ -1345,7 +1345,7 @@ end",
                                             cusHaraketDataModel.SetTokenForInsert(tokenInfo);
                                             list.Add(new TSqlExec
                                             {
-                                                Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", tentity.Id.ToString()),
+                                                Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", "@RMasterId"),
                                                 Item = cusHaraketDataModel
                                             });
 
@@ -1509,7 +1509,7 @@ end",
                                         cusHaraketDataModel.SetTokenForInsert(tokenInfo);
                                         list.Add(new TSqlExec
                                         {
-                                            Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", tentity.Id.ToString()),
+                                            Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", "@RMasterId"),
                                             Item = cusHaraketDataModel
                                         });
 
@@ -1672,7 +1672,7 @@ end",
                                         cusHaraketDataModel.SetTokenForInsert(tokenInfo);
                                         list.Add(new TSqlExec
                                         {
-                                            Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", tentity.Id.ToString()),
+                                            Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", "@RMasterId"),
                                             Item = cusHaraketDataModel
                                         });
 
@@ -1828,7 +1828,7 @@ end",
                                     cusHaraketDataModel.SetTokenForInsert(tokenInfo);
                                     list.Add(new TSqlExec
                                     {
-                                        Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", tentity.Id.ToString()),
+                                        Command = DatabaseCommandHelper.TakeInsertCommand(cusHaraketDataModel).Replace("@IslemId", "@RMasterId"),
                                         Item = cusHaraketDataModel
                                     });
 

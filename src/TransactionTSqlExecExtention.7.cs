@@ -1591,13 +1591,11 @@ end",
                                         {
                                             entityCustomerHareket.SetTokenForInsert(tokenInfo);
 
-                                            // In this branch IslemId is written into the SQL text
-                                            // as the document's existing Id, not bound to
-                                            // @RMasterId. tentity.Id must already hold the right
-                                            // value before this point.
+                                            // IslemId is bound to the master's output parameter,
+                                            // so the entry points to the row this batch inserts.
                                             sqlCommandList.Add(new TSqlExec()
                                             {
-                                                Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", tentity.Id.ToString()),
+                                                Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", "@RMasterId"),
                                                 Item = entityCustomerHareket
                                             });
                                             // Count documents add customer balances with the flag
@@ -1701,7 +1699,7 @@ end",
 
                                         sqlCommandList.Add(new TSqlExec()
                                         {
-                                            Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", tentity.Id.ToString()),
+                                            Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", "@RMasterId"),
                                             Item = entityCustomerHareket
                                         });
                                         if (tentity.TipId == 5)
@@ -1968,7 +1966,7 @@ end",
 
                                         sqlCommandList.Add(new TSqlExec()
                                         {
-                                            Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", tentity.Id.ToString()),
+                                            Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", "@RMasterId"),
                                             Item = entityCustomerHareket
                                         });
                                         if (tentity.TipId == 5)
@@ -2069,7 +2067,7 @@ end",
 
                                     sqlCommandList.Add(new TSqlExec()
                                     {
-                                        Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", tentity.Id.ToString()),
+                                        Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(entityCustomerHareket).Replace("@IslemId", "@RMasterId"),
                                         Item = entityCustomerHareket
                                     });
                                     if (tentity.TipId == 5)

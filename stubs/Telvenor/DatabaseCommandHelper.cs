@@ -1,6 +1,7 @@
 // Stand-in for the maker's framework (Telvenor.Data): builds insert, update and delete text from an
-// entity. Table from [Table], else "Tbl" + class name; parameters @PropertyName; keys from [Key],
-// else Id; [NotMapped] and non-scalar properties are left out. Id is left to the database on insert.
+// entity. Table from [Table], else "Tbl" + class name; parameters @PropertyName; keys from [Key]
+// (those that hold a value), else Id; [NotMapped] and non-scalar properties are left out. Id is
+// left to the database on insert.
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
@@ -41,13 +42,15 @@ public static class DatabaseCommandHelper
     {
         var keys = Keys(entity.GetType()).Select(p => p.Name).ToList();
         var cols = Columns(entity.GetType()).Select(p => p.Name).Where(c => c != "Id" && !keys.Contains(c));
-        return $"update {TableName(entity.GetType())} set {string.Join(",", cols.Select(c => $"{c} = @{c}"))} where {Where(keys)}";
+        return $"update {TableName(entity.GetType())} set {string.Join(",", cols.Select(c => $"{c} = @{c}"))} where {Where(entity)}";
     }
 
     public static string TakeDeleteCommand<T>(this T entity, DeleteSource source = default) =>
-        $"delete from {TableName(entity.GetType())} where {Where(Keys(entity.GetType()).Select(p => p.Name))}";
+        $"delete from {TableName(entity.GetType())} where {Where(entity)}";
 
-    static string Where(IEnumerable<string> keys) => string.Join(" AND ", keys.Select(k => $"{k} = @{k}"));
+    /// <summary>The keys that hold a value: a key left null widens the command to every row that matches the others.</summary>
+    static string Where(object entity) =>
+        string.Join(" AND ", Keys(entity.GetType()).Where(k => k.GetValue(entity) != null).Select(k => $"{k.Name} = @{k.Name}"));
 
     /// <summary>Stamps the token's company, firm and branch on the entity.</summary>
     public static void SetTokenForInsert<T>(this T entity, TokenInfo tokenInfo) => Stamp(entity, tokenInfo);

@@ -67,7 +67,7 @@ public static class TSqlContextExtensions
 
     static string SelectText<T>(object filter)
     {
-        var names = filter.GetType().GetProperties().Select(p => $"{p.Name} IS @{p.Name}").ToList();
+        var names = filter.GetType().GetProperties().Select(p => $"{p.Name} = @{p.Name}").ToList();
         return $"select * from {DatabaseCommandHelper.TableName(typeof(T))}" + (names.Count > 0 ? " where " + string.Join(" AND ", names) : "");
     }
 }
