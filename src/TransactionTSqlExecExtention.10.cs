@@ -777,7 +777,7 @@ end",
                                     KisiId = customerHareket.KisiId,
                                     ProjeId = customerHareket.ProjeId,
                                     Onaylandi = customerHareket.Onaylandi,
-                                    GenelToplam = customerHareket.Bakiye,
+                                    GenelToplam = -customerHareket.Bakiye,
                                     TipId = tentity.TipId,
                                     RiskId = tentity.RiskId
                                 };
@@ -853,7 +853,7 @@ end",
                                     KisiId = customerHareket.KisiId,
                                     ProjeId = customerHareket.ProjeId,
                                     Onaylandi = customerHareket.Onaylandi,
-                                    GenelToplam = customerHareket.Bakiye,
+                                    GenelToplam = -customerHareket.Bakiye,
                                     TipId = tentity.TipId,
                                     RiskId = tentity.RiskId
                                 };
@@ -932,7 +932,7 @@ end",
                                     KisiId = customerHareket.KisiId,
                                     ProjeId = customerHareket.ProjeId,
                                     Onaylandi = customerHareket.Onaylandi,
-                                    GenelToplam = customerHareket.Bakiye,
+                                    GenelToplam = -customerHareket.Bakiye,
                                     TipId = tentity.TipId,
                                     RiskId = tentity.RiskId
                                 };
@@ -1006,7 +1006,7 @@ end",
                                 KisiId = customerHareket.KisiId,
                                 ProjeId = customerHareket.ProjeId,
                                 Onaylandi = customerHareket.Onaylandi,
-                                GenelToplam = customerHareket.Bakiye,
+                                GenelToplam = -customerHareket.Bakiye,
                                 TipId = tentity.TipId,
                                 RiskId = tentity.RiskId
                             };

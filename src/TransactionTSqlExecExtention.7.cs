@@ -885,7 +885,7 @@ end",
                                     searchEntityCari.KisiId = customerHareket.KisiId;
                                     searchEntityCari.ProjeId = customerHareket.ProjeId;
                                     searchEntityCari.Onaylandi = customerHareket.Onaylandi;
-                                    searchEntityCari.GenelToplam = customerHareket.Bakiye;
+                                    searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                     searchEntityCari.TipId = tentity.TipId;
                                     searchEntityCari.RiskId = tentity.RiskId;
 
@@ -964,7 +964,7 @@ end",
                                     searchEntityCari.KisiId = customerHareket.KisiId;
                                     searchEntityCari.ProjeId = customerHareket.ProjeId;
                                     searchEntityCari.Onaylandi = customerHareket.Onaylandi;
-                                    searchEntityCari.GenelToplam = customerHareket.Bakiye;
+                                    searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                     searchEntityCari.TipId = tentity.TipId;
                                     searchEntityCari.RiskId = tentity.RiskId;
 
@@ -1047,7 +1047,7 @@ end",
                                     searchEntityCari.KisiId = customerHareket.KisiId;
                                     searchEntityCari.ProjeId = customerHareket.ProjeId;
                                     searchEntityCari.Onaylandi = customerHareket.Onaylandi;
-                                    searchEntityCari.GenelToplam = customerHareket.Bakiye;
+                                    searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                     searchEntityCari.TipId = tentity.TipId;
                                     searchEntityCari.RiskId = tentity.RiskId;
 
@@ -1124,7 +1124,7 @@ end",
                                 searchEntityCari.KisiId = customerHareket.KisiId;
                                 searchEntityCari.ProjeId = customerHareket.ProjeId;
                                 searchEntityCari.Onaylandi = customerHareket.Onaylandi;
-                                searchEntityCari.GenelToplam = customerHareket.Bakiye;
+                                searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                 searchEntityCari.TipId = tentity.TipId;
                                 searchEntityCari.RiskId = tentity.RiskId;
 

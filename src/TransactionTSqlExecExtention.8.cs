@@ -710,7 +710,7 @@ end",
                                     KisiId = irshr.KisiId,
                                     ProjeId = irshr.ProjeId,
                                     Onaylandi = irshr.Onaylandi,
-                                    GenelToplam = irshr.Bakiye,
+                                    GenelToplam = -irshr.Bakiye,
                                     TipId = tentity.TipId,
                                     RiskId = tentity.RiskId
                                 };
@@ -791,7 +791,7 @@ end",
                                     KisiId = irshr.KisiId,
                                     ProjeId = irshr.ProjeId,
                                     Onaylandi = irshr.Onaylandi,
-                                    GenelToplam = irshr.Bakiye,
+                                    GenelToplam = -irshr.Bakiye,
                                     TipId = tentity.TipId,
                                     RiskId = tentity.RiskId
                                 };
@@ -872,7 +872,7 @@ end",
                                     KisiId = irshr.KisiId,
                                     ProjeId = irshr.ProjeId,
                                     Onaylandi = irshr.Onaylandi,
-                                    GenelToplam = irshr.Bakiye,
+                                    GenelToplam = -irshr.Bakiye,
                                     TipId = tentity.TipId,
                                     RiskId = tentity.RiskId
                                 };
@@ -946,7 +946,7 @@ end",
                                 KisiId = irshr.KisiId,
                                 ProjeId = irshr.ProjeId,
                                 Onaylandi = irshr.Onaylandi,
-                                GenelToplam = irshr.Bakiye,
+                                GenelToplam = -irshr.Bakiye,
                                 TipId = tentity.TipId,
                                 RiskId = tentity.RiskId
                             };

@@ -66,21 +66,23 @@ public class DocumentSaveTests
     }
 
     [Theory]
-    [InlineData("Kaydet"), InlineData("Begin"), InlineData("Islem")]
-    public async Task AnInvoiceTakesOverItsDeliveryNote(string yol)
+    [InlineData("Kaydet", false), InlineData("Begin", false), InlineData("Islem", false)]
+    [InlineData("Kaydet", true), InlineData("Begin", true), InlineData("Islem", true)]
+    public async Task AnInvoiceTakesOverItsDeliveryNote(string yol, bool alis)
     {
         using var db = await Seed();
-        var (not, notLines) = Belge(3, giris: false);
+        var isaret = alis ? 1 : -1;
+        var (not, notLines) = Belge(alis ? 4 : 3, giris: alis);
         var notId = await Save(db, yol, not, notLines);
-        Assert.Equal((-10d, 150d), (await Stok(db, 1), await Cari(db)));
+        Assert.Equal((10d * isaret, -150d * isaret), (await Stok(db, 1), await Cari(db)));
 
-        var (fatura, lines) = Belge(1, giris: false, irsaliyeId: notId);
+        var (fatura, lines) = Belge(alis ? 2 : 1, giris: alis, irsaliyeId: notId);
         var id = await Save(db, yol, fatura, lines);
 
         Assert.Empty(await db.Listele<StockHareket>(new { IslemId = notId }));
         Assert.Empty(await db.Listele<CustomerHareket>(new { IslemId = notId }));
         Assert.Equal(2, (await db.Listele<StockHareket>(new { IslemId = id })).Count);
-        Assert.Equal((-10d, -5d, 150d), (await Stok(db, 1), await Stok(db, 2), await Cari(db)));
+        Assert.Equal((10d * isaret, 5d * isaret, -150d * isaret), (await Stok(db, 1), await Stok(db, 2), await Cari(db)));
     }
 
     [Theory]
