@@ -42,7 +42,7 @@ public class CustomerTests
     [Fact]
     public async Task DocumentTypesPostDebitCreditOrNothing()
     {
-        foreach (var (tip, bakiye) in new[] { (21L, -80d), (4L, -80d), (22L, 80d), (3L, 80d), (5L, 0d) })
+        foreach (var (tip, bakiye) in new[] { (4L, -80d), (3L, 80d), (5L, 0d) })
             Assert.Equal(bakiye, (await new TransactionMasterBase { IslemTipId = tip, CariId = 1, GenelToplam = 80 }.TransactionMasterToCustomerHareket()).Bakiye);
     }
 

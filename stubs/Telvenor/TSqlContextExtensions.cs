@@ -53,7 +53,10 @@ public static class TSqlContextExtensions
     public static async Task<T> QueryFirstOrDefaultAsync<T>(this DbContext context, string sql, object param = null) =>
         await (await OpenAsync(context)).QueryFirstOrDefaultAsync<T>(TSqlMapper.Map(sql), param);
 
-    /// <summary>Rows of T's table where each filter property equals the column of that name.</summary>
+    /// <summary>
+    /// Rows of T's table where each filter property equals the column of that name. The token and
+    /// the flag are taken as the callers pass them; the stand-in filters by the given columns alone.
+    /// </summary>
     public static async Task<List<T>> Listele<T>(this DbContext context, object filter, Model.General.TokenInfo tokenInfo = null, bool flag = true) =>
         (await (await OpenAsync(context)).QueryAsync<T>(SelectText<T>(filter), filter)).ToList();
 
