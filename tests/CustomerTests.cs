@@ -16,18 +16,8 @@ public class CustomerTests
         using var db = TestDb.Create();
         var satis = new TransactionMasterBase { Id = 10, IslemTipId = 1, CariId = 7, GenelToplam = 150, Tarih = Tarih, EntegreSeri = "A", EntegreNo = "12" };
         var alis = new TransactionMasterBase { Id = 11, IslemTipId = 2, CariId = 7, GenelToplam = 50, Tarih = Tarih };
-        foreach (var master in new[] { satis, alis })
-        {
-            var hareket = await master.TransactionMasterToCustomerHareket();
-            hareket.SetTokenForInsert(TestDb.Token);
-            var commands = new List<TSqlExec> { new() { Command = DatabaseCommandHelper.TakeInsertCommand(hareket), Item = hareket } };
-            foreach (var bakiye in await hareket.CustomerHareketToBakiye())
-            {
-                bakiye.SetTokenForInsert(TestDb.Token);
-                commands.Add(new TSqlExec { Command = CariHareketExtentions.CustomerBakiyeUpdateStr, Item = bakiye });
-            }
-            await db.ExecuteAsync(commands, true);
-        }
+        await db.PostAccount(satis);
+        await db.PostAccount(alis);
 
         Assert.Equal(100, await db.Value<double>("select Bakiye from TblCustomerBakiye where CariId = 7 and RiskId = 0 and SubeId = 3"));
         Assert.Equal(1, await db.Value<long>("select count(*) from TblCustomerBakiye"));

@@ -92,15 +92,7 @@ public class DocumentUpdateTests
         await db.Insert(master);
         await db.Insert(lines.ToArray());
         await db.TransactionMantikOtomatikTransactionTSqlExec(master, lines, TestDb.Token);
-        var hareket = await master.TransactionMasterToCustomerHareket();
-        hareket.SetTokenForInsert(TestDb.Token);
-        var list = new List<TSqlExec> { new() { Command = hareket.TakeInsertCommand(), Item = hareket } };
-        foreach (var bakiye in await hareket.CustomerHareketToBakiye())
-        {
-            bakiye.SetTokenForInsert(TestDb.Token);
-            list.Add(new TSqlExec { Command = CariHareketExtentions.CustomerBakiyeUpdateStr, Item = bakiye });
-        }
-        await db.ExecuteAsync(list, true);
+        await db.PostAccount(master);
     }
 
     static Task<double> Stok(GalbeLorStockDatabaseContext db) => db.Value<double>("select ifnull(sum(Bakiye), 0) from TblStockBakiye where StockId = 1 and DepoId = 5");

@@ -1,4 +1,5 @@
 using GalbeLor.Stock.Context;
+using GalbeLor.Stock.Model;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Telvenor.Data;
@@ -38,6 +39,20 @@ static class TestDb
 
     public static Task Option(this DbContext db, string name, object value, string modul = "GalbeLor.Stock") =>
         db.Insert(new OptionsModel { Modul = modul, Name = name, ParamValue = value is bool b ? (b ? "true" : "false") : value.ToString() });
+
+    /// <summary>Posts the document's customer-account entry and its balance, as a document save does.</summary>
+    public static async Task PostAccount(this DbContext db, TransactionMasterBase master)
+    {
+        var hareket = await master.TransactionMasterToCustomerHareket();
+        hareket.SetTokenForInsert(Token);
+        var commands = new List<TSqlExec> { new() { Command = DatabaseCommandHelper.TakeInsertCommand(hareket), Item = hareket } };
+        foreach (var bakiye in await hareket.CustomerHareketToBakiye())
+        {
+            bakiye.SetTokenForInsert(Token);
+            commands.Add(new TSqlExec { Command = CariHareketExtentions.CustomerBakiyeUpdateStr, Item = bakiye });
+        }
+        await db.ExecuteAsync(commands, true);
+    }
 
     public static Task<T> Value<T>(this DbContext db, string sql, object param = null) => db.QueryFirstOrDefaultAsync<T>(sql, param);
 }
