@@ -470,14 +470,16 @@ end",
 
                 if (totalmik <= 0) break;
             }
-            // If no batch exists, the whole quantity is written as undated, for example "null(2)".
+            // What no batch covers is written as undated, for example "null(2)", the whole quantity
+            // when there is no batch at all.
+            if (totalmik > 0 && sktsquantity != "") sktsquantity += $",null({totalmik})";
             modulesEntities.SonKulQuantities = !string.IsNullOrEmpty(sktsquantity) ? sktsquantity : $"null({totalmik})";
         }
 
         /// <summary>
         /// Fills SonKulQuantities only when the expiry option is on. The listed incoming type ids
-        /// record the line's own expiry date and quantity, and the listed outgoing type ids get a
-        /// batch suggestion.
+        /// record the line's own expiry date and its quantity in the stock's default unit, and the
+        /// listed outgoing type ids get a batch suggestion.
         /// </summary>
         public static async Task SktIslemHazirla<Tentity, Tentity2>(this Tentity modulesEntities, TokenInfo tokenInfo, TSqlContext dbcontext, Tentity befvaldetay = null, Tentity2 master = null
             ) where Tentity : TransactionDetailBase where Tentity2 : TransactionMasterBase
@@ -494,7 +496,10 @@ end",
                 if (master.IslemTipId == 21 || master.IslemTipId == 2 || master.IslemTipId == 4
                     || master.IslemTipId == 119)
                 {
-                    modulesEntities.SonKulQuantities = $"{(modulesEntities.SonKulTar == null ? "null" : modulesEntities.SonKulTar.Value.ToString("yyyy-MM-dd"))}({modulesEntities.Miktar + modulesEntities.MFMiktar})";
+                    // Recorded in the stock's default unit, converted as CikisYaslandirmasktoneri does.
+                    var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = modulesEntities.StockId });
+                    var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { modulesEntities.StockId, modulesEntities.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                    modulesEntities.SonKulQuantities = $"{(modulesEntities.SonKulTar == null ? "null" : modulesEntities.SonKulTar.Value.ToString("yyyy-MM-dd"))}({Math.Round((modulesEntities.Miktar + modulesEntities.MFMiktar) / donusum.Deger, 4)})";
                 }
 
                 if (master.IslemTipId == 22 || master.IslemTipId == 1 || master.IslemTipId == 3 || master.IslemTipId == 8

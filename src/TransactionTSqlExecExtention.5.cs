@@ -35,9 +35,9 @@ namespace GalbeLor.Stock.Context
                 Item = tentity
             });
 
-            // The true argument is passed in this delete path; the balance rows built here are
-            // what the loop adds back to the warehouse balances.
-            var modelStockBakiyes = await ((StockHareket)modelStockHareket).StockHareketToBakiye(true);
+            // The reversal runs the other way for a count (TipId 5), as in StockTransactionsDelete;
+            // the balance rows built here are what the loop adds back to the warehouse balances.
+            var modelStockBakiyes = await ((StockHareket)modelStockHareket).StockHareketToBakiye(entityMaster.TipId != 5);
             foreach (var modelStockBakiye in modelStockBakiyes)
             {
                 modelStockBakiye.SetTokenForInsert(tokenInfo);
@@ -89,7 +89,7 @@ end",
                 // Expiry-date balances are kept in the item's default unit, so the movement's
                 // quantity is converted with the unit conversion loaded above.
                 // VarsayilanBirimId.Value throws when the item has no default unit.
-                var listStockBakiyeSkts = await modelStockHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, birimDonusum, true);
+                var listStockBakiyeSkts = await modelStockHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, birimDonusum, entityMaster.TipId != 5);
                 foreach (var modelStockBakiyeSkt in listStockBakiyeSkts)
                 {
                     modelStockBakiyeSkt.SetTokenForInsert(tokenInfo);

@@ -29,6 +29,12 @@ public class ExpiryTests
         await line.CikisYaslandirmasktoneri(db);
         Assert.Equal("2027-01-31(1),2027-02-28(2)", line.SonKulQuantities);
 
+        // What the batches don't cover goes on undated.
+        line.Miktar = 90;
+        await line.CikisYaslandirmasktoneri(db);
+        Assert.Equal("2027-01-31(1),2027-02-28(5),null(2)", line.SonKulQuantities);
+        line.Miktar = 30;
+
         // The batches the edited line held are offered again.
         var onceki = new TransactionDetailBase { StockId = 1, BirimId = 2, CikisDepoId = 5, SonKulQuantities = "2027-01-31(2)" };
         await line.CikisYaslandirmasktoneri(db, onceki);
@@ -51,17 +57,37 @@ public class ExpiryTests
 
         await db.Option("SktKullanilsin", true);
         await line.SktIslemHazirla(TestDb.Token, db, master: giris);
-        Assert.Equal("2027-01-31(24)", line.SonKulQuantities);
+        Assert.Equal("2027-01-31(2)", line.SonKulQuantities);
         line.SonKulTar = null;
         await line.SktIslemHazirla(TestDb.Token, db, master: giris);
-        Assert.Equal("null(24)", line.SonKulQuantities);
+        Assert.Equal("null(2)", line.SonKulQuantities);
         await line.SktIslemHazirla(TestDb.Token, db, master: cikis);
         Assert.Equal("2027-01-31(1),2027-02-28(1)", line.SonKulQuantities);
 
         await db.Insert(new TransactionMasterBase { Id = 4, IslemTipId = 2 });
         line.MasterId = 4;
         await line.SktIslemHazirla<TransactionDetailBase, TransactionMasterBase>(TestDb.Token, db);
-        Assert.Equal("null(24)", line.SonKulQuantities);
+        Assert.Equal("null(2)", line.SonKulQuantities);
+    }
+
+    [Fact]
+    public async Task AnIncomingLineInAnotherUnitIsSavedAndSoldInTheDefaultUnit()
+    {
+        using var db = await Seed();
+        await db.Insert(new StockBirimDonusum { StockId = 1, BirimId = 1, ToBirimId = 1, Deger = 1 });
+        await db.Option("SktKullanilsin", true);
+        async Task Kaydet(long islemTipId, TransactionDetailBase line)
+        {
+            var master = new TransactionMasterBase { IslemTipId = islemTipId, TipId = 2, CariId = 7, Tarih = Ocak };
+            await line.SktIslemHazirla(TestDb.Token, db, master: master);
+            await db.TransactionMasterKaydet(master, new List<TransactionDetailBase> { line }, TestDb.Token);
+        }
+        Task<double> Skt() => db.Value<double>("select Bakiye from TblStockBakiyeSkt where StockId = 1 and DepoId = 1 and Skt = '2027-02-28 00:00:00'");
+
+        await Kaydet(2, new TransactionDetailBase { StockId = 1, BirimId = 2, Miktar = 24, GirisDepoId = 1, SonKulTar = Subat });
+        Assert.Equal(2, await Skt());
+        await Kaydet(1, new TransactionDetailBase { StockId = 1, BirimId = 1, Miktar = 1, CikisDepoId = 1 });
+        Assert.Equal(1, await Skt());
     }
 }
 

@@ -106,10 +106,11 @@ public class StockOperationTests
         Assert.Equal((0d, 0d), (await Bakiye(db), await SktBakiye(db)));
     }
 
-    [Fact]
-    public async Task TheDeleteListRemovesTheLineAndItsMovementAndReversesTheBalances()
+    [Theory]
+    [InlineData(1L), InlineData(5L)]
+    public async Task TheDeleteListRemovesTheLineAndItsMovementAndReversesTheBalances(long tipId)
     {
-        var (db, master) = await Seed(skt: true);
+        var (db, master) = await Seed(skt: true, tipId);
         using var _ = db;
         var detail = await SaveLine(db, master);
         await db.ExecuteAsync(await detail.TransactionDeleteSqlExec<TransactionDetailBase, TransactionMasterBase>(TestDb.Token, db), true);
