@@ -107,6 +107,20 @@ namespace GalbeLor.Stock.Context
                     stkHareketList.Add(stkHareket);
                 }
 
+            // The stored movements' stock balances are reversed and those of the new movements
+            // booked, with the stock-balance upsert of the other saves.
+            var stockBakiyeList = await (await dbcontext.Listele<StockHareket>(new { IslemId = tentity.Id, IslemTipiId = tentityold.IslemTipId })).StockHareketToBakiye(true);
+            stockBakiyeList.AddRange(await stkHareketList.StockHareketToBakiye());
+            foreach (var stockBakiye in stockBakiyeList)
+            {
+                stockBakiye.SetTokenForInsert(tokenInfo);
+                list.Add(new TSqlExec
+                {
+                    Command = "if exists (select Id from TblStockBakiye \n\t\t\twhere \n\t\t\t\tStockId = @StockId AND\n\t\t\t\tBirimId = @BirimId AND\n\t\t\t\tDepoId = @DepoId AND\n\t\t\t\tIsletmeId = @IsletmeId AND\n\t\t\t\tFirmaId = @FirmaId AND\n\t\t\t\tSubeId = @SubeId)\nbegin\n\tupdate \n\t\tTblStockBakiye \n\tset \n\t\tBakiye = Bakiye + @Bakiye  \n\twhere \n\t\tStockId = @StockId AND\n\t\tBirimId = @BirimId AND\n\t\tDepoId = @DepoId AND\n\t\tIsletmeId = @IsletmeId AND \n\t\tFirmaId = @FirmaId AND \n\t\tSubeId = @SubeId\nend\nelse\nbegin\n   insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)\n   values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)\nend",
+                    Item = stockBakiye,
+                });
+            }
+
             // Bakiye is debit minus credit, e.g. Borc 150 and Alacak 100 give 50; a zero result
             // skips the extra balance rows.
             master.Bakiye = master.Borc - master.Alacak;

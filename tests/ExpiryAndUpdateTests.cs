@@ -146,16 +146,17 @@ public class DocumentUpdateTests
     }
 
     [Fact]
-    public async Task AnEditedHeaderMovesItsAccountEntryAndBalance()
+    public async Task AnEditedDocumentMovesItsStockAndAccountBalances()
     {
         using var db = await Seed(skt: false);
         var (master, lines) = Belge();
         await Save(db, master, lines);
-        Assert.Equal(150, await Cari(db));
+        Assert.Equal((-15d, 150d), (await Stok(db), await Cari(db)));
 
         master.GenelToplam = 120;
+        lines[0].Miktar = 8;
         await db.ExecuteAsync(await master.ToTSqlExecListAsync(TestDb.Token, db, lines), true);
-        Assert.Equal(120, await Cari(db));
+        Assert.Equal((-13d, 120d), (await Stok(db), await Cari(db)));
         Assert.Equal(120, await db.Value<double>("select GenelToplam from TblTransactionMasterBase"));
         Assert.Equal(120, (await db.Listele<CustomerHareket>(new { IslemId = 1L })).Single().Borc);
     }

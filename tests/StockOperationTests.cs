@@ -120,12 +120,16 @@ public class StockOperationTests
     }
 
     [Fact]
-    public async Task InsertTSqlExecExBuildsTheMovementButWritesNothing()
+    public async Task InsertTSqlExecExWritesTheMovementOfEachLine()
     {
-        using var db = TestDb.Create();
-        var detail = new TransactionDetailBase { MasterId = 1, StockId = 1, transactionMaster = new TransactionMasterBase { IslemTipId = 2 } };
-        Assert.Equal(0, await detail.InsertTSqlExecEx<TransactionDetailBase, TransactionMasterBase>(TestDb.Token, db));
-        Assert.Equal(0, await db.Value<long>("select count(*) from TblStockHareket"));
+        var (db, master) = await Seed(skt: false);
+        using var _ = db;
+        foreach (var (id, stockId, miktar) in new[] { (31L, 10L, 2d), (32L, 11L, 4d) })
+            Assert.Equal(1, await new TransactionDetailBase { Id = id, MasterId = 1, StockId = stockId, StokBirimId = 2, StokMiktar = miktar, DepoId = 5, transactionMaster = master }
+                .InsertTSqlExecEx<TransactionDetailBase, TransactionMasterBase>(TestDb.Token, db));
+
+        var harekets = await db.Listele<StockHareket>(new { IslemId = 1L, IslemTipiId = 2L });
+        Assert.Equal(new (long?, double)[] { (31, 2), (32, 4) }, harekets.Select(h => (h.IslemDetayId, h.Miktar)));
     }
 }
 
@@ -204,10 +208,10 @@ public class InsertQueryListTests
         var not = new TransactionMasterBase { Id = 2, IslemTipId = 4, TipId = 2, IrsaliyeId = 50, CariId = 7, GenelToplam = 150, Tarih = Tarih };
         using (var db = TestDb.Create())
         {
-            var list = new List<TSqlExec> { new() { Command = not.TakeInsertCommand(), Item = not, SqlOut = new TSqlOutParams { OutParamName = "RMasterId" } } };
-            list.AddRange(await not.InsertQueryList(TestDb.Token, db, Lines(), new List<TransactionMasterSoforBase>()));
-            await db.ExecuteAsync(list, true);
-            Assert.Equal(1, await db.Value<long>("select IslemId from TblCustomerHareket where Alacak = 150"));
+            await db.Insert(not);
+            await db.ExecuteAsync(await not.InsertQueryList(TestDb.Token, db, Lines(), new List<TransactionMasterSoforBase>()), true);
+            Assert.Equal(new long?[] { 21, 22 }, (await db.Listele<StockHareket>(new { IslemId = 2L })).Select(h => h.IslemDetayId));
+            Assert.Equal(2, await db.Value<long>("select IslemId from TblCustomerHareket where Alacak = 150"));
             Assert.Equal(-150, await db.Value<double>("select Bakiye from TblCustomerBakiye where CariId = 7 and RiskId = 0"));
         }
         using (var db = TestDb.Create())

@@ -272,9 +272,8 @@ public static partial class TMDSB_Operations
                             if (ch.CariId > 0 && ch.Bakiye != 0)
                             {
                                 ch.SetTokenForInsert(tokenInfo);
-                                // Here IslemId is pointed at @RMasterId, which is expected to be
-                                // supplied when the list runs, for example the saved master's id.
-                                sqlExec.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeInsertCommand(ch).Replace("@IslemId", "@RMasterId"), Item = ch });
+                                // IslemId is the saved master's id, as in the brand branch above.
+                                sqlExec.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeInsertCommand(ch), Item = ch });
                                 var balances = await ch.CustomerHareketToBakiye(false);
                                 foreach (var b in balances)
                                 {
@@ -321,8 +320,8 @@ public static partial class TMDSB_Operations
     #region insert tsqlexec
 
     /// <summary>
-    /// Builds and stamps a stock movement for a single detail, but queues no command and always
-    /// returns 0.
+    /// Builds, stamps and inserts the stock movement of a single detail; returns the rows it
+    /// changed.
     /// </summary>
     public static async Task<long> InsertTSqlExecEx<Tentity, Tentity2>(this Tentity tentity, TokenInfo tokenInfo,
         TSqlContext dbcontext)
@@ -359,7 +358,7 @@ public static partial class TMDSB_Operations
 
         #endregion
 
-        return 0;
+        return await dbcontext.ExecuteAsync(new List<TSqlExec> { new() { Command = DatabaseCommandHelper.TakeInsertCommand(tmp), Item = tmp } }, true);
     }
 
     #endregion
