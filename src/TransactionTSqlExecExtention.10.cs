@@ -262,21 +262,21 @@ end",
                         if (!odoptions.IrsaliyelerCariHareketeIslenmesin && !odoptions.KapaliFaturalarCariHareketeIslenmesin)
                         {
                             // The customer movement previously posted for the linked note is
-                            // matched on IslemId and IslemTipiId 3, and only the first match is
-                            // used. If nothing matches, no customer reversal is queued.
-                            var customerHareket =
-                                await dbcontext.FirstAsync<CustomerHareket>(new
+                            // matched on IslemId and IslemTipiId 3, and every match is reversed. If
+                            // nothing matches, no customer reversal is queued.
+                            foreach (var customerHareket in
+                                await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 3
-                                },tokenInfo);
+                                },tokenInfo))
                             if (customerHareket != null)
                             {
                                 // The reversal header is filled from the stored customer movement
                                 // (CariId, dates, person, project, approval, and Bakiye as
                                 // GenelToplam), not from the new document. This way the amount
-                                // undone equals what was actually posted. TipId and RiskId still
-                                // come from the new document.
+                                // undone equals what was actually posted, on its own RiskId. TipId
+                                // still comes from the new document.
                                 var deletedCustomerHareket = new TransactionMasterBase()
                                 {
                                     IslemTipId = 3,
@@ -289,7 +289,7 @@ end",
                                     Onaylandi = customerHareket.Onaylandi,
                                     GenelToplam = customerHareket.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = customerHareket.RiskId
                                 };
 
                                 ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);
@@ -360,12 +360,12 @@ end",
                         // IrsaliyelerCariHareketeIslenmesin is not checked on this path.
                         if (!odoptions.KapaliFaturalarCariHareketeIslenmesin)
                         {
-                            var customerHareket =
-                                await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in
+                                await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 3
-                                }, tokenInfo);
+                                }, tokenInfo))
                             if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
@@ -380,7 +380,7 @@ end",
                                     Onaylandi = customerHareket.Onaylandi,
                                     GenelToplam = customerHareket.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = customerHareket.RiskId
                                 };
 
                                 ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);
@@ -441,12 +441,12 @@ end",
                         // on this path.
                         if (!odoptions.IrsaliyelerCariHareketeIslenmesin)
                         {
-                            var customerHareket =
-                                await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in
+                                await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 3
-                                }, tokenInfo);
+                                }, tokenInfo))
                             if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
@@ -461,7 +461,7 @@ end",
                                     Onaylandi = customerHareket.Onaylandi,
                                     GenelToplam = customerHareket.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = customerHareket.RiskId
                                 };
 
                                 ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);
@@ -518,12 +518,12 @@ end",
                         // In this branch no option is checked, so an existing customer movement of
                         // the linked note is always reversed when it has an account and a nonzero
                         // amount.
-                        var customerHareket =
-                            await dbcontext.FirstAsync<CustomerHareket>(new
+                        foreach (var customerHareket in
+                            await dbcontext.Listele<CustomerHareket>(new
                             {
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
-                            }, tokenInfo);
+                            }, tokenInfo))
                         if (customerHareket != null)
                         {
                             var deletedCustomerHareket = new TransactionMasterBase()
@@ -538,7 +538,7 @@ end",
                                 Onaylandi = customerHareket.Onaylandi,
                                 GenelToplam = customerHareket.Bakiye,
                                 TipId = tentity.TipId,
-                                RiskId = tentity.RiskId
+                                RiskId = customerHareket.RiskId
                             };
 
                             ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);
@@ -757,12 +757,12 @@ end",
                         {
                             // The customer movement lookup uses IslemTipiId 4 in this branch. A
                             // movement stored under 3 is not found here.
-                            var customerHareket =
-                                await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in
+                                await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
-                                }, tokenInfo);
+                                }, tokenInfo))
                             if (customerHareket != null)
                             {
                                 // The reversal is filled from the stored movement, as in the
@@ -779,7 +779,7 @@ end",
                                     Onaylandi = customerHareket.Onaylandi,
                                     GenelToplam = -customerHareket.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = customerHareket.RiskId
                                 };
 
                                 ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);
@@ -835,12 +835,12 @@ end",
                     {
                         if (!odoptions.KapaliFaturalarCariHareketeIslenmesin)
                         {
-                            var customerHareket =
-                                await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in
+                                await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
-                                }, tokenInfo);
+                                }, tokenInfo))
                             if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
@@ -855,7 +855,7 @@ end",
                                     Onaylandi = customerHareket.Onaylandi,
                                     GenelToplam = -customerHareket.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = customerHareket.RiskId
                                 };
 
                                 ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);
@@ -914,12 +914,12 @@ end",
                     {
                         if (!odoptions.IrsaliyelerCariHareketeIslenmesin)
                         {
-                            var customerHareket =
-                                await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in
+                                await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
-                                }, tokenInfo);
+                                }, tokenInfo))
                             if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
@@ -934,7 +934,7 @@ end",
                                     Onaylandi = customerHareket.Onaylandi,
                                     GenelToplam = -customerHareket.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = customerHareket.RiskId
                                 };
 
                                 ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);
@@ -988,12 +988,12 @@ end",
                     }
                     else
                     {
-                        var customerHareket =
-                            await dbcontext.FirstAsync<CustomerHareket>(new
+                        foreach (var customerHareket in
+                            await dbcontext.Listele<CustomerHareket>(new
                             {
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 4
-                            }, tokenInfo);
+                            }, tokenInfo))
                         if (customerHareket != null)
                         {
                             var deletedCustomerHareket = new TransactionMasterBase()
@@ -1008,7 +1008,7 @@ end",
                                 Onaylandi = customerHareket.Onaylandi,
                                 GenelToplam = -customerHareket.Bakiye,
                                 TipId = tentity.TipId,
-                                RiskId = tentity.RiskId
+                                RiskId = customerHareket.RiskId
                             };
 
                             ModelToCustomerHareket delete = await CariHareketExtentions.TransactionMasterToCustomerHareket(deletedCustomerHareket);

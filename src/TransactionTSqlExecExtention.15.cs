@@ -278,8 +278,8 @@ public static partial class TransactionTSqlExecExtention
                         {
                             // The list is filtered again in memory by IslemId and IslemTipiId
                             // so only movements of this document are grouped, whatever the query
-                            // itself returns.
-                            var oldhareket = (await dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo)).Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                            // itself returns; the edited line's stored movement is left out.
+                            var oldhareket = (await dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo)).Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId && x.IslemDetayId != tentity.Id).ToList();
                             // The edited line is added as an extra movement so its new amount
                             // counts in its brand's total. Example: price 10, quantity 3, discount
                             // 5 and VAT 5 give NetFiyat 25 and Tutar 30. CikisDepoId and
@@ -305,6 +305,8 @@ public static partial class TransactionTSqlExecExtention
                                 Aciklama3 = oldmaster.Aciklama3,
                                 MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
                             };
+                            // The brand of each movement comes from its stock card, as the save does.
+                            foreach (var x in oldhareket) x.MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = x.StockId })).MarkaId;
                             oldhareket.Add(shmodelold);
                             // One group per MarkaId; GenelToplam is the sum of Tutar for that
                             // brand, e.g. lines of 30 and 20 in one brand give 50.
@@ -314,9 +316,9 @@ public static partial class TransactionTSqlExecExtention
                             foreach (var item in enaoldhareket)
                             {
                                 // The detail created here only carries the risk group of the brand
-                                // so the later steps can pick the lines of that group.
+                                // for the group's customer entry.
                                 var td = new TransactionDetailBase();
-                                TransactionMasterBase m = oldmaster;
+                                TransactionMasterBase m = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
                                 m.GenelToplam = item.GenelToplam;
                                 m.transactionDetailBases = new List<TransactionDetailBase>();
                                 // A brand without a StockRiskMarka row falls into risk group 0.
@@ -347,7 +349,7 @@ public static partial class TransactionTSqlExecExtention
                                     TransactionMasterBase m = new TransactionMasterBase
                                     {
                                         IslemTipId = 3,
-                                        Id = tentity.Id,
+                                        Id = tentity.MasterId,
                                         CariId = item.CariId,
                                         Tarih = item.Tarih,
                                         VadeTarih = item.VadeTarih,
@@ -355,9 +357,10 @@ public static partial class TransactionTSqlExecExtention
                                         ProjeId = item.ProjeId,
                                         Onaylandi = item.Onaylandi,
                                         GenelToplam = item.Bakiye,
-                                        RiskId = tentity.RiskId
+                                        RiskId = item.RiskId
                                     };
                                     var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+                                    oldcarihareket.IslemTipiId = item.IslemTipiId;
 
                                     // Entries without a customer or with a zero amount are
                                     // skipped, since nothing was booked for them.
@@ -387,31 +390,14 @@ public static partial class TransactionTSqlExecExtention
                                 }
                             }
 
-                            // Each risk group's document is recalculated from the stored lines of
-                            // that group plus the edited line.
+                            // The header takes the document's total, the sum of the brand totals; each
+                            // risk group gets an entry of its own total.
+                            oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                            oldmaster.SetTokenForInsert(tokenInfo);
+                            list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
+
                             foreach (var item in oldHareketListesi)
                             {
-                                var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
-                                item.transactionDetailBases = new List<TransactionDetailBase>();
-                                foreach (var item2 in enadetaylar)
-                                    item.transactionDetailBases.Add(item2);
-
-                                // The edited line is appended after the stored lines so its new
-                                // amounts take part in the totals.
-                                item.transactionDetailBases.Add(tentity);
-
-                                // Recalculation runs on the in-memory lines only; the master
-                                // update below writes the resulting totals.
-                                await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
-
-                                item.SetTokenForInsert(tokenInfo);
-                                list.Add(new TSqlExec
-                                {
-                                    Command = DatabaseCommandHelper.TakeUpdateCommand(item),
-                                    Item = item
-                                });
-
-
                                 // The new customer entry is created for the risk group of this
                                 // pass, so each group gets its own entry.
                                 var newcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
@@ -517,7 +503,7 @@ public static partial class TransactionTSqlExecExtention
                     if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
                     {
                         // Document movements filtered again in memory before grouping by brand.
-                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId && x.IslemDetayId != tentity.Id).ToList();
 
                         // The edited line counts in its brand's total with Tutar = price ×
                         // quantity − discount + VAT; both depot ids must be set.
@@ -542,6 +528,8 @@ public static partial class TransactionTSqlExecExtention
                             Aciklama3 = oldmaster.Aciklama3,
                             MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
                         };
+                        // The brand of each movement comes from its stock card, as the save does.
+                        foreach (var x in oldhareket) x.MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = x.StockId })).MarkaId;
                         oldhareket.Add(shmodelold);
                         // Totals per brand, one later customer entry each.
                         var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
@@ -550,7 +538,7 @@ public static partial class TransactionTSqlExecExtention
                         foreach (var item in enaoldhareket)
                         {
                             var td = new TransactionDetailBase();
-                            TransactionMasterBase m = (TransactionMasterBase)oldmaster;
+                            TransactionMasterBase m = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
                             m.GenelToplam = item.GenelToplam;
                             m.transactionDetailBases = new List<TransactionDetailBase>();
                             // Brands without a risk row use risk group 0.
@@ -579,7 +567,7 @@ public static partial class TransactionTSqlExecExtention
                                 TransactionMasterBase m = new TransactionMasterBase
                                 {
                                     IslemTipId = 3,
-                                    Id = tentity.Id,
+                                    Id = tentity.MasterId,
                                     CariId = item.CariId,
                                     Tarih = item.Tarih,
                                     VadeTarih = item.VadeTarih,
@@ -587,9 +575,10 @@ public static partial class TransactionTSqlExecExtention
                                     ProjeId = item.ProjeId,
                                     Onaylandi = item.Onaylandi,
                                     GenelToplam = item.Bakiye,
-                                    RiskId = tentity.RiskId
+                                    RiskId = item.RiskId
                                 };
                                 var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+                                oldcarihareket.IslemTipiId = item.IslemTipiId;
 
                                 // Zero-amount or customerless entries were never booked and are
                                 // skipped.
@@ -617,29 +606,14 @@ public static partial class TransactionTSqlExecExtention
                             }
                         }
 
-                        // Recalculates each risk group's totals from its stored lines plus the
-                        // edited line, then writes a fresh entry for it.
+                        // The header takes the document's total, the sum of the brand totals; each
+                        // risk group gets an entry of its own total.
+                        oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                        oldmaster.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
+
                         foreach (var item in oldHareketListesi)
                         {
-                            var endnewdeteylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
-                            item.transactionDetailBases = new List<TransactionDetailBase>();
-                            foreach (var item2 in endnewdeteylar)
-                                item.transactionDetailBases.Add(item2);
-
-                            item.transactionDetailBases.Add(tentity);
-
-                            //Tutarlar belge deatylardan hsp ediliyor
-                            await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
-
-
-                            item.SetTokenForInsert(tokenInfo);
-                            list.Add(new TSqlExec
-                            {
-                                Command = DatabaseCommandHelper.TakeUpdateCommand(item),
-                                Item = item
-                            });
-
-
                             var endnewcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
                             if (endnewcarihareket.CariId > 0 && endnewcarihareket.Bakiye != 0)
@@ -745,7 +719,7 @@ public static partial class TransactionTSqlExecExtention
                     if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
                     {
                         // Movements of this document, filtered again in memory.
-                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                        var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId && x.IslemDetayId != tentity.Id).ToList();
                         // Adds the edited line to its brand's total; both depot ids must have
                         // values.
                         StockHareket shmodelold = new StockHareket()
@@ -769,6 +743,8 @@ public static partial class TransactionTSqlExecExtention
                             Aciklama3 = oldmaster.Aciklama3,
                             MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
                         };
+                        // The brand of each movement comes from its stock card, as the save does.
+                        foreach (var x in oldhareket) x.MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = x.StockId })).MarkaId;
                         oldhareket.Add(shmodelold);
                         // One total per brand.
                         var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
@@ -777,7 +753,7 @@ public static partial class TransactionTSqlExecExtention
                         foreach (var item in enaoldhareket)
                         {
                             var td = new TransactionDetailBase();
-                            TransactionMasterBase m = (TransactionMasterBase)oldmaster;
+                            TransactionMasterBase m = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
                             m.GenelToplam = item.GenelToplam;
                             m.transactionDetailBases = new List<TransactionDetailBase>();
                             // Missing brand risk rows mean risk group 0.
@@ -804,7 +780,7 @@ public static partial class TransactionTSqlExecExtention
                                 TransactionMasterBase m = new TransactionMasterBase
                                 {
                                     IslemTipId = 3,
-                                    Id = tentity.Id,
+                                    Id = tentity.MasterId,
                                     CariId = item.CariId,
                                     Tarih = item.Tarih,
                                     VadeTarih = item.VadeTarih,
@@ -812,9 +788,10 @@ public static partial class TransactionTSqlExecExtention
                                     ProjeId = item.ProjeId,
                                     Onaylandi = item.Onaylandi,
                                     GenelToplam = item.Bakiye,
-                                    RiskId = tentity.RiskId
+                                    RiskId = item.RiskId
                                 };
                                 var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+                                oldcarihareket.IslemTipiId = item.IslemTipiId;
 
                                 if (oldcarihareket.CariId > 0 && oldcarihareket.Bakiye != 0)
                                 {
@@ -840,28 +817,14 @@ public static partial class TransactionTSqlExecExtention
                             }
                         }
 
-                        // Per risk group: recalculate, update master, insert new entry and book
-                        // its balance.
+                        // The header takes the document's total, the sum of the brand totals; each
+                        // risk group gets an entry of its own total.
+                        oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                        oldmaster.SetTokenForInsert(tokenInfo);
+                        list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
+
                         foreach (var item in oldHareketListesi)
                         {
-                            var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
-                            item.transactionDetailBases = new List<TransactionDetailBase>();
-                            foreach (var item2 in enadetaylar)
-                                item.transactionDetailBases.Add(item2);
-
-                            item.transactionDetailBases.Add(tentity);
-
-                            //Tutarlar belge deatylardan hsp ediliyor
-                            await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
-
-                            item.SetTokenForInsert(tokenInfo);
-                            list.Add(new TSqlExec
-                            {
-                                Command = DatabaseCommandHelper.TakeUpdateCommand(item),
-                                Item = item
-                            });
-
-
                             var newcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
                             if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)
@@ -983,7 +946,7 @@ public static partial class TransactionTSqlExecExtention
                 if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
                 {
                     // Movements of this document, filtered again in memory.
-                    var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.AsEnumerable().Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId).ToList();
+                    var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.AsEnumerable().Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId && x.IslemDetayId != tentity.Id).ToList();
 
                     // The edited line's new amount joins its brand's total; depot ids must both be
                     // set.
@@ -1008,6 +971,8 @@ public static partial class TransactionTSqlExecExtention
                         Aciklama3 = oldmaster.Aciklama3,
                         MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = tentity.StockId })).MarkaId
                     };
+                    // The brand of each movement comes from its stock card, as the save does.
+                    foreach (var x in oldhareket) x.MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = x.StockId })).MarkaId;
                     oldhareket.Add(shmodelold);
                     // One total per brand.
                     var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
@@ -1016,7 +981,7 @@ public static partial class TransactionTSqlExecExtention
                     foreach (var item in enaoldhareket)
                     {
                         var td = new TransactionDetailBase();
-                        TransactionMasterBase m = (TransactionMasterBase)oldmaster;
+                        TransactionMasterBase m = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
                         m.GenelToplam = item.GenelToplam;
                         m.transactionDetailBases = new List<TransactionDetailBase>();
                         // No brand risk row means risk group 0.
@@ -1042,7 +1007,7 @@ public static partial class TransactionTSqlExecExtention
                             TransactionMasterBase m = new TransactionMasterBase
                             {
                                 IslemTipId = 3,
-                                Id = tentity.Id,
+                                Id = tentity.MasterId,
                                 CariId = item.CariId,
                                 Tarih = item.Tarih,
                                 VadeTarih = item.VadeTarih,
@@ -1050,9 +1015,10 @@ public static partial class TransactionTSqlExecExtention
                                 ProjeId = item.ProjeId,
                                 Onaylandi = item.Onaylandi,
                                 GenelToplam = item.Bakiye,
-                                RiskId = tentity.RiskId
+                                RiskId = item.RiskId
                             };
                             var oldcarihareket = await m.TransactionMasterToCustomerHareket();
+                            oldcarihareket.IslemTipiId = item.IslemTipiId;
 
                             if (oldcarihareket.CariId > 0 && oldcarihareket.Bakiye != 0)
                             {
@@ -1078,27 +1044,14 @@ public static partial class TransactionTSqlExecExtention
                         }
                     }
 
-                    // Per risk group: recalculate, update master, insert new entry, book balance.
+                    // The header takes the document's total, the sum of the brand totals; each
+                    // risk group gets an entry of its own total.
+                    oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                    oldmaster.SetTokenForInsert(tokenInfo);
+                    list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
+
                     foreach (var item in oldHareketListesi)
                     {
-                        var enadetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == item.transactionDetailBases.First().RiskId).ToList();
-                        item.transactionDetailBases = new List<TransactionDetailBase>();
-                        foreach (var item2 in enadetaylar)
-                            item.transactionDetailBases.Add(item2);
-
-                        item.transactionDetailBases.Add(tentity);
-
-                        //Tutarlar belge deatylardan hsp ediliyor
-                        await item.Hsp_BelgeTumHesaplamalariYapAsync(null);
-
-                        item.SetTokenForInsert(tokenInfo);
-                        list.Add(new TSqlExec
-                        {
-                            Command = DatabaseCommandHelper.TakeUpdateCommand(item),
-                            Item = item
-                        });
-
-
                         var newcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
                         if (newcarihareket.CariId > 0 && newcarihareket.Bakiye != 0)

@@ -367,14 +367,14 @@ end",
                         if (!fenbenixStockOptions.IrsaliyelerCariHareketeIslenmesin
                             && !fenbenixStockOptions.KapaliFaturalarCariHareketeIslenmesin)
                         {
-                            // This looks for the customer entry posted by the linked document. If
-                            // there is none, nothing is deleted and no balance is changed.
-                            var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                            // This goes through every customer entry posted by the linked document
+                            // (one per brand risk when split). If there is none, nothing is
+                            // deleted and no balance is changed.
+                            foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                             {
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
-                            }, tokenInfo, false);
-
+                            }, tokenInfo, false))
                             if (customerHareket != null)
                             {
                                 // This rebuilds a master from the stored customer entry: its
@@ -394,10 +394,9 @@ end",
                                 searchEntity.Onaylandi = customerHareket.Onaylandi;
                                 searchEntity.GenelToplam = customerHareket.Bakiye;
                                 searchEntity.TipId = tentity.TipId;
-                                // RiskId is taken from the current document, not from the stored
-                                // entry. The reversed balance therefore lands on the current
-                                // document's risk key.
-                                searchEntity.RiskId = tentity.RiskId;
+                                // RiskId is the stored entry's own, so the delete finds it and the
+                                // reversed balance lands on its risk key.
+                                searchEntity.RiskId = customerHareket.RiskId;
 
                                 var entityCustomerHareket = await searchEntity.TransactionMasterToCustomerHareket();
 
@@ -468,12 +467,11 @@ end",
                         // option blocks the reversal.
                         if (!fenbenixStockOptions.KapaliFaturalarCariHareketeIslenmesin)
                         {
-                            var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                             {
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
-                            }, tokenInfo, false);
-
+                            }, tokenInfo, false))
                             if (customerHareket != null)
                             {
                                 var searchEntity = new TransactionMasterBase()
@@ -489,7 +487,7 @@ end",
                                 searchEntity.Onaylandi = customerHareket.Onaylandi;
                                 searchEntity.GenelToplam = customerHareket.Bakiye;
                                 searchEntity.TipId = tentity.TipId;
-                                searchEntity.RiskId = tentity.RiskId;
+                                searchEntity.RiskId = customerHareket.RiskId;
 
                                 var entityCustomerHareket = await searchEntity.TransactionMasterToCustomerHareket();
 
@@ -553,12 +551,11 @@ end",
                     {
                         if (!fenbenixStockOptions.IrsaliyelerCariHareketeIslenmesin)
                         {
-                            var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                             {
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
-                            }, tokenInfo, false);
-
+                            }, tokenInfo, false))
                             if (customerHareket != null)
                             {
                                 var searchEntity = new TransactionMasterBase()
@@ -574,7 +571,7 @@ end",
                                 searchEntity.Onaylandi = customerHareket.Onaylandi;
                                 searchEntity.GenelToplam = customerHareket.Bakiye;
                                 searchEntity.TipId = tentity.TipId;
-                                searchEntity.RiskId = tentity.RiskId;
+                                searchEntity.RiskId = customerHareket.RiskId;
 
 
                                 var entityCustomerHareket = await searchEntity.TransactionMasterToCustomerHareket();
@@ -632,12 +629,11 @@ end",
                     {
                         // For other TipId values with any other operation type, the old customer
                         // entry is always reversed if it exists.
-                        var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                        foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                         {
                             IslemId = tentity.IrsaliyeId,
                             IslemTipiId = 3
-                        }, tokenInfo, false);
-
+                        }, tokenInfo, false))
                         if (customerHareket != null)
                         {
                             var searchEntity = new TransactionMasterBase()
@@ -653,7 +649,7 @@ end",
                             searchEntity.Onaylandi = customerHareket.Onaylandi;
                             searchEntity.GenelToplam = customerHareket.Bakiye;
                             searchEntity.TipId = tentity.TipId;
-                            searchEntity.RiskId = tentity.RiskId;
+                            searchEntity.RiskId = customerHareket.RiskId;
 
 
                             var entityCustomerHareket = await searchEntity.TransactionMasterToCustomerHareket();
@@ -866,12 +862,11 @@ end",
                             if (!fenbenixStockOptions.IrsaliyelerCariHareketeIslenmesin
                                 && !fenbenixStockOptions.KapaliFaturalarCariHareketeIslenmesin)
                             {
-                                var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                                foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
-                                }, tokenInfo, false);
-
+                                }, tokenInfo, false))
                                 if (customerHareket != null)
                                 {
                                     var searchEntityCari = new TransactionMasterBase()
@@ -887,7 +882,7 @@ end",
                                     searchEntityCari.Onaylandi = customerHareket.Onaylandi;
                                     searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                     searchEntityCari.TipId = tentity.TipId;
-                                    searchEntityCari.RiskId = tentity.RiskId;
+                                    searchEntityCari.RiskId = customerHareket.RiskId;
 
                                     var entityCustomerHareket = await searchEntityCari.TransactionMasterToCustomerHareket();
 
@@ -945,12 +940,11 @@ end",
                         {
                             if (!fenbenixStockOptions.KapaliFaturalarCariHareketeIslenmesin)
                             {
-                                var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                                foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
-                                }, tokenInfo, false);
-
+                                }, tokenInfo, false))
                                 if (customerHareket != null)
                                 {
                                     var searchEntityCari = new TransactionMasterBase()
@@ -966,7 +960,7 @@ end",
                                     searchEntityCari.Onaylandi = customerHareket.Onaylandi;
                                     searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                     searchEntityCari.TipId = tentity.TipId;
-                                    searchEntityCari.RiskId = tentity.RiskId;
+                                    searchEntityCari.RiskId = customerHareket.RiskId;
 
                                     var entityCustomerHareket = await searchEntityCari.TransactionMasterToCustomerHareket();
 
@@ -1028,12 +1022,11 @@ end",
                         {
                             if (!fenbenixStockOptions.IrsaliyelerCariHareketeIslenmesin)
                             {
-                                var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                                foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                                 {
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
-                                }, tokenInfo, false);
-
+                                }, tokenInfo, false))
                                 if (customerHareket != null)
                                 {
                                     var searchEntityCari = new TransactionMasterBase()
@@ -1049,7 +1042,7 @@ end",
                                     searchEntityCari.Onaylandi = customerHareket.Onaylandi;
                                     searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                     searchEntityCari.TipId = tentity.TipId;
-                                    searchEntityCari.RiskId = tentity.RiskId;
+                                    searchEntityCari.RiskId = customerHareket.RiskId;
 
 
                                     var entityCustomerHareket = await searchEntityCari.TransactionMasterToCustomerHareket();
@@ -1105,12 +1098,11 @@ end",
                         }
                         else
                         {
-                            var customerHareket = await dbcontext.FirstAsync<CustomerHareket>(new
+                            foreach (var customerHareket in await dbcontext.Listele<CustomerHareket>(new
                             {
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 4
-                            }, tokenInfo, false);
-
+                            }, tokenInfo, false))
                             if (customerHareket != null)
                             {
                                 var searchEntityCari = new TransactionMasterBase()
@@ -1126,7 +1118,7 @@ end",
                                 searchEntityCari.Onaylandi = customerHareket.Onaylandi;
                                 searchEntityCari.GenelToplam = -customerHareket.Bakiye;
                                 searchEntityCari.TipId = tentity.TipId;
-                                searchEntityCari.RiskId = tentity.RiskId;
+                                searchEntityCari.RiskId = customerHareket.RiskId;
 
 
                                 var entityCustomerHareket = await searchEntityCari.TransactionMasterToCustomerHareket();

@@ -235,16 +235,17 @@ end",
                         // Both flags must be false. If either is true, no reversal is queued.
                         if (options.IrsaliyelerCariHareketeIslenmesin == false && options.KapaliFaturalarCariHareketeIslenmesin == false)
                         {
-                            // Only the first customer movement of the note is read. A null result
-                            // means the note wrote nothing to the account, and nothing is
-                            // reversed.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
+                            // Every customer movement of the note is read (one per brand risk when
+                            // split). None means the note wrote nothing to the account, and
+                            // nothing is reversed.
+                            foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
                             if (irshr != null)
                             {
                                 // This rebuilds the note as a header from its stored customer
                                 // movement. GenelToplam takes the stored Bakiye, so the reversal
-                                // amount equals what was posted. TipId and RiskId come from the
-                                // current document and pick the balance bucket.
+                                // amount equals what was posted. TipId comes from the current
+                                // document; RiskId is the movement's own and picks the balance
+                                // bucket.
                                 var tent = new TransactionMasterBase
                                 {
                                     Id = tentity.IrsaliyeId.Value,
@@ -257,7 +258,7 @@ end",
                                     Onaylandi = irshr.Onaylandi,
                                     GenelToplam = irshr.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = irshr.RiskId
                                 };
                                 ModelToCustomerHareket cari = await tent
                                     .TransactionMasterToCustomerHareket();
@@ -323,9 +324,9 @@ end",
                         // when closed invoices are allowed on the account.
                         if (options.KapaliFaturalarCariHareketeIslenmesin == false)
                         {
-                            // This reads the same first customer movement of the purchase note. A
-                            // null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
+                            // This reads the same customer movements of the purchase note. None
+                            // skips the reversal.
+                            foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
                             if (irshr != null)
                             {
                                 // The rebuilt note copies amount, dates and customer from the
@@ -343,7 +344,7 @@ end",
                                     Onaylandi = irshr.Onaylandi,
                                     GenelToplam = irshr.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = irshr.RiskId
                                 };
                                 ModelToCustomerHareket cari = await tent
                                     .TransactionMasterToCustomerHareket();
@@ -409,11 +410,11 @@ end",
                         if (options.IrsaliyelerCariHareketeIslenmesin == false)
                         {
                             // Purchase note, IslemTipiId 3. A null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
+                            foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
                             if (irshr != null)
                             {
                                 // This is the same rebuild as the invoice path. Amount and dates
-                                // come from the stored movement, and TipId and RiskId come from
+                                // come from the stored movement, RiskId too, and TipId comes from
                                 // this document.
                                 var tent = new TransactionMasterBase
                                 {
@@ -427,7 +428,7 @@ end",
                                     Onaylandi = irshr.Onaylandi,
                                     GenelToplam = irshr.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = irshr.RiskId
                                 };
                                 ModelToCustomerHareket cari = await tent
                                     .TransactionMasterToCustomerHareket();
@@ -483,9 +484,9 @@ end",
                     }
                     else
                     {
-                        // This path reverses without checking any option. It reads the note's
-                        // first customer movement, and a null result skips the reversal.
-                        var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo);
+                        // This path reverses without checking any option. It reads every customer
+                        // movement of the note, and none skips the reversal.
+                        foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
                         if (irshr != null)
                         {
                             // This rebuilds the note from its stored movement for the delete and
@@ -502,7 +503,7 @@ end",
                                 Onaylandi = irshr.Onaylandi,
                                 GenelToplam = irshr.Bakiye,
                                 TipId = tentity.TipId,
-                                RiskId = tentity.RiskId
+                                RiskId = irshr.RiskId
                             };
                             ModelToCustomerHareket cari = await tent
                                 .TransactionMasterToCustomerHareket();
@@ -695,7 +696,7 @@ end",
                         if (options.IrsaliyelerCariHareketeIslenmesin == false && options.KapaliFaturalarCariHareketeIslenmesin == false)
                         {
                             // Sales note, IslemTipiId 4. A null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
+                            foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
                             if (irshr != null)
                             {
                                 // This rebuilds the note with IslemTipId 4, so the delete targets
@@ -712,7 +713,7 @@ end",
                                     Onaylandi = irshr.Onaylandi,
                                     GenelToplam = -irshr.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = irshr.RiskId
                                 };
                                 ModelToCustomerHareket cari = await tent
                                     .TransactionMasterToCustomerHareket();
@@ -774,9 +775,9 @@ end",
                         // reach the account.
                         if (options.KapaliFaturalarCariHareketeIslenmesin == false)
                         {
-                            // This reads the sales note's first customer movement. A null result
-                            // skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
+                            // This reads every customer movement of the sales note. None skips
+                            // the reversal.
+                            foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
                             if (irshr != null)
                             {
                                 // Amount and dates come from the stored movement, so the reversal
@@ -793,7 +794,7 @@ end",
                                     Onaylandi = irshr.Onaylandi,
                                     GenelToplam = -irshr.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = irshr.RiskId
                                 };
                                 ModelToCustomerHareket cari = await tent
                                     .TransactionMasterToCustomerHareket();
@@ -858,7 +859,7 @@ end",
                         if (options.IrsaliyelerCariHareketeIslenmesin == false)
                         {
                             // Sales note, IslemTipiId 4. A null result skips the reversal.
-                            var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
+                            foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
                             if (irshr != null)
                             {
                                 // This rebuilds the note from its stored customer movement.
@@ -874,7 +875,7 @@ end",
                                     Onaylandi = irshr.Onaylandi,
                                     GenelToplam = -irshr.Bakiye,
                                     TipId = tentity.TipId,
-                                    RiskId = tentity.RiskId
+                                    RiskId = irshr.RiskId
                                 };
                                 ModelToCustomerHareket cari = await tent
                                     .TransactionMasterToCustomerHareket();
@@ -932,7 +933,7 @@ end",
                     {
                         // This path reverses without checking any option. A null result skips the
                         // reversal.
-                        var irshr = await dbcontext.FirstAsync<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo);
+                        foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
                         if (irshr != null)
                         {
                             // This rebuilds the note from its stored customer movement.
@@ -948,7 +949,7 @@ end",
                                 Onaylandi = irshr.Onaylandi,
                                 GenelToplam = -irshr.Bakiye,
                                 TipId = tentity.TipId,
-                                RiskId = tentity.RiskId
+                                RiskId = irshr.RiskId
                             };
                             ModelToCustomerHareket cari = await tent
                                 .TransactionMasterToCustomerHareket();

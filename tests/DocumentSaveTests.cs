@@ -66,15 +66,17 @@ public class DocumentSaveTests
     }
 
     [Theory]
-    [InlineData("Kaydet", false), InlineData("Begin", false), InlineData("Islem", false)]
-    [InlineData("Kaydet", true), InlineData("Begin", true), InlineData("Islem", true)]
-    public async Task AnInvoiceTakesOverItsDeliveryNote(string yol, bool alis)
+    [InlineData("Kaydet", false, false), InlineData("Begin", false, false), InlineData("Islem", false, false)]
+    [InlineData("Kaydet", true, false), InlineData("Begin", true, false), InlineData("Islem", true, false)]
+    [InlineData("Kaydet", false, true), InlineData("Begin", false, true), InlineData("Islem", false, true)]
+    [InlineData("Kaydet", true, true), InlineData("Begin", true, true), InlineData("Islem", true, true)]
+    public async Task AnInvoiceTakesOverItsDeliveryNote(string yol, bool alis, bool marka)
     {
-        using var db = await Seed();
+        using var db = await Seed(("MarkaRiskeGoreCariHareketKaydedilsin", marka));
         var isaret = alis ? 1 : -1;
         var (not, notLines) = Belge(alis ? 4 : 3, giris: alis);
         var notId = await Save(db, yol, not, notLines);
-        Assert.Equal((10d * isaret, -150d * isaret), (await Stok(db, 1), await Cari(db)));
+        Assert.Equal((10d * isaret, -150d * isaret), (await Stok(db, 1), await Cari(db) + await Cari(db, 3)));
 
         var (fatura, lines) = Belge(alis ? 2 : 1, giris: alis, irsaliyeId: notId);
         var id = await Save(db, yol, fatura, lines);
@@ -82,7 +84,8 @@ public class DocumentSaveTests
         Assert.Empty(await db.Listele<StockHareket>(new { IslemId = notId }));
         Assert.Empty(await db.Listele<CustomerHareket>(new { IslemId = notId }));
         Assert.Equal(2, (await db.Listele<StockHareket>(new { IslemId = id })).Count);
-        Assert.Equal((10d * isaret, 5d * isaret, -150d * isaret), (await Stok(db, 1), await Stok(db, 2), await Cari(db)));
+        Assert.Equal((10d * isaret, 5d * isaret), (await Stok(db, 1), await Stok(db, 2)));
+        Assert.Equal(marka ? (-50d * isaret, -100d * isaret) : (-150d * isaret, 0d), (await Cari(db), await Cari(db, 3)));
     }
 
     [Theory]

@@ -180,4 +180,27 @@ public class DocumentUpdateTests
         Assert.Equal(90, await Cari(db));
         Assert.Equal(90, (await db.Listele<CustomerHareket>(new { IslemId = 1L })).Single().Borc);
     }
+
+    [Fact]
+    public async Task AnEditedLineKeepsOneAccountEntryPerBrandRisk()
+    {
+        using var db = TestDb.Create();
+        await db.Insert(new StockMaster { Id = 1, MarkaId = 1, VarsayilanBirimId = 1 }, new StockMaster { Id = 2, MarkaId = 2, VarsayilanBirimId = 1 },
+            new GalbeLor.Stock.Model.Entities.StockRiskMarka { MarkaId = 1, RiskId = 11 }, new GalbeLor.Stock.Model.Entities.StockRiskMarka { MarkaId = 2, RiskId = 12 });
+        await db.Option("MarkaRiskeGoreCariHareketKaydedilsin", true);
+        var master = new TransactionMasterBase { IslemTipId = 1, TipId = 2, CariId = 7, Onaylandi = true, GenelToplam = 408, Tarih = Tarih };
+        await db.TransactionMasterKaydet(master, new List<TransactionDetailBase>
+        {
+            new() { StockId = 1, BirimId = 1, Miktar = 25, Fiyat = 10, KdvTutar = 50, ToplamTutar = 300, RiskId = 11, CikisDepoId = 1, GirisDepoId = 0 },
+            new() { StockId = 2, BirimId = 1, Miktar = 5, Fiyat = 20, IskontoToplam = 10, KdvTutar = 18, ToplamTutar = 108, RiskId = 12, CikisDepoId = 1, GirisDepoId = 0 },
+        }, TestDb.Token);
+
+        var line = (await db.Listele<TransactionDetailBase>(new { StockId = 1L })).Single();
+        (line.Miktar, line.KdvTutar, line.ToplamTutar) = (12, 24, 144);
+        await db.StokHareketleriSaveSqlExec<TransactionDetailBase, TransactionMasterBase>(line, TestDb.Token);
+
+        Assert.Equal(252, await db.Value<double>("select GenelToplam from TblTransactionMasterBase"));
+        Assert.Equal(new (long?, double)[] { (11, 144), (12, 108) }, (await db.Listele<CustomerHareket>(new { CariId = 7L })).OrderBy(h => h.RiskId).Select(h => (h.RiskId, h.Borc)));
+        Assert.Equal(new[] { 144d, 108d }, (await db.Listele<ModelToCustomerBakiye>(new { CariId = 7L })).OrderBy(b => b.RiskId).Select(b => b.Bakiye));
+    }
 }
