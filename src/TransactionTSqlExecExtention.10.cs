@@ -270,7 +270,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 3
                                 },tokenInfo))
-                            if (customerHareket != null)
                             {
                                 // The reversal header is filled from the stored customer movement
                                 // (CariId, dates, person, project, approval, and Bakiye as
@@ -366,7 +365,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 3
                                 }, tokenInfo))
-                            if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
                                 {
@@ -447,7 +445,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 3
                                 }, tokenInfo))
-                            if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
                                 {
@@ -524,7 +521,6 @@ end",
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
                             }, tokenInfo))
-                        if (customerHareket != null)
                         {
                             var deletedCustomerHareket = new TransactionMasterBase()
                             {
@@ -763,7 +759,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
                                 }, tokenInfo))
-                            if (customerHareket != null)
                             {
                                 // The reversal is filled from the stored movement, as in the
                                 // IslemTipId 1 branch, but tagged with IslemTipId 4.
@@ -841,7 +836,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
                                 }, tokenInfo))
-                            if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
                                 {
@@ -920,7 +914,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
                                 }, tokenInfo))
-                            if (customerHareket != null)
                             {
                                 var deletedCustomerHareket = new TransactionMasterBase()
                                 {
@@ -994,7 +987,6 @@ end",
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 4
                             }, tokenInfo))
-                        if (customerHareket != null)
                         {
                             var deletedCustomerHareket = new TransactionMasterBase()
                             {

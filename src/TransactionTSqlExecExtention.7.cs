@@ -375,7 +375,6 @@ end",
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
                             }, tokenInfo, false))
-                            if (customerHareket != null)
                             {
                                 // This rebuilds a master from the stored customer entry: its
                                 // account, dates, approval flag and Bakiye as GenelToplam. The
@@ -472,7 +471,6 @@ end",
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
                             }, tokenInfo, false))
-                            if (customerHareket != null)
                             {
                                 var searchEntity = new TransactionMasterBase()
                                 {
@@ -556,7 +554,6 @@ end",
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 3
                             }, tokenInfo, false))
-                            if (customerHareket != null)
                             {
                                 var searchEntity = new TransactionMasterBase()
                                 {
@@ -634,7 +631,6 @@ end",
                             IslemId = tentity.IrsaliyeId,
                             IslemTipiId = 3
                         }, tokenInfo, false))
-                        if (customerHareket != null)
                         {
                             var searchEntity = new TransactionMasterBase()
                             {
@@ -867,7 +863,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
                                 }, tokenInfo, false))
-                                if (customerHareket != null)
                                 {
                                     var searchEntityCari = new TransactionMasterBase()
                                     {
@@ -945,7 +940,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
                                 }, tokenInfo, false))
-                                if (customerHareket != null)
                                 {
                                     var searchEntityCari = new TransactionMasterBase()
                                     {
@@ -1027,7 +1021,6 @@ end",
                                     IslemId = tentity.IrsaliyeId,
                                     IslemTipiId = 4
                                 }, tokenInfo, false))
-                                if (customerHareket != null)
                                 {
                                     var searchEntityCari = new TransactionMasterBase()
                                     {
@@ -1103,7 +1096,6 @@ end",
                                 IslemId = tentity.IrsaliyeId,
                                 IslemTipiId = 4
                             }, tokenInfo, false))
-                            if (customerHareket != null)
                             {
                                 var searchEntityCari = new TransactionMasterBase()
                                 {

@@ -239,7 +239,6 @@ end",
                             // split). None means the note wrote nothing to the account, and
                             // nothing is reversed.
                             foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
-                            if (irshr != null)
                             {
                                 // This rebuilds the note as a header from its stored customer
                                 // movement. GenelToplam takes the stored Bakiye, so the reversal
@@ -327,7 +326,6 @@ end",
                             // This reads the same customer movements of the purchase note. None
                             // skips the reversal.
                             foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
-                            if (irshr != null)
                             {
                                 // The rebuilt note copies amount, dates and customer from the
                                 // stored movement, so the delete and the balance delta match what
@@ -409,9 +407,8 @@ end",
                         // movement, so there is nothing to reverse.
                         if (options.IrsaliyelerCariHareketeIslenmesin == false)
                         {
-                            // Purchase note, IslemTipiId 3. A null result skips the reversal.
+                            // Purchase note, IslemTipiId 3. No movement skips the reversal.
                             foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
-                            if (irshr != null)
                             {
                                 // This is the same rebuild as the invoice path. Amount and dates
                                 // come from the stored movement, RiskId too, and TipId comes from
@@ -487,7 +484,6 @@ end",
                         // This path reverses without checking any option. It reads every customer
                         // movement of the note, and none skips the reversal.
                         foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 3 }, tokenInfo))
-                        if (irshr != null)
                         {
                             // This rebuilds the note from its stored movement for the delete and
                             // the balance delta.
@@ -695,9 +691,8 @@ end",
                         // Both flags must be false.
                         if (options.IrsaliyelerCariHareketeIslenmesin == false && options.KapaliFaturalarCariHareketeIslenmesin == false)
                         {
-                            // Sales note, IslemTipiId 4. A null result skips the reversal.
+                            // Sales note, IslemTipiId 4. No movement skips the reversal.
                             foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
-                            if (irshr != null)
                             {
                                 // This rebuilds the note with IslemTipId 4, so the delete targets
                                 // the sales note's customer movement.
@@ -778,7 +773,6 @@ end",
                             // This reads every customer movement of the sales note. None skips
                             // the reversal.
                             foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
-                            if (irshr != null)
                             {
                                 // Amount and dates come from the stored movement, so the reversal
                                 // cancels exactly what was posted.
@@ -858,9 +852,8 @@ end",
                         // nothing is reversed.
                         if (options.IrsaliyelerCariHareketeIslenmesin == false)
                         {
-                            // Sales note, IslemTipiId 4. A null result skips the reversal.
+                            // Sales note, IslemTipiId 4. No movement skips the reversal.
                             foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
-                            if (irshr != null)
                             {
                                 // This rebuilds the note from its stored customer movement.
                                 var tent = new TransactionMasterBase
@@ -931,10 +924,9 @@ end",
                     }
                     else
                     {
-                        // This path reverses without checking any option. A null result skips the
+                        // This path reverses without checking any option. No movement skips the
                         // reversal.
                         foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
-                        if (irshr != null)
                         {
                             // This rebuilds the note from its stored customer movement.
                             var tent = new TransactionMasterBase
