@@ -188,7 +188,9 @@ public class InsertQueryListTests
         await db.Insert(new StockHareket { IslemId = 50, IslemTipiId = 3, StockId = 1, BirimId = 2, CikisDepoId = 5, Miktar = 4 },
             new ModelToStockBakiye { StockId = 1, BirimId = 2, DepoId = 5, Bakiye = -4 },
             new CustomerHareket { IslemId = 50, IslemTipiId = 3, CariId = 7, RiskId = 0, Borc = 150, Bakiye = 150, Tarih = Tarih },
-            new ModelToCustomerBakiye { CariId = 7, RiskId = 0, Bakiye = 150 });
+            new ModelToCustomerBakiye { CariId = 7, RiskId = 0, Bakiye = 150 },
+            new CustomerHareket { IslemId = 50, IslemTipiId = 3, CariId = 7, RiskId = 3, Borc = 40, Bakiye = 40, Tarih = Tarih },
+            new ModelToCustomerBakiye { CariId = 7, RiskId = 3, Bakiye = 40 });
         var fatura = new TransactionMasterBase { Id = 2, IslemTipId = 3, TipId = 2, IrsaliyeId = 50, CariId = 7, Tarih = Tarih };
 
         var list = await fatura.InsertQueryList(TestDb.Token, db, Lines(), Soforler);
@@ -198,7 +200,7 @@ public class InsertQueryListTests
         Assert.Equal(new long?[] { 21, 22 }, (await db.Listele<StockHareket>(new { IslemTipiId = 3L })).Select(h => h.IslemDetayId));
         Assert.Equal(0, await db.Value<double>("select Bakiye from TblStockBakiye"));
         Assert.Equal(0, await db.Value<long>("select count(*) from TblCustomerHareket"));
-        Assert.Equal(0, await db.Value<double>("select Bakiye from TblCustomerBakiye"));
+        Assert.Equal(0, await db.Value<long>("select count(*) from TblCustomerBakiye where Bakiye <> 0"));
         Assert.Equal(2, await db.Value<long>("select MasterId from TblTransactionMasterSoforBase"));
     }
 

@@ -131,15 +131,14 @@ public static partial class TMDSB_Operations
                     var shouldTouchCustomer = tentity.TipId == 1 ? (!p.IrsaliyelerCariHareketeIslenmesin && !p.KapaliFaturalarCariHareketeIslenmesin) : !p.IrsaliyelerCariHareketeIslenmesin;
                     if (shouldTouchCustomer)
                     {
-                        var existing = await dbcontext.FirstAsync<CustomerHareket>(new
+                        foreach (var existing in await dbcontext.Listele<CustomerHareket>(new
                         {
                             IslemId = tentity.IrsaliyeId, IslemTipiId = 3
-                        }, tokenInfo, false);
-                        if (existing != null)
+                        }, tokenInfo, false))
                         {
-                            // Rebuilds a type 3 master from the stored account entry so the delete
-                            // command and the reversing balances match what was recorded, with the
-                            // stored Bakiye as GenelToplam.
+                            // Rebuilds a type 3 master from each stored account entry (one per brand
+                            // risk when split) so the delete command and the reversing balances match
+                            // what was recorded, with the stored Bakiye as GenelToplam and its RiskId.
                             var tempMaster = new TransactionMasterBase
                             {
                                 IslemTipId = 3,
@@ -152,7 +151,7 @@ public static partial class TMDSB_Operations
                                 Onaylandi = existing.Onaylandi,
                                 GenelToplam = existing.Bakiye,
                                 TipId = tentity.TipId,
-                                RiskId = tentity.RiskId
+                                RiskId = existing.RiskId
                             };
                             var ch = await tempMaster.TransactionMasterToCustomerHareket();
                             // A zero amount or no customer produces neither a delete nor a balance
