@@ -1773,12 +1773,13 @@ end",
                         else
                         {
                             // Without brand splitting, one entry is built from the whole document
-                            // and its document-level RiskId.
+                            // and its document-level RiskId; for TipId 1 the closed-invoice option
+                            // suppresses it, as in the brand path.
                             var entityCustomerHareket = await tentity.TransactionMasterToCustomerHareket<Tentity>();
 
 
 
-                            if (entityCustomerHareket.CariId > 0 && entityCustomerHareket.Bakiye != 0)
+                            if (entityCustomerHareket.CariId > 0 && entityCustomerHareket.Bakiye != 0 && (tentity.TipId != 1 || !fenbenixStockOptions.KapaliFaturalarCariHareketeIslenmesin))
                             {
                                 entityCustomerHareket.SetTokenForInsert(tokenInfo);
 
@@ -2141,12 +2142,12 @@ end",
                     else
                     {
                         // Single-entry posting for non-dispatch operations uses the document's own
-                        // total and RiskId.
+                        // total and RiskId; for TipId 1 the closed-invoice option suppresses it.
                         var entityCustomerHareket = await tentity.TransactionMasterToCustomerHareket<Tentity>();
 
 
 
-                        if (entityCustomerHareket.CariId > 0 && entityCustomerHareket.Bakiye != 0)
+                        if (entityCustomerHareket.CariId > 0 && entityCustomerHareket.Bakiye != 0 && (tentity.TipId != 1 || !fenbenixStockOptions.KapaliFaturalarCariHareketeIslenmesin))
                         {
                             entityCustomerHareket.SetTokenForInsert(tokenInfo);
 

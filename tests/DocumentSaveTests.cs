@@ -89,6 +89,21 @@ public class DocumentSaveTests
     }
 
     [Theory]
+    [InlineData("Kaydet", 1L), InlineData("Begin", 1L), InlineData("Islem", 1L)]
+    [InlineData("Kaydet", 3L), InlineData("Begin", 3L), InlineData("Islem", 3L)]
+    public async Task AClosedInvoicePostsNoAccountWithTheOption(string yol, long islemTipId)
+    {
+        using var db = await Seed(("KapaliFaturalarCariHareketeIslenmesin", true));
+        var (master, lines) = Belge(islemTipId, giris: false);
+        master.TipId = 1;
+        var id = await Save(db, yol, master, lines);
+
+        Assert.Equal(-10d, await Stok(db, 1));
+        Assert.Empty(await db.Listele<CustomerHareket>(new { IslemId = id }));
+        Assert.Equal(0d, await Cari(db));
+    }
+
+    [Theory]
     [InlineData("Kaydet"), InlineData("Begin"), InlineData("Islem")]
     public async Task TheAccountIsSplitByBrandRisk(string yol)
     {
