@@ -264,7 +264,7 @@ end",
                     );
 
             }
-            if (p.SktKullanilsin)
+            if (p.SktKullanilsin && sthar.StockId > 0)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = sthar.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
@@ -368,14 +368,12 @@ end",
             // changed quantity, unit or warehouse.
             var eskiKayit = await dbcontext.FirstAsync<Tentity>(new { Id = tentity.Id });
             var stockHarketi  = await eskiKayit.TransactionMasterDetayToStockHareketForDelete(tentity2);
+            var eskiHareket = stockHarketi;
 
-            // If the stored line produces no movement, nothing is queued at all, including the
-            // new-version half.
-            if (stockHarketi == null)
-                return new List<TSqlExec>();
-
-            stockHarketi.SetTokenForInsert(tokenInfo);
-            var stbak = await stockHarketi.StockHareketToBakiye(tersMi);
+            // If the stored line produces no movement, there is nothing to reverse, and the new
+            // version's movement is inserted below.
+            stockHarketi?.SetTokenForInsert(tokenInfo);
+            var stbak = stockHarketi == null ? new List<ModelToStockBakiye>() : await stockHarketi.StockHareketToBakiye(tersMi);
             foreach (var item in stbak)
             {
                 item.SetTokenForInsert(tokenInfo);
@@ -413,7 +411,7 @@ end",
                     );
 
             }
-            if (p.SktKullanilsin)
+            if (p.SktKullanilsin && stockHarketi?.StockId > 0)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHarketi.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
@@ -495,14 +493,18 @@ end",
                 tersMi = true;
 
             stockHarketi  = await tentity.TransactionMasterDetayToStockHareketForDelete(tentity2);
+            // A new version that moves no stock only removes the stored movement reversed above.
+            if (stockHarketi == null)
+                return eskiHareket == null ? sqlExec : sqlExec.Append(new TSqlExec { Command = DatabaseCommandHelper.TakeDeleteCommand(eskiHareket), Item = eskiHareket }).ToList();
 
             stockHarketi.SetTokenForInsert(tokenInfo);
             // The new movement is written with an update command rather than an insert. This keeps
-            // the existing movement row, whose balance effect was reversed above.
+            // the existing movement row, whose balance effect was reversed above; a line that had
+            // no movement gets one inserted.
             sqlExec.Add(
                     new TSqlExec
                     {
-                        Command = DatabaseCommandHelper.TakeUpdateCommand(stockHarketi),
+                        Command = eskiHareket == null ? DatabaseCommandHelper.TakeInsertCommand(stockHarketi) : DatabaseCommandHelper.TakeUpdateCommand(stockHarketi),
                         Item = stockHarketi
                     }
                 );
@@ -546,7 +548,7 @@ end",
             }
             // The expiry-date lookups are repeated for the new version, because the stock, unit or
             // warehouse may differ from the old line.
-            if (p.SktKullanilsin)
+            if (p.SktKullanilsin && stockHarketi.StockId > 0)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHarketi.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(

@@ -95,6 +95,42 @@ public class StockOperationTests
     }
 
     [Fact]
+    public async Task AnUpdatedLineGainsOrLosesItsMovementWithItsWarehouse()
+    {
+        var (db, master) = await Seed(skt: true);
+        using var _ = db;
+        var detail = new TransactionDetailBase { Id = 9, MasterId = 1, StockId = 1, BirimId = 2, Miktar = 24 };
+        await db.Insert(detail);
+        detail.GirisDepoId = 5;
+        await db.ExecuteAsync(await detail.StockTransactionsUpdate(TestDb.Token, db, master), true);
+        Assert.Equal(9, (await db.Listele<StockHareket>(new { IslemId = 1L })).Single().IslemDetayId);
+        Assert.Equal((24d, 2d), (await Bakiye(db), await SktBakiye(db)));
+
+        await db.ExecuteAsync(new List<TSqlExec> { new() { Command = detail.TakeUpdateCommand(), Item = detail } }, true);
+        detail.GirisDepoId = null;
+        await db.ExecuteAsync(await detail.StockTransactionsUpdate(TestDb.Token, db, master), true);
+        Assert.Equal(0, await db.Value<long>("select count(*) from TblStockHareket"));
+        Assert.Equal((0d, 0d), (await Bakiye(db), await SktBakiye(db)));
+    }
+
+    [Fact]
+    public async Task ALineWithoutAStockIsUpdatedAndDeletedWithExpiryDatesOn()
+    {
+        var (db, master) = await Seed(skt: true);
+        using var _ = db;
+        var detail = new TransactionDetailBase { Id = 9, MasterId = 1, BirimId = 2, Miktar = 3, GirisDepoId = 5 };
+        await db.Insert(detail);
+        var list = await detail.StockTransactionsInsert(TestDb.Token, db, master);
+        detail.Miktar = 4;
+        list.AddRange(await detail.StockTransactionsUpdate(TestDb.Token, db, master));
+        list.AddRange(await detail.StockTransactionsDelete(TestDb.Token, db, master));
+        await db.ExecuteAsync(list.Select(c => { c.Command = c.Command.Replace("@RDetayId", "9"); return c; }).ToList(), true);
+
+        Assert.Equal(0, await db.Value<long>("select count(*) from TblStockHareket"));
+        Assert.Equal(0, await db.Value<long>("select count(*) from TblStockBakiyeSkt"));
+    }
+
+    [Fact]
     public async Task TheDetailDeleteExecDeletesTheLineAndItsMovementInOneBatch()
     {
         var (db, master) = await Seed(skt: true);
