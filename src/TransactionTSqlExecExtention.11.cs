@@ -133,14 +133,13 @@ namespace GalbeLor.Stock.Context
             // customer.
             customerHareket.CustomerMasterId = (long)hareket.StockRisk.Ref;
             // Falls back to the risk reference when the master movement carries no customer.
-            customerHareketMaster.CustomerMasterId = hareket.MasterHareket.CustomerMasterId != null ? (long)hareket.MasterHareket.CustomerMasterId : (long)hareket.StockRisk.Ref;
+            customerHareketMaster.CustomerMasterId = hareket.MasterHareket?.CustomerMasterId != null ? (long)hareket.MasterHareket.CustomerMasterId : (long)hareket.StockRisk.Ref;
 
             // Customer balances are posted only when the mapped customer movement belongs to a
-            // transaction header. When the customer movement's own Create runs, it writes into a
-            // local list that is separate from sqlCommandBase.
+            // transaction header. The customer movement's own Create writes into the same batch.
             if (customerHareket.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = new List<TSqlExec>();
+                List<TSqlExec> commands = sqlCommandBase;
                 await customerHareket.Create(tokenInfo, dbcontext, commands);
                 // DovizYapisiVarmi is read through reflection by name. Renaming that property
                 // breaks this line at run time, not at compile time.
@@ -180,7 +179,7 @@ namespace GalbeLor.Stock.Context
             // This is the same posting as above, but for the master movement's customer.
             if (customerHareketMaster.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = new List<TSqlExec>();
+                List<TSqlExec> commands = sqlCommandBase;
                 await customerHareketMaster.Create(tokenInfo, dbcontext, commands);
                 if ((bool)customerHareketMaster.GetType().GetProperty("DovizYapisiVarmi").GetValue(customerHareketMaster, null))
                 {
@@ -302,8 +301,8 @@ namespace GalbeLor.Stock.Context
                 }
             }
 
-            // Runs every collected command in one batch. The commands from the customer movements'
-            // own Create calls are in separate lists and are not part of this batch.
+            // Runs every collected command in one batch, the customer movements' own commands
+            // included.
             await dbcontext.Execute(sqlCommandBase);
             // Returns the header id assigned during the header step.
             return tentity.TransactionMasterId;
@@ -388,11 +387,11 @@ namespace GalbeLor.Stock.Context
             var customerHareketMaster = (await tentity.TransactionMaster.MasterHareket.ModelToCustomerHareket(tokenInfo, dbcontext.FenbenixCustomerOptions.GetAktif().PozitifFiiliStok, hareket.DovizNoStok));
 
             customerHareket.CustomerMasterId = (long)hareket.StockRisk.Ref;
-            customerHareketMaster.CustomerMasterId = hareket.MasterHareket.CustomerMasterId != null ? (long)hareket.MasterHareket.CustomerMasterId : (long)hareket.StockRisk.Ref;
+            customerHareketMaster.CustomerMasterId = hareket.MasterHareket?.CustomerMasterId != null ? (long)hareket.MasterHareket.CustomerMasterId : (long)hareket.StockRisk.Ref;
 
             if (customerHareket.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = new List<TSqlExec>();
+                List<TSqlExec> commands = sqlCommandBase;
                 await customerHareket.Create(tokenInfo, dbcontext, commands);
                 if ((bool)customerHareket.GetType().GetProperty("DovizYapisiVarmi").GetValue(customerHareket, null))
                 {
@@ -427,7 +426,7 @@ namespace GalbeLor.Stock.Context
 
             if (customerHareketMaster.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = new List<TSqlExec>();
+                List<TSqlExec> commands = sqlCommandBase;
                 await customerHareketMaster.Create(tokenInfo, dbcontext, commands);
                 if ((bool)customerHareketMaster.GetType().GetProperty("DovizYapisiVarmi").GetValue(customerHareketMaster, null))
                 {

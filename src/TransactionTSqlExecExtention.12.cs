@@ -198,8 +198,9 @@ public static partial class TransactionTSqlExecExtention
         #endregion
 
 
-        // The note id is passed through unchanged; nothing in this method generates or reads it
-        // back, and the collected statements are not executed here.
+        // The collected statements run as one batch; the note id is passed through unchanged,
+        // nothing in this method generates or reads it back.
+        await dbcontext.ExecuteAsync(tSqlExecs, true);
         return irsid;
     }
 }

@@ -42,11 +42,11 @@ public static partial class TransactionTSqlExecExtention
         // Extra parameters are merged between the fixed ones, so the order of the fixed parameters
         // against the caller's values matters wherever a name repeats.
         parameters.AddDynamicParams(param);
-        parameters.Add("IsNew",  transactionMaster.ISNew);
+        parameters.Add("IsNew",  isNew);
         parameters.Add("TempID", transactionMaster.TempID);
         // Runs inside the caller's transaction, so committing or rolling back stays with the
-        // caller.
+        // caller; without a command type the name is run as a stored procedure.
         await connection.ExecuteAsync(spName, parameters, transaction,
-            commandTimeout, commandType);
+            commandTimeout, commandType ?? CommandType.StoredProcedure);
     }
 }

@@ -93,6 +93,7 @@ end",
                 // spread over the batches again.
                 if (IptalMi)
                 {
+                    item.Skt = null;
 
 
                     sqlExec.Add(new TSqlExec
@@ -143,9 +144,10 @@ end",
                 foreach (var items in sktList)
                 {
                     // A batch held in a unit with no conversion row gets a factor of 0, so it
-                    // counts as holding nothing and the remaining quantity is not reduced by it.
+                    // counts as holding nothing and is skipped.
                     var donusumControl = donusumList.FirstOrDefault(x => x.BirimId == items.BirimId);
                     var value = donusumControl == null ? 0 : donusumControl.Deger;
+                    if (value == 0) continue;
                     // Converts the batch balance into the line's unit. For example, 3 in a unit
                     // with factor 12 gives 36 to compare against the requested quantity.
                     double sktDonMik = items.Bakiye * value;
@@ -308,8 +310,8 @@ end",
                         }
                         );
                         // Only this branch keeps the loop going; the other two return once the
-                        // request is covered. If every batch is used up with quantity left over,
-                        // no command records the remainder.
+                        // request is covered. What is left when every batch is used up is taken
+                        // from the undated balance after the loop.
                         miktar -= sktDonMik;
 
                     }
@@ -396,6 +398,14 @@ end",
 
                     }
 
+                }
+
+                // The remainder that no batch covers goes to the undated balance, as a
+                // cancellation does.
+                if (miktar > 0)
+                {
+                    item.Bakiye = item.Bakiye < 0 ? miktar * -1 : miktar;
+                    sqlExec.AddRange(await SktIslemleri2(item, tokenInfo, dbcontext, true));
                 }
 
                 return sqlExec;

@@ -103,6 +103,7 @@ namespace GalbeLor.Stock.Context
             // statements; the returned value becomes the id that the stock and customer movement
             // inserts below reference.
             var txtid = await tentity.SaveSqLAsync(sqlExecList);
+            sqlExecList.Clear();
             var vwstkharList = await stokHarList.Select(m => new VwStockHareketInfo { id = m._id, ch2id = txtid, stkartid = m.stockmasterid, depolararasi = m.depolararasi }).ToListAsync();
             var stockMasterTransactionMasterBaseList = await details.Select(m => m.symbol).PrepareTransactionMasterList(dbcontext);
             var rskMrkList = await dbcontext.GetRepository<StockRiskMarka>().GetListByAsync(m => m.ottypeid == tentity.ottypeid);
@@ -162,9 +163,9 @@ namespace GalbeLor.Stock.Context
             var customerharektetoken = await dbcontext.GenerateInformationTokenAsync(custharsqtexec, txtid);
             await dbcontext.InformationTokenCacheValue(customerharektetoken);
 
-            // The same list is saved again, now also holding the earlier balance statements, so
-            // the result minus the first return is what this method reports as the number of
-            // records written.
+            // The list, emptied after the first save, now holds only the movement and customer
+            // statements; the result minus the first return is what this method reports as the
+            // number of records written.
             var trxtotal = await tentity.SaveSqLAsync(sqlExecList) - txtid;
 
             var customerIdList = await cariHarList.Select(m => m.customerid).ToListAsync();

@@ -54,7 +54,7 @@ namespace GalbeLor.Stock.Context
 
         /// <summary>
         /// Builds the header from the master entity. TOBRANCHID is taken from the first detail
-        /// whose KITID is 202.
+        /// whose KITID is 202, or 0 when no detail is a transfer.
         /// </summary>
         public static async Task<long> InsertMasterTSqlExec<Tentity, Tentity2>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext, List<Tentity2> details)
             where Tentity : TransactionMasterBase
@@ -75,7 +75,7 @@ namespace GalbeLor.Stock.Context
                     tentity.ACTIVEYEAR,
                     tentity.BRANCHID,
                     tentity.OPERATIONDATE,
-                    details.FirstOrDefault(r => r.KITID == 202).TOBRANCHID,
+                    TOBRANCHID = details.FirstOrDefault(r => r.KITID == 202)?.TOBRANCHID ?? 0,
                     tentity.INTERNALREFERENCE,
                     USEMIRROR = 0,
                 }, commandType: CommandType.StoredProcedure);
@@ -101,7 +101,7 @@ namespace GalbeLor.Stock.Context
                     tentity.ACTIVEYEAR,
                     tentity.BRANCHID,
                     tentity.OPERATIONDATE,
-                    details.FirstOrDefault(r => r.KITID == 202).TOBRANCHID,
+                    TOBRANCHID = details.FirstOrDefault(r => r.KITID == 202)?.TOBRANCHID ?? 0,
                     irsid,
                     USEMIRROR = 0,
                 }, commandType: CommandType.StoredProcedure);
@@ -111,7 +111,7 @@ namespace GalbeLor.Stock.Context
 
         /// <summary>
         /// Same parameters as the two-type master overload, with TOBRANCHID taken from the first
-        /// detail whose KITID is 202.
+        /// detail whose KITID is 202, or 0 when none is.
         /// </summary>
         public static async Task<long> InsertMasterTSqlExec<Tentity, Tentity2, Tentity3>(this Tentity tentity, TokenInfo tokenInfo, TSqlContext dbcontext, List<Tentity2> details, List<Tentity3> detailssofor)
             where Tentity : TransactionMasterBase
@@ -132,7 +132,7 @@ namespace GalbeLor.Stock.Context
                     tentity.ACTIVEYEAR,
                     tentity.BRANCHID,
                     tentity.OPERATIONDATE,
-                    details.FirstOrDefault(r => r.KITID == 202).TOBRANCHID,
+                    TOBRANCHID = details.FirstOrDefault(r => r.KITID == 202)?.TOBRANCHID ?? 0,
                     tentity.INTERNALREFERENCE,
                     USEMIRROR = 0,
                 }, commandType: CommandType.StoredProcedure);
@@ -158,7 +158,7 @@ namespace GalbeLor.Stock.Context
                     tentity.ACTIVEYEAR,
                     tentity.BRANCHID,
                     tentity.OPERATIONDATE,
-                    details.FirstOrDefault(r => r.KITID == 202).TOBRANCHID,
+                    TOBRANCHID = details.FirstOrDefault(r => r.KITID == 202)?.TOBRANCHID ?? 0,
                     irsid,
                     USEMIRROR = 0,
                 }, commandType: CommandType.StoredProcedure);
