@@ -59,7 +59,7 @@ namespace GalbeLor.Stock.Context
 		                            CASE WHEN ISNULL(A1.Isk1,0) = 0 THEN 
 		                            (
 			                            CASE WHEN ISNULL(A2.Oncelik,0) = 2 and A2.Isk1_Genel = 0 THEN ISNULL(A2.Isk1,0)
-				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk1_Genel = 1) THEN ISNULL(A3.Isk1,0)
+				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk1_Genel = 1) or (ISNULL(A3.Oncelik,0) = 3) THEN ISNULL(A3.Isk1,0)
 				                             ELSE ISNULL(A4.Isk1,0) 
 			                            END
 		                            )
@@ -88,7 +88,7 @@ namespace GalbeLor.Stock.Context
 		                            CASE WHEN ISNULL(A1.Isk2,0) = 0 THEN 
 		                            (
 			                            CASE WHEN ISNULL(A2.Oncelik,0) = 2 and A2.Isk2_Genel = 0 THEN ISNULL(A2.Isk2,0)
-				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk2_Genel = 1) THEN ISNULL(A3.Isk2,0)
+				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk2_Genel = 1) or (ISNULL(A3.Oncelik,0) = 3) THEN ISNULL(A3.Isk2,0)
 				                             ELSE ISNULL(A4.Isk2,0) 
 			                            END
 		                            )
@@ -117,7 +117,7 @@ namespace GalbeLor.Stock.Context
 		                            CASE WHEN ISNULL(A1.Isk3,0) = 0 THEN 
 		                            (
 			                            CASE WHEN ISNULL(A2.Oncelik,0) = 2 and A2.Isk3_Genel = 0 THEN ISNULL(A2.Isk3,0)
-				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk3_Genel = 1) THEN ISNULL(A3.Isk3,0)
+				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk3_Genel = 1) or (ISNULL(A3.Oncelik,0) = 3) THEN ISNULL(A3.Isk3,0)
 				                             ELSE ISNULL(A4.Isk3,0) 
 			                            END
 		                            )
@@ -146,7 +146,7 @@ namespace GalbeLor.Stock.Context
 		                            CASE WHEN ISNULL(A1.Isk4,0) = 0 THEN 
 		                            (
 			                            CASE WHEN ISNULL(A2.Oncelik,0) = 2 and A2.Isk4_Genel = 0 THEN ISNULL(A2.Isk4,0)
-				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk4_Genel = 1) THEN ISNULL(A3.Isk4,0)
+				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk4_Genel = 1) or (ISNULL(A3.Oncelik,0) = 3) THEN ISNULL(A3.Isk4,0)
 				                             ELSE ISNULL(A4.Isk4,0) 
 			                            END
 		                            )
@@ -175,7 +175,7 @@ namespace GalbeLor.Stock.Context
 		                            CASE WHEN ISNULL(A1.Isk5,0) = 0 THEN 
 		                            (
 			                            CASE WHEN ISNULL(A2.Oncelik,0) = 2 and A2.Isk5_Genel = 0 THEN ISNULL(A2.Isk5,0)
-				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk5_Genel = 1) THEN ISNULL(A3.Isk5,0)
+				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk5_Genel = 1) or (ISNULL(A3.Oncelik,0) = 3) THEN ISNULL(A3.Isk5,0)
 				                             ELSE ISNULL(A4.Isk5,0) 
 			                            END
 		                            )
@@ -204,7 +204,7 @@ namespace GalbeLor.Stock.Context
 		                            CASE WHEN ISNULL(A1.Isk6,0) = 0 THEN 
 		                            (
 			                            CASE WHEN ISNULL(A2.Oncelik,0) = 2 and A2.Isk6_Genel = 0 THEN ISNULL(A2.Isk6,0)
-				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk6_Genel = 1) THEN ISNULL(A3.Isk6,0)
+				                             WHEN (ISNULL(A2.Oncelik,0) = 2 and A2.Isk6_Genel = 1) or (ISNULL(A3.Oncelik,0) = 3) THEN ISNULL(A3.Isk6,0)
 				                             ELSE ISNULL(A4.Isk6,0) 
 			                            END
 		                            )
@@ -237,6 +237,7 @@ namespace GalbeLor.Stock.Context
                             LEFT OUTER JOIN TblKampanyaCariFiyat AS B WITH(NOLOCK) ON A.FiyatId = B.FiyatId
                             LEFT OUTER JOIN TblKampanyaFiyatTanim AS C WITH(NOLOCK) ON A.FiyatId = C.Id
                             Where C.Varsayilan = 0 and Bastar <= @date and @date <= BitTar and StockId = @StockId and BirimId = @BirimId and CariId = @CariId and Tip = @Tip and C.SubeId = @SubeId
+							Order By A.BitTar DESC, A.Bastar DESC, A.OlusturmaTarih DESC
                             ) AS A1 ON A4.StockId = A1.StockId LEFT OUTER JOIN
                             (
                             select TOP 1 2 AS Oncelik, 'MarkaOzel' AS OncelikAciklama, B.FiyatId, B.MarkaId, A.Id AS StockId, BirimId, BrFiyat, Isk1, Isk2, Isk3, Isk4, Isk5, Isk6, CariId, B.SubeId, BrFiyat_Genel, Isk1_Genel, Isk2_Genel, Isk3_Genel, Isk4_Genel, Isk5_Genel, Isk6_Genel from TblStockMaster AS A WITH(NOLOCK)
@@ -263,11 +264,10 @@ namespace GalbeLor.Stock.Context
             else
                 sql = sql.Replace("@FilterSube", "and C.SubeId = @SubeId");
 
-            // Without a date, GETDATE() is used, including the time of day, while a given date is
-            // cut to midnight. A campaign ending today still matches at midnight but can miss
-            // through BitTar if BitTar carries no time.
+            // Without a date, today's date from GETDATE() is used, cut to midnight as a given date
+            // is, so a campaign ending today matches either way.
             if (!date.HasValue)
-                sql = sql.Replace("@date", "GETDATE()");
+                sql = sql.Replace("@date", "CONVERT(date, GETDATE())");
 
             // SubeId comes from the token's branch, so prices are always looked up for the
             // caller's branch.

@@ -51,6 +51,9 @@ public class PriceTests
             Assert.Equal((85d, 3d), ((await Fiyat(db)).BrFiyat, (await Fiyat(db)).Isk1));
         using (var db = await Seed(ozel: false, marka: false, genel: true))
             Assert.Equal((90d, 3d), ((await Fiyat(db)).BrFiyat, (await Fiyat(db)).Isk1));
+        // Without a brand campaign the special price's zero discount falls to the general campaign.
+        using (var db = await Seed(ozel: true, marka: false, genel: true))
+            Assert.Equal((70d, 3d), ((await Fiyat(db)).BrFiyat, (await Fiyat(db)).Isk1));
         using (var db = await Seed(ozel: false, marka: false, genel: false))
         {
             Assert.Equal(100d, (await Fiyat(db)).BrFiyat);
@@ -62,7 +65,7 @@ public class PriceTests
     }
 
     [Fact]
-    public async Task WithoutADateTheCurrentTimeIsUsed()
+    public async Task WithoutADateTodayIsUsed()
     {
         using var db = await Seed(ozel: false, marka: false, genel: false);
         await db.ExecuteAsync(new List<TSqlExec> { new() { Command = @"insert into TblKampanyaFiyatTanim (Id, Varsayilan, SubeId) values (40, 1, 3);
@@ -70,6 +73,12 @@ public class PriceTests
         await db.ExecuteAsync(new List<TSqlExec> { new() { Command = "insert into TblKampanyaOzelFiyat (FiyatId, StockId, BirimId, BrFiyat, Bastar, BitTar) values (40, 1, 1, 60, @Bas, @Bit)",
             Item = new { Bas = DateTime.Now.AddDays(-1), Bit = DateTime.Now.AddDays(1) } } }, true);
         Assert.Equal(60d, (await PriceExtention.GetPriceHelper(db, TestDb.Token, 1, 1, Cari, 1)).BrFiyat);
+        // A campaign that ends today at midnight still holds during the day, as with today's date.
+        await db.ExecuteAsync(new List<TSqlExec> { new() { Command = @"insert into TblKampanyaFiyatTanim (Id, Varsayilan, SubeId) values (41, 1, 3);
+            insert into TblKampanyaCariFiyat (FiyatId, CariId, Tip) values (41, 0, 0)" } }, true);
+        await db.ExecuteAsync(new List<TSqlExec> { new() { Command = "insert into TblKampanyaOzelFiyat (FiyatId, StockId, BirimId, BrFiyat, Bastar, BitTar) values (41, 1, 1, 50, @Bas, @Bit)",
+            Item = new { Bas = DateTime.Today.AddDays(-1), Bit = DateTime.Today } } }, true);
+        Assert.Equal(50d, (await PriceExtention.GetPriceHelper(db, TestDb.Token, 1, 1, Cari, 0)).BrFiyat);
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public static class TSqlMapper
         sql = Regex.Replace(sql, @"with\s*\(\s*nolock\s*\)", "", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bisnull\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bconvert\s*\(\s*bit\s*,\s*([^()]*?)\s*\)", "$1", RegexOptions.IgnoreCase);
+        sql = Regex.Replace(sql, @"\bconvert\s*\(\s*date\s*,\s*getdate\s*\(\s*\)\s*\)", "datetime('now','localtime','start of day')", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "datetime('now','localtime')", RegexOptions.IgnoreCase);
         Match top;
         while ((top = Top.Match(sql)).Success)
