@@ -139,8 +139,7 @@ namespace GalbeLor.Stock.Context
             // transaction header. The customer movement's own Create writes into the same batch.
             if (customerHareket.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = sqlCommandBase;
-                await customerHareket.Create(tokenInfo, dbcontext, commands);
+                await customerHareket.Create(tokenInfo, dbcontext, sqlCommandBase);
                 // DovizYapisiVarmi is read through reflection by name. Renaming that property
                 // breaks this line at run time, not at compile time.
                 if ((bool)customerHareket.GetType().GetProperty("DovizYapisiVarmi").GetValue(customerHareket, null))
@@ -179,8 +178,7 @@ namespace GalbeLor.Stock.Context
             // This is the same posting as above, but for the master movement's customer.
             if (customerHareketMaster.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = sqlCommandBase;
-                await customerHareketMaster.Create(tokenInfo, dbcontext, commands);
+                await customerHareketMaster.Create(tokenInfo, dbcontext, sqlCommandBase);
                 if ((bool)customerHareketMaster.GetType().GetProperty("DovizYapisiVarmi").GetValue(customerHareketMaster, null))
                 {
                     var bakiyelerDovizli = (await customerHareketMaster.ModelToCustomerBakiyeDoviz(tokenInfo, dbcontext.FenbenixCustomerOptions.GetAktif().PozitifFiiliStok));
@@ -391,8 +389,7 @@ namespace GalbeLor.Stock.Context
 
             if (customerHareket.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = sqlCommandBase;
-                await customerHareket.Create(tokenInfo, dbcontext, commands);
+                await customerHareket.Create(tokenInfo, dbcontext, sqlCommandBase);
                 if ((bool)customerHareket.GetType().GetProperty("DovizYapisiVarmi").GetValue(customerHareket, null))
                 {
                     var bakiyelerDovizli = (await customerHareket.ModelToCustomerBakiyeDoviz(tokenInfo, dbcontext.FenbenixCustomerOptions.GetAktif().PozitifFiiliStok));
@@ -426,8 +423,7 @@ namespace GalbeLor.Stock.Context
 
             if (customerHareketMaster.TransactionMasterId != null)
             {
-                List<TSqlExec> commands = sqlCommandBase;
-                await customerHareketMaster.Create(tokenInfo, dbcontext, commands);
+                await customerHareketMaster.Create(tokenInfo, dbcontext, sqlCommandBase);
                 if ((bool)customerHareketMaster.GetType().GetProperty("DovizYapisiVarmi").GetValue(customerHareketMaster, null))
                 {
                     var bakiyelerDovizli = (await customerHareketMaster.ModelToCustomerBakiyeDoviz(tokenInfo, dbcontext.FenbenixCustomerOptions.GetAktif().PozitifFiiliStok));
