@@ -1,6 +1,0 @@
-namespace GalbeLor.Stock.Context
-{
-    public static partial class TransactionTSqlExecExtention
-    {
-    }
-}
