@@ -37,7 +37,7 @@ namespace GalbeLor.Stock.Context
         {
             // Order in this list is execution order. The header insert has to stay first, because
             // later commands read the id it returns.
-            List<TSqlExec> configs = new List<TSqlExec>();
+            List<TSqlExec> commands = new List<TSqlExec>();
 
             // The token fills the tenant and audit columns (IsletmeId, FirmaId, SubeId and the
             // like) that the balance upserts below key on.
@@ -46,7 +46,7 @@ namespace GalbeLor.Stock.Context
             // The header insert publishes its new id as the output parameter RMasterId. Every
             // child command below swaps its own master-id placeholder for @RMasterId, so it links
             // to the header row created in the same batch.
-            configs.Add(new TSqlExec()
+            commands.Add(new TSqlExec()
             {
                 Command = tentity.TakeInsertCommand(),
                 Item = tentity,
@@ -66,7 +66,7 @@ namespace GalbeLor.Stock.Context
 
                     // Each driver insert uses @MasterId by default. The name is rewritten to
                     // @RMasterId so the row gets the header id generated in this batch.
-                    configs.Add(new TSqlExec()
+                    commands.Add(new TSqlExec()
                     {
                         Command = item.TakeInsertCommand().Replace("@MasterId", "@RMasterId"),
                         Item = item,
@@ -113,7 +113,7 @@ namespace GalbeLor.Stock.Context
                     // The delete is queued before the balance corrections. The balances are
                     // adjusted from the rows already read into memory, not from the table, so this
                     // order does not change the amounts.
-                    configs.Add(new TSqlExec()
+                    commands.Add(new TSqlExec()
                     {
                         Command = model.TakeDeleteCommand(),
                         Item = model
@@ -132,7 +132,7 @@ namespace GalbeLor.Stock.Context
                         // tenant key, @Bakiye is added to it as a delta. Otherwise a row is
                         // inserted with @Bakiye as the opening amount. Example: with a stored 50
                         // and a delta of -20 the row becomes 30. With no row, a new row holds -20.
-                        configs.Add(new TSqlExec()
+                        commands.Add(new TSqlExec()
                         {
                             Command = @"if exists (select Id from TblStockBakiye 
 			where 
@@ -177,9 +177,9 @@ end",
                             // This is the conversion from the movement's unit to the stock's
                             // default unit. It is passed on as found, including when no conversion
                             // row exists.
-                            var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                            var birimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
                             // true marks this as a reversal, as in the plain stock balances above.
-                            List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, dnm, true);
+                            List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, birimDonusum, true);
                             foreach (var bakiye in sktBakiyes)
                             {
                                 bakiye.SetTokenForInsert(tokenInfo);
@@ -187,7 +187,7 @@ end",
                                 // with "=". A row without an expiry date has to be found with "is
                                 // null". Only the two fixed fragments are put into the text, and
                                 // the date itself stays a parameter.
-                                configs.Add(new TSqlExec()
+                                commands.Add(new TSqlExec()
                                 {
                                     Command = @$"if exists (select Id from TblStockBakiyeSkt 
 			where 
@@ -245,7 +245,7 @@ end",
                                 // amount equals what was posted. TipId comes from the current
                                 // document; RiskId is the movement's own and picks the balance
                                 // bucket.
-                                var tent = new TransactionMasterBase
+                                var irsaliyeMaster = new TransactionMasterBase
                                 {
                                     Id = tentity.IrsaliyeId.Value,
                                     IslemTipId = 3,
@@ -259,7 +259,7 @@ end",
                                     TipId = tentity.TipId,
                                     RiskId = irshr.RiskId
                                 };
-                                ModelToCustomerHareket cari = await tent
+                                ModelToCustomerHareket cari = await irsaliyeMaster
                                     .TransactionMasterToCustomerHareket();
                                 // A note without a customer or with a zero amount left no balance
                                 // behind, so there is nothing to delete or back out.
@@ -268,22 +268,22 @@ end",
                                     cari.SetTokenForInsert(tokenInfo);
                                     // This deletes the note's customer movement, keyed by the note
                                     // id and IslemTipId 3.
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
                                         Command = cari.TakeDeleteCommand(),
                                         Item = cari
                                     });
 
                                     // true marks reversal, as in the stock branch.
-                                    var carben = await cari.CustomerHareketToBakiye(true);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
                                         // This is a customer balance upsert keyed by customer,
                                         // tenant and RiskId. RiskId is part of the key, so amounts
                                         // under different risks stay in separate rows. @Bakiye is
                                         // added as a delta.
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -330,7 +330,7 @@ end",
                                 // The rebuilt note copies amount, dates and customer from the
                                 // stored movement, so the delete and the balance delta match what
                                 // was posted.
-                                var tent = new TransactionMasterBase
+                                var irsaliyeMaster = new TransactionMasterBase
                                 {
                                     Id = tentity.IrsaliyeId.Value,
                                     IslemTipId = 3,
@@ -344,14 +344,14 @@ end",
                                     TipId = tentity.TipId,
                                     RiskId = irshr.RiskId
                                 };
-                                ModelToCustomerHareket cari = await tent
+                                ModelToCustomerHareket cari = await irsaliyeMaster
                                     .TransactionMasterToCustomerHareket();
                                 // The reversal is skipped when there is no customer or the amount
                                 // is zero.
                                 if (cari.CariId > 0 && cari.Bakiye != 0)
                                 {
                                     cari.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
                                         Command = cari.TakeDeleteCommand(),
                                         Item = cari
@@ -359,11 +359,11 @@ end",
 
                                     // This backs the note's amount out of the customer balance.
                                     // true is the reversal flag.
-                                    var carben = await cari.CustomerHareketToBakiye(true);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -413,7 +413,7 @@ end",
                                 // This is the same rebuild as the invoice path. Amount and dates
                                 // come from the stored movement, RiskId too, and TipId comes from
                                 // this document.
-                                var tent = new TransactionMasterBase
+                                var irsaliyeMaster = new TransactionMasterBase
                                 {
                                     Id = tentity.IrsaliyeId.Value,
                                     IslemTipId = 3,
@@ -427,25 +427,25 @@ end",
                                     TipId = tentity.TipId,
                                     RiskId = irshr.RiskId
                                 };
-                                ModelToCustomerHareket cari = await tent
+                                ModelToCustomerHareket cari = await irsaliyeMaster
                                     .TransactionMasterToCustomerHareket();
                                 // The reversal is skipped when there is no customer or the amount
                                 // is zero.
                                 if (cari.CariId > 0 && cari.Bakiye != 0)
                                 {
                                     cari.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
                                         Command = cari.TakeDeleteCommand(),
                                         Item = cari
                                     });
 
                                     // This backs the note's amount out of the customer balance.
-                                    var carben = await cari.CustomerHareketToBakiye(true);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -487,7 +487,7 @@ end",
                         {
                             // This rebuilds the note from its stored movement for the delete and
                             // the balance delta.
-                            var tent = new TransactionMasterBase
+                            var irsaliyeMaster = new TransactionMasterBase
                             {
                                 Id = tentity.IrsaliyeId.Value,
                                 IslemTipId = 3,
@@ -501,25 +501,25 @@ end",
                                 TipId = tentity.TipId,
                                 RiskId = irshr.RiskId
                             };
-                            ModelToCustomerHareket cari = await tent
+                            ModelToCustomerHareket cari = await irsaliyeMaster
                                 .TransactionMasterToCustomerHareket();
                             // The reversal is skipped when there is no customer or the amount is
                             // zero.
                             if (cari.CariId > 0 && cari.Bakiye != 0)
                             {
                                 cari.SetTokenForInsert(tokenInfo);
-                                configs.Add(new TSqlExec
+                                commands.Add(new TSqlExec
                                 {
                                     Command = cari.TakeDeleteCommand(),
                                     Item = cari
                                 });
 
                                 // This backs the note's amount out of the customer balance.
-                                var carben = await cari.CustomerHareketToBakiye(true);
-                                foreach (var item in carben)
+                                var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                foreach (var item in customerBakiyes)
                                 {
                                     item.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec()
+                                    commands.Add(new TSqlExec()
                                     {
                                         Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -578,7 +578,7 @@ end",
                         .TransactionMasterToStockHareket();
                     // The tenant columns from the token limit the delete to the current tenant.
                     model.SetTokenForInsert(tokenInfo);
-                    configs.Add(new TSqlExec()
+                    commands.Add(new TSqlExec()
                     {
                         Command = model.TakeDeleteCommand(),
                         Item = model
@@ -595,7 +595,7 @@ end",
                         bakiye.SetTokenForInsert(tokenInfo);
                         // Stock balance upsert. @Bakiye is added as a delta, or it becomes the
                         // opening amount of a new row.
-                        configs.Add(new TSqlExec()
+                        commands.Add(new TSqlExec()
                         {
                             Command = @"if exists (select Id from TblStockBakiye 
 			where 
@@ -635,16 +635,16 @@ end",
                             // The stock card and its default unit are required, or Value throws.
                             // This costs two reads per movement.
                             var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                            var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                            var birimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
                             // true marks reversal, and the quantity is converted to the default
                             // unit with the conversion row found above.
-                            List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, dnm, true);
+                            List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, birimDonusum, true);
                             foreach (var bakiye in sktBakiyes)
                             {
                                 bakiye.SetTokenForInsert(tokenInfo);
                                 // Rows without an expiry date need "is null". The fragment is
                                 // fixed text, and the date stays a parameter.
-                                configs.Add(new TSqlExec()
+                                commands.Add(new TSqlExec()
                                 {
                                     Command = @$"if exists (select Id from TblStockBakiyeSkt 
 			where 
@@ -696,7 +696,7 @@ end",
                             {
                                 // This rebuilds the note with IslemTipId 4, so the delete targets
                                 // the sales note's customer movement.
-                                var tent = new TransactionMasterBase
+                                var irsaliyeMaster = new TransactionMasterBase
                                 {
                                     Id = tentity.IrsaliyeId.Value,
                                     IslemTipId = 4,
@@ -710,27 +710,27 @@ end",
                                     TipId = tentity.TipId,
                                     RiskId = irshr.RiskId
                                 };
-                                ModelToCustomerHareket cari = await tent
+                                ModelToCustomerHareket cari = await irsaliyeMaster
                                     .TransactionMasterToCustomerHareket();
                                 // The reversal is skipped when there is no customer or the amount
                                 // is zero.
                                 if (cari.CariId > 0 && cari.Bakiye != 0)
                                 {
                                     cari.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
                                         Command = cari.TakeDeleteCommand(),
                                         Item = cari
                                     });
 
                                     // This backs the note's amount out of the customer balance.
-                                    var carben = await cari.CustomerHareketToBakiye(true);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
                                         // Customer balance upsert keyed by customer, tenant and
                                         // RiskId. @Bakiye is a delta.
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -776,7 +776,7 @@ end",
                             {
                                 // Amount and dates come from the stored movement, so the reversal
                                 // cancels exactly what was posted.
-                                var tent = new TransactionMasterBase
+                                var irsaliyeMaster = new TransactionMasterBase
                                 {
                                     Id = tentity.IrsaliyeId.Value,
                                     IslemTipId = 4,
@@ -790,25 +790,25 @@ end",
                                     TipId = tentity.TipId,
                                     RiskId = irshr.RiskId
                                 };
-                                ModelToCustomerHareket cari = await tent
+                                ModelToCustomerHareket cari = await irsaliyeMaster
                                     .TransactionMasterToCustomerHareket();
                                 // The reversal is skipped when there is no customer or the amount
                                 // is zero.
                                 if (cari.CariId > 0 && cari.Bakiye != 0)
                                 {
                                     cari.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
                                         Command = cari.TakeDeleteCommand(),
                                         Item = cari
                                     });
 
                                     // This backs the note's amount out of the customer balance.
-                                    var carben = await cari.CustomerHareketToBakiye(true);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -856,7 +856,7 @@ end",
                             foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
                             {
                                 // This rebuilds the note from its stored customer movement.
-                                var tent = new TransactionMasterBase
+                                var irsaliyeMaster = new TransactionMasterBase
                                 {
                                     Id = tentity.IrsaliyeId.Value,
                                     IslemTipId = 4,
@@ -870,25 +870,25 @@ end",
                                     TipId = tentity.TipId,
                                     RiskId = irshr.RiskId
                                 };
-                                ModelToCustomerHareket cari = await tent
+                                ModelToCustomerHareket cari = await irsaliyeMaster
                                     .TransactionMasterToCustomerHareket();
                                 // The reversal is skipped when there is no customer or the amount
                                 // is zero.
                                 if (cari.CariId > 0 && cari.Bakiye != 0)
                                 {
                                     cari.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
                                         Command = cari.TakeDeleteCommand(),
                                         Item = cari
                                     });
 
                                     // This backs the note's amount out of the customer balance.
-                                    var carben = await cari.CustomerHareketToBakiye(true);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -929,7 +929,7 @@ end",
                         foreach (var irshr in await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.IrsaliyeId, IslemTipiId = 4 }, tokenInfo))
                         {
                             // This rebuilds the note from its stored customer movement.
-                            var tent = new TransactionMasterBase
+                            var irsaliyeMaster = new TransactionMasterBase
                             {
                                 Id = tentity.IrsaliyeId.Value,
                                 IslemTipId = 4,
@@ -943,25 +943,25 @@ end",
                                 TipId = tentity.TipId,
                                 RiskId = irshr.RiskId
                             };
-                            ModelToCustomerHareket cari = await tent
+                            ModelToCustomerHareket cari = await irsaliyeMaster
                                 .TransactionMasterToCustomerHareket();
                             // The reversal is skipped when there is no customer or the amount is
                             // zero.
                             if (cari.CariId > 0 && cari.Bakiye != 0)
                             {
                                 cari.SetTokenForInsert(tokenInfo);
-                                configs.Add(new TSqlExec
+                                commands.Add(new TSqlExec
                                 {
                                     Command = cari.TakeDeleteCommand(),
                                     Item = cari
                                 });
 
                                 // This backs the note's amount out of the customer balance.
-                                var carben = await cari.CustomerHareketToBakiye(true);
-                                foreach (var item in carben)
+                                var customerBakiyes = await cari.CustomerHareketToBakiye(true);
+                                foreach (var item in customerBakiyes)
                                 {
                                     item.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec()
+                                    commands.Add(new TSqlExec()
                                     {
                                         Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1010,7 +1010,7 @@ end",
                     item.SetTokenForInsert(tokenInfo);
                     // The detail insert links to the header through @RMasterId and publishes its
                     // own new id as RDetayId{n}. Example: the third detail publishes RDetayId2.
-                    configs.Add(new TSqlExec()
+                    commands.Add(new TSqlExec()
                     {
                         Command = item.TakeInsertCommand().Replace("@MasterId", "@RMasterId"),
                         Item = item,
@@ -1022,21 +1022,21 @@ end",
 
 
                     //stok hareketleri için başlık
-                    StockHareket shr = await item.TransactionMasterDetayToStockHareket(tentity);
+                    StockHareket stockHareket = await item.TransactionMasterDetayToStockHareket(tentity);
                     // The movement takes its operation type from the header, so purchase and sales
                     // lines are told apart in the movement table.
-                    shr.IslemTipiId = tentity.IslemTipId;
-                    shr.SetTokenForInsert(tokenInfo);
+                    stockHareket.IslemTipiId = tentity.IslemTipId;
+                    stockHareket.SetTokenForInsert(tokenInfo);
                     // The movement points at both the detail row (@RDetayId{n}) and the header
                     // (@RMasterId) created earlier in this batch. It has to come after its detail
                     // insert in the list.
-                    configs.Add(new TSqlExec()
+                    commands.Add(new TSqlExec()
                     {
-                        Command = shr.TakeInsertCommand().Replace("@IslemDetayId", $"@RDetayId{detayindex}").Replace("@IslemId", "@RMasterId"),
-                        Item = shr
+                        Command = stockHareket.TakeInsertCommand().Replace("@IslemDetayId", $"@RDetayId{detayindex}").Replace("@IslemId", "@RMasterId"),
+                        Item = stockHareket
                     });
 
-                    harekets.Add(shr);
+                    harekets.Add(stockHareket);
 
                     // The index is raised only after the detail and its movement are both queued,
                     // so the pair shares one name.
@@ -1056,7 +1056,7 @@ end",
                 {
                     bakiye.SetTokenForInsert(tokenInfo);
                     // Stock balance upsert. Example: a stored 30 with a delta of 12 becomes 42.
-                    configs.Add(new TSqlExec()
+                    commands.Add(new TSqlExec()
                     {
                         Command = @"if exists (select Id from TblStockBakiye 
 			where 
@@ -1096,17 +1096,17 @@ end",
                         // The stock card must exist with a default unit, or Value throws. This
                         // costs two reads per line.
                         var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                        var dnm = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                        var birimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = item.StockId, BirimId = item.BirimId, ToBirimId = stock.VarsayilanBirimId });
                         // false marks new movements. The quantity is converted to the default unit
                         // with the conversion row found above.
-                        List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, dnm, false);
+                        List<ModelToStockBakiyeSkt> sktBakiyes = await StockHareketExtentions.StockHareketToBakiyeSktDonusum(item, stock.VarsayilanBirimId.Value, birimDonusum, false);
                         foreach (var bakiye in sktBakiyes)
                         {
                             bakiye.SetTokenForInsert(tokenInfo);
                             // Rows without an expiry date need "is null", because "=" never
                             // matches NULL in SQL. ROUND to 4 places keeps converted quantities at
                             // the stored scale.
-                            configs.Add(new TSqlExec()
+                            commands.Add(new TSqlExec()
                             {
                                 Command = @$"if exists (select Id from TblStockBakiyeSkt 
 			where 
@@ -1166,27 +1166,27 @@ end",
                                 if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                                 {
                                     //envanter hareketlerini grupla
-                                    List<VwStockHareketInfo> shr1 = new List<VwStockHareketInfo>();
+                                    List<VwStockHareketInfo> brandLines = new List<VwStockHareketInfo>();
                                     // One stock card read per line to find its brand. The card
                                     // must exist, or MarkaId throws.
                                     foreach (var item in harekets)
                                     {
-                                        VwStockHareketInfo raw = new VwStockHareketInfo();
-                                        var stockMaster1 = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                                        raw.MarkaId = stockMaster1.MarkaId;
-                                        raw.Tutar = item.Tutar;
-                                        shr1.Add(raw);
+                                        VwStockHareketInfo brandLine = new VwStockHareketInfo();
+                                        var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
+                                        brandLine.MarkaId = stockMaster.MarkaId;
+                                        brandLine.Tutar = item.Tutar;
+                                        brandLines.Add(brandLine);
                                     }
 
                                     // Line amounts are summed per brand. Example: brand 5 with
                                     // lines of 100 and 40, and brand 7 with one line of 60, give
                                     // two groups of 140 and 60. A null brand forms its own group.
                                     var gruplar =
-                                    shr1.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
+                                    brandLines.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
                                    .ToList();
 
                                     //bu bilgiyi cari hareketleri oluşturmak icin kullan
-                                    List<TransactionMasterBase> tms = new List<TransactionMasterBase>();
+                                    List<TransactionMasterBase> brandMasters = new List<TransactionMasterBase>();
                                     // One header copy per brand. Each copy keeps the document's
                                     // id, customer and dates, and holds only that brand's total in
                                     // GenelToplam.
@@ -1197,7 +1197,7 @@ end",
                                         // written.
                                         TransactionDetailBase det = new TransactionDetailBase();
 
-                                        TransactionMasterBase tent1 = new TransactionMasterBase
+                                        TransactionMasterBase brandMaster = new TransactionMasterBase
                                         {
                                             IslemTipId = tentity.IslemTipId,
                                             TipId = tentity.TipId,
@@ -1216,45 +1216,45 @@ end",
                                         };
 
                                         // A brand without a risk mapping posts under RiskId 0.
-                                        var rmrk = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
-                                        if (rmrk != null)
-                                            det.RiskId = rmrk.RiskId;
+                                        var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+                                        if (riskMarka != null)
+                                            det.RiskId = riskMarka.RiskId;
                                         else
                                             det.RiskId = 0;
 
-                                        tent1.transactionDetailBases.Add(det);
-                                        tms.Add(tent1);
+                                        brandMaster.transactionDetailBases.Add(det);
+                                        brandMasters.Add(brandMaster);
                                     }
 
-                                    foreach (var item in tms)
+                                    foreach (var item in brandMasters)
                                     {
                                         // The single detail of each copy holds the risk to post
                                         // under. First never fails, because each copy gets exactly
                                         // one detail.
-                                        var cri = await item
+                                        var customerHareket = await item
                                         .TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
                                         //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                                         //cari hareketlerin olusması 
-                                        if (cri.CariId > 0 && cri.Bakiye != 0)
+                                        if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                                         {
-                                            cri.SetTokenForInsert(tokenInfo);
+                                            customerHareket.SetTokenForInsert(tokenInfo);
                                             // The customer movement links to this document's
                                             // header through @RMasterId from the same batch.
-                                            configs.Add(new TSqlExec
+                                            commands.Add(new TSqlExec
                                             {
-                                                Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                                Item = cri
+                                                Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                                Item = customerHareket
                                             });
                                             // false marks a new posting, so the amount is added to
                                             // the balance.
-                                            var carben = await cri.CustomerHareketToBakiye(false);
-                                            foreach (var itm in carben)
+                                            var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                            foreach (var itm in customerBakiyes)
                                             {
                                                 itm.SetTokenForInsert(tokenInfo);
                                                 // The customer balance upsert is keyed by RiskId, so
                                                 // each brand's risk builds up in its own row.
-                                                configs.Add(new TSqlExec()
+                                                commands.Add(new TSqlExec()
                                                 {
                                                     Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1292,25 +1292,25 @@ end",
                                 {
                                     // Without brand split, there is one customer movement for the
                                     // whole document.
-                                    var cri = await tentity
+                                    var customerHareket = await tentity
                                         .TransactionMasterToCustomerHareket();
                                     //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                                     //cari hareketlerin olusması 
-                                    if (cri.CariId > 0 && cri.Bakiye != 0)
+                                    if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                                     {
-                                        cri.SetTokenForInsert(tokenInfo);
+                                        customerHareket.SetTokenForInsert(tokenInfo);
                                         // Linked to the new header through @RMasterId.
-                                        configs.Add(new TSqlExec
+                                        commands.Add(new TSqlExec
                                         {
-                                            Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                            Item = cri
+                                            Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                            Item = customerHareket
                                         });
                                         // false adds the document total to the customer balance.
-                                        var carben = await cri.CustomerHareketToBakiye(false);
-                                        foreach (var item in carben)
+                                        var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                        foreach (var item in customerBakiyes)
                                         {
                                             item.SetTokenForInsert(tokenInfo);
-                                            configs.Add(new TSqlExec()
+                                            commands.Add(new TSqlExec()
                                             {
                                                 Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1354,31 +1354,31 @@ end",
                             if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                             {
                                 //envanter hareketlerini grupla
-                                List<VwStockHareketInfo> shr = new List<VwStockHareketInfo>();
+                                List<VwStockHareketInfo> brandLines = new List<VwStockHareketInfo>();
                                 // One stock card read per line to find its brand.
                                 foreach (var item in harekets)
                                 {
-                                    VwStockHareketInfo raw = new VwStockHareketInfo();
+                                    VwStockHareketInfo brandLine = new VwStockHareketInfo();
                                     var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                                    raw.MarkaId = stockMaster.MarkaId;
-                                    raw.Tutar = item.Tutar;
-                                    shr.Add(raw);
+                                    brandLine.MarkaId = stockMaster.MarkaId;
+                                    brandLine.Tutar = item.Tutar;
+                                    brandLines.Add(brandLine);
                                 }
 
                                 // Line amounts are summed per brand. Example: 100 + 40 under brand
                                 // 5 gives one movement of 140.
                                 var gruplar =
-                                shr.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
+                                brandLines.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
                                .ToList();
 
                                 //bu bilgiyi cari hareketleri oluşturmak icin kullan
-                                List<TransactionMasterBase> tms = new List<TransactionMasterBase>();
+                                List<TransactionMasterBase> brandMasters = new List<TransactionMasterBase>();
                                 // One header copy per brand, holding only that brand's total.
                                 foreach (var item in gruplar)
                                 {
                                     TransactionDetailBase det = new TransactionDetailBase();
 
-                                    TransactionMasterBase tent = new TransactionMasterBase
+                                    TransactionMasterBase brandMaster = new TransactionMasterBase
                                     {
                                         IslemTipId = tentity.IslemTipId,
                                         TipId = tentity.TipId,
@@ -1397,40 +1397,40 @@ end",
                                     };
 
                                     // A brand without a risk mapping posts under RiskId 0.
-                                    var rmrk = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
-                                    if (rmrk != null)
-                                        det.RiskId = rmrk.RiskId;
+                                    var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+                                    if (riskMarka != null)
+                                        det.RiskId = riskMarka.RiskId;
                                     else
                                         det.RiskId = 0;
 
-                                    tent.transactionDetailBases.Add(det);
-                                    tms.Add(tent);
+                                    brandMaster.transactionDetailBases.Add(det);
+                                    brandMasters.Add(brandMaster);
                                 }
 
-                                foreach (var item in tms)
+                                foreach (var item in brandMasters)
                                 {
                                     // Each copy has exactly one detail, and it holds the risk to
                                     // post under.
-                                    var cri = await item
+                                    var customerHareket = await item
                                     .TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
                                     //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                                     //cari hareketlerin olusması 
-                                    if (cri.CariId > 0 && cri.Bakiye != 0)
+                                    if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                                     {
-                                        cri.SetTokenForInsert(tokenInfo);
+                                        customerHareket.SetTokenForInsert(tokenInfo);
                                         // Linked to the new header through @RMasterId.
-                                        configs.Add(new TSqlExec
+                                        commands.Add(new TSqlExec
                                         {
-                                            Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                            Item = cri
+                                            Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                            Item = customerHareket
                                         });
                                         // false adds the brand total to the balance.
-                                        var carben = await cri.CustomerHareketToBakiye(false);
-                                        foreach (var itm in carben)
+                                        var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                        foreach (var itm in customerBakiyes)
                                         {
                                             itm.SetTokenForInsert(tokenInfo);
-                                            configs.Add(new TSqlExec()
+                                            commands.Add(new TSqlExec()
                                             {
                                                 Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1467,25 +1467,25 @@ end",
                             else
                             {
                                 // One customer movement for the whole document.
-                                var cri = await tentity
+                                var customerHareket = await tentity
                                     .TransactionMasterToCustomerHareket();
                                 //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                                 //cari hareketlerin olusması 
-                                if (cri.CariId > 0 && cri.Bakiye != 0)
+                                if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                                 {
-                                    cri.SetTokenForInsert(tokenInfo);
+                                    customerHareket.SetTokenForInsert(tokenInfo);
                                     // Linked to the new header through @RMasterId.
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
-                                        Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                        Item = cri
+                                        Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                        Item = customerHareket
                                     });
                                     // false adds the total to the customer balance.
-                                    var carben = await cri.CustomerHareketToBakiye(false);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1537,31 +1537,31 @@ end",
                             if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                             {
                                 //envanter hareketlerini grupla
-                                List<VwStockHareketInfo> shr = new List<VwStockHareketInfo>();
+                                List<VwStockHareketInfo> brandLines = new List<VwStockHareketInfo>();
                                 // One stock card read per line to find its brand.
                                 foreach (var item in harekets)
                                 {
-                                    VwStockHareketInfo raw = new VwStockHareketInfo();
+                                    VwStockHareketInfo brandLine = new VwStockHareketInfo();
                                     var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                                    raw.MarkaId = stockMaster.MarkaId;
-                                    raw.Tutar = item.Tutar;
-                                    shr.Add(raw);
+                                    brandLine.MarkaId = stockMaster.MarkaId;
+                                    brandLine.Tutar = item.Tutar;
+                                    brandLines.Add(brandLine);
                                 }
 
                                 // Line amounts are summed per brand. Example: brands 5 and 7 with
                                 // totals 140 and 60 give two movements.
                                 var gruplar =
-                                shr.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
+                                brandLines.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
                                .ToList();
 
                                 //bu bilgiyi cari hareketleri oluşturmak icin kullan
-                                List<TransactionMasterBase> tms = new List<TransactionMasterBase>();
+                                List<TransactionMasterBase> brandMasters = new List<TransactionMasterBase>();
                                 // One header copy per brand, holding that brand's total.
                                 foreach (var item in gruplar)
                                 {
                                     TransactionDetailBase det = new TransactionDetailBase();
 
-                                    TransactionMasterBase tent = new TransactionMasterBase
+                                    TransactionMasterBase brandMaster = new TransactionMasterBase
                                     {
                                         IslemTipId = tentity.IslemTipId,
                                         TipId = tentity.TipId,
@@ -1580,41 +1580,41 @@ end",
                                     };
 
                                     // A brand without a risk mapping posts under RiskId 0.
-                                    var rmrk = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
-                                    if (rmrk != null)
-                                        det.RiskId = rmrk.RiskId;
+                                    var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+                                    if (riskMarka != null)
+                                        det.RiskId = riskMarka.RiskId;
                                     else
                                         det.RiskId = 0;
 
-                                    tent.transactionDetailBases.Add(det);
-                                    tms.Add(tent);
+                                    brandMaster.transactionDetailBases.Add(det);
+                                    brandMasters.Add(brandMaster);
                                 }
 
                                 // Each copy's single detail gives the risk for its movement.
-                                foreach (var item in tms)
+                                foreach (var item in brandMasters)
                                 {
                                     //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                                     //cari hareketlerin olusması 
-                                    var cri = await item
+                                    var customerHareket = await item
                                     .TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
 
                                     // A group with no customer or a zero total writes nothing.
-                                    if (cri.CariId > 0 && cri.Bakiye != 0)
+                                    if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                                     {
-                                        cri.SetTokenForInsert(tokenInfo);
+                                        customerHareket.SetTokenForInsert(tokenInfo);
                                         // Linked to the new header through @RMasterId.
-                                        configs.Add(new TSqlExec
+                                        commands.Add(new TSqlExec
                                         {
-                                            Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                            Item = cri
+                                            Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                            Item = customerHareket
                                         });
                                         // false adds the brand total to the balance.
-                                        var carben = await cri.CustomerHareketToBakiye(false);
-                                        foreach (var itm in carben)
+                                        var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                        foreach (var itm in customerBakiyes)
                                         {
                                             itm.SetTokenForInsert(tokenInfo);
-                                            configs.Add(new TSqlExec()
+                                            commands.Add(new TSqlExec()
                                             {
                                                 Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1652,25 +1652,25 @@ end",
                             {
                                 //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                                 //cari hareketlerin olusması 
-                                var cri = await tentity
+                                var customerHareket = await tentity
                                     .TransactionMasterToCustomerHareket();
                                 // The movement is skipped when there is no customer or the total
                                 // is zero.
-                                if (cri.CariId > 0 && cri.Bakiye != 0)
+                                if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                                 {
-                                    cri.SetTokenForInsert(tokenInfo);
+                                    customerHareket.SetTokenForInsert(tokenInfo);
                                     // Linked to the new header through @RMasterId.
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
-                                        Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                        Item = cri
+                                        Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                        Item = customerHareket
                                     });
                                     // false adds the document total to the customer balance.
-                                    var carben = await cri.CustomerHareketToBakiye(false);
-                                    foreach (var item in carben)
+                                    var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                    foreach (var item in customerBakiyes)
                                     {
                                         item.SetTokenForInsert(tokenInfo);
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1713,30 +1713,30 @@ end",
                         if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                         {
                             //envanter hareketlerini grupla
-                            List<VwStockHareketInfo> shr = new List<VwStockHareketInfo>();
+                            List<VwStockHareketInfo> brandLines = new List<VwStockHareketInfo>();
                             // One stock card read per line to find its brand.
                             foreach (var item in harekets)
                             {
-                                VwStockHareketInfo raw = new VwStockHareketInfo();
+                                VwStockHareketInfo brandLine = new VwStockHareketInfo();
                                 var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = item.StockId });
-                                raw.MarkaId = stockMaster.MarkaId;
-                                raw.Tutar = item.Tutar;
-                                shr.Add(raw);
+                                brandLine.MarkaId = stockMaster.MarkaId;
+                                brandLine.Tutar = item.Tutar;
+                                brandLines.Add(brandLine);
                             }
 
                             // Line amounts are summed per brand, so each brand gets one movement.
                             var gruplar =
-                            shr.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
+                            brandLines.GroupBy(x => new { x.MarkaId }, (key, group) => new { key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) })
                            .ToList();
 
                             //bu bilgiyi cari hareketleri oluşturmak icin kullan
-                            List<TransactionMasterBase> tms = new List<TransactionMasterBase>();
+                            List<TransactionMasterBase> brandMasters = new List<TransactionMasterBase>();
                             // One header copy per brand, holding that brand's total.
                             foreach (var item in gruplar)
                             {
                                 TransactionDetailBase det = new TransactionDetailBase();
 
-                                TransactionMasterBase tent = new TransactionMasterBase
+                                TransactionMasterBase brandMaster = new TransactionMasterBase
                                 {
                                     IslemTipId = tentity.IslemTipId,
                                     TipId = tentity.TipId,
@@ -1755,40 +1755,40 @@ end",
                                 };
 
                                 // A brand without a risk mapping posts under RiskId 0.
-                                var rmrk = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
-                                if (rmrk != null)
-                                    det.RiskId = rmrk.RiskId;
+                                var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = item.MarkaId });
+                                if (riskMarka != null)
+                                    det.RiskId = riskMarka.RiskId;
                                 else
                                     det.RiskId = 0;
 
-                                tent.transactionDetailBases.Add(det);
-                                tms.Add(tent);
+                                brandMaster.transactionDetailBases.Add(det);
+                                brandMasters.Add(brandMaster);
                             }
 
                             // Each copy's single detail gives the risk for its movement.
-                            foreach (var item in tms)
+                            foreach (var item in brandMasters)
                             {
                                 //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                                 //cari hareketlerin olusması 
-                                var cri = await item
+                                var customerHareket = await item
                                 .TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
                                 // A group with no customer or a zero total writes nothing.
-                                if (cri.CariId > 0 && cri.Bakiye != 0)
+                                if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                                 {
-                                    cri.SetTokenForInsert(tokenInfo);
+                                    customerHareket.SetTokenForInsert(tokenInfo);
                                     // Linked to the new header through @RMasterId.
-                                    configs.Add(new TSqlExec
+                                    commands.Add(new TSqlExec
                                     {
-                                        Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                        Item = cri
+                                        Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                        Item = customerHareket
                                     });
                                     // false adds the brand total to the balance.
-                                    var carben = await cri.CustomerHareketToBakiye(false);
-                                    foreach (var itm in carben)
+                                    var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                    foreach (var itm in customerBakiyes)
                                     {
                                         itm.SetTokenForInsert(tokenInfo);
-                                        configs.Add(new TSqlExec()
+                                        commands.Add(new TSqlExec()
                                         {
                                             Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1827,25 +1827,25 @@ end",
                         {
                             //Stok kart miktardan dolayi ayrıca irsaliye gerekmeyeceğinden buraya eklendi
                             //cari hareketlerin olusması 
-                            var cri = await tentity
+                            var customerHareket = await tentity
                                 .TransactionMasterToCustomerHareket();
                             // The movement is skipped when there is no customer or the total is
                             // zero.
-                            if (cri.CariId > 0 && cri.Bakiye != 0)
+                            if (customerHareket.CariId > 0 && customerHareket.Bakiye != 0)
                             {
-                                cri.SetTokenForInsert(tokenInfo);
+                                customerHareket.SetTokenForInsert(tokenInfo);
                                 // Linked to the new header through @RMasterId.
-                                configs.Add(new TSqlExec
+                                commands.Add(new TSqlExec
                                 {
-                                    Command = cri.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
-                                    Item = cri
+                                    Command = customerHareket.TakeInsertCommand().Replace("@IslemId", "@RMasterId"),
+                                    Item = customerHareket
                                 });
                                 // false adds the document total to the customer balance.
-                                var carben = await cri.CustomerHareketToBakiye(false);
-                                foreach (var item in carben)
+                                var customerBakiyes = await customerHareket.CustomerHareketToBakiye(false);
+                                foreach (var item in customerBakiyes)
                                 {
                                     item.SetTokenForInsert(tokenInfo);
-                                    configs.Add(new TSqlExec()
+                                    commands.Add(new TSqlExec()
                                     {
                                         Command = @"if exists (select Id from TblCustomerBakiye 
 			where 
@@ -1885,7 +1885,7 @@ end",
 
             // All queued commands run here in list order. The output parameters chain the header
             // and detail ids into later commands, so reordering the list breaks those links.
-            return await dbcontext.ExecuteAsync(configs, true);
+            return await dbcontext.ExecuteAsync(commands, true);
         }
     }
 }
