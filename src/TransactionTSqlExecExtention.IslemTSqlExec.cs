@@ -46,7 +46,7 @@ namespace GalbeLor.Stock.Context
 
             // The options are read once and reused for every decision in this method. A change to
             // them made while the batch is being built is not seen.
-            var odoptions = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+            var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
 
             // A null list of driver rows is allowed and simply adds nothing.
             if (detailssofor != null)
@@ -151,20 +151,20 @@ end",
 
                     // Expiry-date balances are only maintained when the SktKullanilsin option is
                     // on. When it is off, TblStockBakiyeSkt is never touched by this method.
-                    if (odoptions.SktKullanilsin)
-                        foreach (var odSkt in dbStockList)
+                    if (options.SktKullanilsin)
+                        foreach (var stockHareket in dbStockList)
                         {
                             // The expiry-date balance is kept in each stock's default unit. This
                             // is why the stock master and a conversion from the movement's unit to
                             // VarsayilanBirimId are looked up for every movement.
                             // VarsayilanBirimId.Value requires every stock involved to have a
                             // default unit; a null one throws here.
-                            var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = odSkt.StockId });
+                            var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHareket.StockId });
                             var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(
                                 new
                                 {
-                                    StockId = odSkt.StockId,
-                                    BirimId = odSkt.BirimId,
+                                    StockId = stockHareket.StockId,
+                                    BirimId = stockHareket.BirimId,
                                     ToBirimId = stockMaster.VarsayilanBirimId
                                 });
 
@@ -172,7 +172,7 @@ end",
                             // true flag marks them as part of the reversal pass, matching the
                             // stock balance pass above.
                             foreach (var bakiye in (await
-                                            odSkt.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value,
+                                            stockHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value,
                                             stockBirimDonusum, true)))
                         {
                             bakiye.SetTokenForInsert(tokenInfo);
@@ -259,7 +259,7 @@ end",
                 {
                     if (tentity.IslemTipId == 3 || tentity.IslemTipId == 4)
                     {
-                        if (!odoptions.IrsaliyelerCariHareketeIslenmesin && !odoptions.KapaliFaturalarCariHareketeIslenmesin)
+                        if (!options.IrsaliyelerCariHareketeIslenmesin && !options.KapaliFaturalarCariHareketeIslenmesin)
                         {
                             // The customer movement previously posted for the linked note is
                             // matched on IslemId and IslemTipiId 3, and every match is reversed. If
@@ -357,7 +357,7 @@ end",
                         // For these IslemTipId values with TipId 1, only
                         // KapaliFaturalarCariHareketeIslenmesin can stop the reversal.
                         // IrsaliyelerCariHareketeIslenmesin is not checked on this path.
-                        if (!odoptions.KapaliFaturalarCariHareketeIslenmesin)
+                        if (!options.KapaliFaturalarCariHareketeIslenmesin)
                         {
                             foreach (var customerHareket in
                                 await dbcontext.Listele<CustomerHareket>(new
@@ -437,7 +437,7 @@ end",
                     {
                         // When TipId is not 1, only IrsaliyelerCariHareketeIslenmesin is checked
                         // on this path.
-                        if (!odoptions.IrsaliyelerCariHareketeIslenmesin)
+                        if (!options.IrsaliyelerCariHareketeIslenmesin)
                         {
                             foreach (var customerHareket in
                                 await dbcontext.Listele<CustomerHareket>(new
@@ -662,19 +662,19 @@ end",
 
                     // Expiry-date reversal for this branch, with the same default-unit requirement
                     // and the same per-movement lookups.
-                    if (odoptions.SktKullanilsin)
-                        foreach (var odSkt in dbStockList)
+                    if (options.SktKullanilsin)
+                        foreach (var stockHareket in dbStockList)
                         {
-                            var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = odSkt.StockId });
+                            var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHareket.StockId });
                             var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new
                             {
-                                StockId = odSkt.StockId,
-                                BirimId = odSkt.BirimId,
+                                StockId = stockHareket.StockId,
+                                BirimId = stockHareket.BirimId,
                                 ToBirimId = stockMaster.VarsayilanBirimId
                             });
 
 
-                            foreach (var bakiye in (await odSkt.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, stockBirimDonusum, true)))
+                            foreach (var bakiye in (await stockHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, stockBirimDonusum, true)))
                         {
                             bakiye.SetTokenForInsert(tokenInfo);
                             list.Add(new TSqlExec
@@ -749,7 +749,7 @@ end",
                 {
                     if (tentity.IslemTipId == 3 || tentity.IslemTipId == 4)
                     {
-                        if (!odoptions.IrsaliyelerCariHareketeIslenmesin && !odoptions.KapaliFaturalarCariHareketeIslenmesin)
+                        if (!options.IrsaliyelerCariHareketeIslenmesin && !options.KapaliFaturalarCariHareketeIslenmesin)
                         {
                             // The customer movement lookup uses IslemTipiId 4 in this branch. A
                             // movement stored under 3 is not found here.
@@ -828,7 +828,7 @@ end",
                     }
                     else
                     {
-                        if (!odoptions.KapaliFaturalarCariHareketeIslenmesin)
+                        if (!options.KapaliFaturalarCariHareketeIslenmesin)
                         {
                             foreach (var customerHareket in
                                 await dbcontext.Listele<CustomerHareket>(new
@@ -906,7 +906,7 @@ end",
                 {
                     if (tentity.IslemTipId == 3 || tentity.IslemTipId == 4)
                     {
-                        if (!odoptions.IrsaliyelerCariHareketeIslenmesin)
+                        if (!options.IrsaliyelerCariHareketeIslenmesin)
                         {
                             foreach (var customerHareket in
                                 await dbcontext.Listele<CustomerHareket>(new
@@ -1058,7 +1058,7 @@ end",
 
             // This collects the stock movements built for the new lines. It feeds the stock
             // balance, expiry-date balance and brand-split customer postings below.
-            var details1 = new List<StockHareket>();
+            var stockHarekets = new List<StockHareket>();
             // A null detail list means no line inserts, no stock movements and no balance deltas
             // for new lines. The customer posting below can still run.
             if (details != null)
@@ -1102,7 +1102,7 @@ end",
 
                     });
 
-                    details1.Add(stockHareket);
+                    stockHarekets.Add(stockHareket);
 
                     i++;
                 }
@@ -1110,13 +1110,13 @@ end",
 
             // The balance commands for new lines are only built when at least one stock movement
             // was created.
-            if (details1.Count > 0)
+            if (stockHarekets.Count > 0)
             {
                 // All new movements are passed together with the flag false. Depending on the
                 // helper, several lines for the same stock, unit and warehouse may come back as
                 // one delta or as several; either way, the additive upsert gives the same final
                 // balance.
-                foreach (var bakiye in (await details1.ToList().StockHareketToBakiye(false)))
+                foreach (var bakiye in (await stockHarekets.ToList().StockHareketToBakiye(false)))
                 {
                     bakiye.SetTokenForInsert(tokenInfo);
                     list.Add(new TSqlExec
@@ -1154,20 +1154,20 @@ end",
 
                 // Expiry-date balances for the new lines are converted to each stock's default
                 // unit. They require a default unit and cost two lookups per movement.
-                if (odoptions.SktKullanilsin)
-                    foreach (var odSkt in details1)
+                if (options.SktKullanilsin)
+                    foreach (var stockHareket in stockHarekets)
                     {
-                        var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = odSkt.StockId });
+                        var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHareket.StockId });
                         var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new
                         {
-                            StockId = odSkt.StockId,
-                            BirimId = odSkt.BirimId,
+                            StockId = stockHareket.StockId,
+                            BirimId = stockHareket.BirimId,
                             ToBirimId = stockMaster.VarsayilanBirimId
                         });
 
                         // The flag is false here, marking these as new movements rather than a
                         // reversal.
-                        foreach (var bakiye in (await odSkt.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, stockBirimDonusum, false)))
+                        foreach (var bakiye in (await stockHareket.StockHareketToBakiyeSktDonusum(stockMaster.VarsayilanBirimId.Value, stockBirimDonusum, false)))
                         {
                             bakiye.SetTokenForInsert(tokenInfo);
                             list.Add(new TSqlExec
@@ -1245,48 +1245,48 @@ end",
                 // suppress it.
                 if (tentity.IslemTipId == 3 || tentity.IslemTipId == 4)
                 {
-                    if (!odoptions.IrsaliyelerCariHareketeIslenmesin)
+                    if (!options.IrsaliyelerCariHareketeIslenmesin)
                     {
                         if (tentity.TipId == 1)
                         {
-                            if (!odoptions.KapaliFaturalarCariHareketeIslenmesin)
+                            if (!options.KapaliFaturalarCariHareketeIslenmesin)
                             {
                                 // When MarkaRiskeGoreCariHareketKaydedilsin is on, the document is
                                 // posted as one customer movement per brand instead of one for the
                                 // whole document. Each brand's movement carries the risk mapped to
                                 // that brand.
-                                if (odoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                                if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                                 {
-                                    var lL = new List<VwStockHareketInfo>();
+                                    var brandLines = new List<VwStockHareketInfo>();
 
                                     // Only the lines that produced stock movements are counted.
                                     // Each line's Tutar is attributed to its stock's MarkaId, at
                                     // the cost of one stock lookup per line.
-                                    foreach (var item in details1)
+                                    foreach (var item in stockHarekets)
                                     {
                                         var stockMaster = await dbcontext.FirstAsync<StockMaster>(new
                                         {
                                             Id = item.StockId
                                         });
-                                        VwStockHareketInfo vvv = new VwStockHareketInfo();
-                                        vvv.MarkaId = stockMaster.MarkaId;
-                                        vvv.Tutar = item.Tutar;
-                                        lL.Add(vvv);
+                                        VwStockHareketInfo brandLine = new VwStockHareketInfo();
+                                        brandLine.MarkaId = stockMaster.MarkaId;
+                                        brandLine.Tutar = item.Tutar;
+                                        brandLines.Add(brandLine);
                                     }
 
                                     // Line amounts are summed per brand. For example, lines of
                                     // brand 5 for 100 and 50 and a line of brand 7 for 30 become
                                     // two postings, of 150 and 30. Lines whose stock has no brand
                                     // share one null-key group.
-                                    var ln = lL.GroupBy(x => x.MarkaId).Select(group => new
+                                    var brandGroups = brandLines.GroupBy(x => x.MarkaId).Select(group => new
                                     {
                                         MarkaId = group.Key,
                                         Tutar = group.Sum(x => x.Tutar)
                                     }).ToList();
 
 
-                                    var listmaster = new List<TransactionMasterBase>();
-                                    foreach (var itemD in ln)
+                                    var brandMasters = new List<TransactionMasterBase>();
+                                    foreach (var brandGroup in brandGroups)
                                     {
                                         var det = new TransactionDetailBase();
                                         var newMaster = new TransactionMasterBase();
@@ -1304,13 +1304,13 @@ end",
                                         newMaster.Onaylandi = tentity.Onaylandi;
                                         newMaster.EntegreSeri = tentity.EntegreSeri;
                                         newMaster.EntegreNo = tentity.EntegreNo;
-                                        newMaster.GenelToplam = itemD.Tutar;
+                                        newMaster.GenelToplam = brandGroup.Tutar;
                                         newMaster.RiskId = tentity.RiskId;
                                         newMaster.transactionDetailBases = new List<TransactionDetailBase>();
 
                                         // The first StockRiskMarka row for the brand supplies the
                                         // risk. A brand with no mapping is posted under RiskId 0.
-                                        var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = itemD.MarkaId });
+                                        var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = brandGroup.MarkaId });
                                         if (riskMarka != null)
                                             det.RiskId = riskMarka.RiskId;
                                         else
@@ -1319,16 +1319,16 @@ end",
                                         // The header holds exactly one detail, whose only role is
                                         // to carry the brand's RiskId to the conversion below.
                                         newMaster.transactionDetailBases.Add(det);
-                                        listmaster.Add(newMaster);
+                                        brandMasters.Add(newMaster);
 
                                     }
 
-                                    foreach (var stka in listmaster)
+                                    foreach (var brandMaster in brandMasters)
                                     {
                                         // The brand's RiskId is passed to the conversion, so each
                                         // brand posting and its balance delta go to the customer
                                         // balance row for that risk.
-                                        var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(stka, stka.transactionDetailBases.First().RiskId);
+                                        var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(brandMaster, brandMaster.transactionDetailBases.First().RiskId);
                                         // Brand groups whose total converts to a zero Bakiye, or
                                         // that have no account, produce no customer movement and
                                         // no balance delta.
@@ -1343,9 +1343,9 @@ end",
 
                                             // The flag false marks these as new postings; the
                                             // reversal pass above uses true for the same upsert.
-                                            foreach (var itemBkiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
+                                            foreach (var itemBakiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
                                             {
-                                                itemBkiye.SetTokenForInsert(tokenInfo);
+                                                itemBakiye.SetTokenForInsert(tokenInfo);
                                                 list.Add(new TSqlExec
                                                 {
                                                     Command =
@@ -1373,7 +1373,7 @@ begin
    insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)
    values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)
 end",
-                                                    Item = itemBkiye
+                                                    Item = itemBakiye
                                                 });
 
                                             }
@@ -1396,9 +1396,9 @@ end",
                                             Item = cusHaraketDataModel
                                         });
 
-                                        foreach (var itemBkiye in await CariHareketExtentions.CustomerHareketToBakiye(cusHaraketDataModel, false))
+                                        foreach (var itemBakiye in await CariHareketExtentions.CustomerHareketToBakiye(cusHaraketDataModel, false))
                                         {
-                                            itemBkiye.SetTokenForInsert(tokenInfo);
+                                            itemBakiye.SetTokenForInsert(tokenInfo);
                                             list.Add(new TSqlExec
                                             {
                                                 Command =
@@ -1426,7 +1426,7 @@ begin
    insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)
    values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)
 end",
-                                                Item = itemBkiye
+                                                Item = itemBakiye
                                             });
 
                                         }
@@ -1439,31 +1439,31 @@ end",
                             // When TipId is not 1, only IrsaliyelerCariHareketeIslenmesin gates
                             // posting for these IslemTipId values; the closed-invoice option is
                             // not checked.
-                            if (odoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                            if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                             {
-                                var lL = new List<VwStockHareketInfo>();
+                                var brandLines = new List<VwStockHareketInfo>();
 
-                                foreach (var item in details1)
+                                foreach (var item in stockHarekets)
                                 {
                                     var stockMaster = await dbcontext.FirstAsync<StockMaster>(new
                                     {
                                         Id = item.StockId
                                     });
-                                    VwStockHareketInfo vvv = new VwStockHareketInfo();
-                                    vvv.MarkaId = stockMaster.MarkaId;
-                                    vvv.Tutar = item.Tutar;
-                                    lL.Add(vvv);
+                                    VwStockHareketInfo brandLine = new VwStockHareketInfo();
+                                    brandLine.MarkaId = stockMaster.MarkaId;
+                                    brandLine.Tutar = item.Tutar;
+                                    brandLines.Add(brandLine);
                                 }
 
-                                var ln = lL.GroupBy(x => x.MarkaId).Select(group => new
+                                var brandGroups = brandLines.GroupBy(x => x.MarkaId).Select(group => new
                                 {
                                     MarkaId = group.Key,
                                     Tutar = group.Sum(x => x.Tutar)
                                 }).ToList();
 
 
-                                var listmaster = new List<TransactionMasterBase>();
-                                foreach (var itemD in ln)
+                                var brandMasters = new List<TransactionMasterBase>();
+                                foreach (var brandGroup in brandGroups)
                                 {
                                     var det = new TransactionDetailBase();
                                     var newMaster = new TransactionMasterBase();
@@ -1478,24 +1478,24 @@ end",
                                     newMaster.Onaylandi = tentity.Onaylandi;
                                     newMaster.EntegreSeri = tentity.EntegreSeri;
                                     newMaster.EntegreNo = tentity.EntegreNo;
-                                    newMaster.GenelToplam = itemD.Tutar;
+                                    newMaster.GenelToplam = brandGroup.Tutar;
                                     newMaster.RiskId = tentity.RiskId;
                                     newMaster.transactionDetailBases = new List<TransactionDetailBase>();
 
-                                    var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = itemD.MarkaId });
+                                    var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = brandGroup.MarkaId });
                                     if (riskMarka != null)
                                         det.RiskId = riskMarka.RiskId;
                                     else
                                         det.RiskId = 0;
 
                                     newMaster.transactionDetailBases.Add(det);
-                                    listmaster.Add(newMaster);
+                                    brandMasters.Add(newMaster);
 
                                 }
 
-                                foreach (var stka in listmaster)
+                                foreach (var brandMaster in brandMasters)
                                 {
-                                    var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(stka, stka.transactionDetailBases.First().RiskId);
+                                    var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(brandMaster, brandMaster.transactionDetailBases.First().RiskId);
                                     if (cusHaraketDataModel.CariId > 0 && cusHaraketDataModel.Bakiye != 0)
                                     {
                                         cusHaraketDataModel.SetTokenForInsert(tokenInfo);
@@ -1505,9 +1505,9 @@ end",
                                             Item = cusHaraketDataModel
                                         });
 
-                                        foreach (var itemBkiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
+                                        foreach (var itemBakiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
                                         {
-                                            itemBkiye.SetTokenForInsert(tokenInfo);
+                                            itemBakiye.SetTokenForInsert(tokenInfo);
                                             list.Add(new TSqlExec
                                             {
                                                 Command =
@@ -1535,7 +1535,7 @@ begin
    insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)
    values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)
 end",
-                                                Item = itemBkiye
+                                                Item = itemBakiye
                                             });
 
                                         }
@@ -1600,33 +1600,33 @@ end",
                     // TipId 1 can be stopped, by KapaliFaturalarCariHareketeIslenmesin.
                     if (tentity.TipId == 1)
                     {
-                        if (!odoptions.KapaliFaturalarCariHareketeIslenmesin)
+                        if (!options.KapaliFaturalarCariHareketeIslenmesin)
                         {
-                            if (odoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                            if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                             {
-                                var lL = new List<VwStockHareketInfo>();
+                                var brandLines = new List<VwStockHareketInfo>();
 
-                                foreach (var item in details1)
+                                foreach (var item in stockHarekets)
                                 {
                                     var stockMaster = await dbcontext.FirstAsync<StockMaster>(new
                                     {
                                         Id = item.StockId
                                     });
-                                    VwStockHareketInfo vvv = new VwStockHareketInfo();
-                                    vvv.MarkaId = stockMaster.MarkaId;
-                                    vvv.Tutar = item.Tutar;
-                                    lL.Add(vvv);
+                                    VwStockHareketInfo brandLine = new VwStockHareketInfo();
+                                    brandLine.MarkaId = stockMaster.MarkaId;
+                                    brandLine.Tutar = item.Tutar;
+                                    brandLines.Add(brandLine);
                                 }
 
-                                var ln = lL.GroupBy(x => x.MarkaId).Select(group => new
+                                var brandGroups = brandLines.GroupBy(x => x.MarkaId).Select(group => new
                                 {
                                     MarkaId = group.Key,
                                     Tutar = group.Sum(x => x.Tutar)
                                 }).ToList();
 
 
-                                var listmaster = new List<TransactionMasterBase>();
-                                foreach (var itemD in ln)
+                                var brandMasters = new List<TransactionMasterBase>();
+                                foreach (var brandGroup in brandGroups)
                                 {
                                     var det = new TransactionDetailBase();
                                     var newMaster = new TransactionMasterBase();
@@ -1641,24 +1641,24 @@ end",
                                     newMaster.Onaylandi = tentity.Onaylandi;
                                     newMaster.EntegreSeri = tentity.EntegreSeri;
                                     newMaster.EntegreNo = tentity.EntegreNo;
-                                    newMaster.GenelToplam = itemD.Tutar;
+                                    newMaster.GenelToplam = brandGroup.Tutar;
                                     newMaster.RiskId = tentity.RiskId;
                                     newMaster.transactionDetailBases = new List<TransactionDetailBase>();
 
-                                    var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = itemD.MarkaId });
+                                    var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = brandGroup.MarkaId });
                                     if (riskMarka != null)
                                         det.RiskId = riskMarka.RiskId;
                                     else
                                         det.RiskId = 0;
 
                                     newMaster.transactionDetailBases.Add(det);
-                                    listmaster.Add(newMaster);
+                                    brandMasters.Add(newMaster);
 
                                 }
 
-                                foreach (var stka in listmaster)
+                                foreach (var brandMaster in brandMasters)
                                 {
-                                    var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(stka, stka.transactionDetailBases.First().RiskId);
+                                    var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(brandMaster, brandMaster.transactionDetailBases.First().RiskId);
                                     if (cusHaraketDataModel.CariId > 0 && cusHaraketDataModel.Bakiye != 0)
                                     {
                                         cusHaraketDataModel.SetTokenForInsert(tokenInfo);
@@ -1668,9 +1668,9 @@ end",
                                             Item = cusHaraketDataModel
                                         });
 
-                                        foreach (var itemBkiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
+                                        foreach (var itemBakiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
                                         {
-                                            itemBkiye.SetTokenForInsert(tokenInfo);
+                                            itemBakiye.SetTokenForInsert(tokenInfo);
                                             list.Add(new TSqlExec
                                             {
                                                 Command =
@@ -1698,7 +1698,7 @@ begin
    insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)
    values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)
 end",
-                                                Item = itemBkiye
+                                                Item = itemBakiye
                                             });
 
                                         }
@@ -1758,31 +1758,31 @@ end",
                     {
                         // For other IslemTipId values with TipId not 1, no option blocks posting.
                         // Only the brand-split option chooses between the two forms.
-                        if (odoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                        if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                         {
-                            var lL = new List<VwStockHareketInfo>();
+                            var brandLines = new List<VwStockHareketInfo>();
 
-                            foreach (var item in details1)
+                            foreach (var item in stockHarekets)
                             {
                                 var stockMaster = await dbcontext.FirstAsync<StockMaster>(new
                                 {
                                     Id = item.StockId
                                 });
-                                VwStockHareketInfo vvv = new VwStockHareketInfo();
-                                vvv.MarkaId = stockMaster.MarkaId;
-                                vvv.Tutar = item.Tutar;
-                                lL.Add(vvv);
+                                VwStockHareketInfo brandLine = new VwStockHareketInfo();
+                                brandLine.MarkaId = stockMaster.MarkaId;
+                                brandLine.Tutar = item.Tutar;
+                                brandLines.Add(brandLine);
                             }
 
-                            var ln = lL.GroupBy(x => x.MarkaId).Select(group => new
+                            var brandGroups = brandLines.GroupBy(x => x.MarkaId).Select(group => new
                             {
                                 MarkaId = group.Key,
                                 Tutar = group.Sum(x => x.Tutar)
                             }).ToList();
 
 
-                            var listmaster = new List<TransactionMasterBase>();
-                            foreach (var itemD in ln)
+                            var brandMasters = new List<TransactionMasterBase>();
+                            foreach (var brandGroup in brandGroups)
                             {
                                 var det = new TransactionDetailBase();
                                 var newMaster = new TransactionMasterBase();
@@ -1797,24 +1797,24 @@ end",
                                 newMaster.Onaylandi = tentity.Onaylandi;
                                 newMaster.EntegreSeri = tentity.EntegreSeri;
                                 newMaster.EntegreNo = tentity.EntegreNo;
-                                newMaster.GenelToplam = itemD.Tutar;
+                                newMaster.GenelToplam = brandGroup.Tutar;
                                 newMaster.RiskId = tentity.RiskId;
                                 newMaster.transactionDetailBases = new List<TransactionDetailBase>();
 
-                                var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = itemD.MarkaId });
+                                var riskMarka = await dbcontext.FirstAsync<StockRiskMarka>(new { MarkaId = brandGroup.MarkaId });
                                 if (riskMarka != null)
                                     det.RiskId = riskMarka.RiskId;
                                 else
                                     det.RiskId = 0;
 
                                 newMaster.transactionDetailBases.Add(det);
-                                listmaster.Add(newMaster);
+                                brandMasters.Add(newMaster);
 
                             }
 
-                            foreach (var stka in listmaster)
+                            foreach (var brandMaster in brandMasters)
                             {
-                                var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(stka, stka.transactionDetailBases.First().RiskId);
+                                var cusHaraketDataModel = await CariHareketExtentions.TransactionMasterToCustomerHareket(brandMaster, brandMaster.transactionDetailBases.First().RiskId);
                                 if (cusHaraketDataModel.CariId > 0 && cusHaraketDataModel.Bakiye != 0)
                                 {
                                     cusHaraketDataModel.SetTokenForInsert(tokenInfo);
@@ -1824,9 +1824,9 @@ end",
                                         Item = cusHaraketDataModel
                                     });
 
-                                    foreach (var itemBkiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
+                                    foreach (var itemBakiye in await cusHaraketDataModel.CustomerHareketToBakiye(false))
                                     {
-                                        itemBkiye.SetTokenForInsert(tokenInfo);
+                                        itemBakiye.SetTokenForInsert(tokenInfo);
                                         list.Add(new TSqlExec
                                         {
                                             Command =
@@ -1854,7 +1854,7 @@ begin
    insert into TblCustomerBakiye (CariId,Bakiye,IsletmeId,FirmaId,SubeId,RiskId)
    values (@CariId,@Bakiye,@IsletmeId,@FirmaId,@SubeId,@RiskId)
 end",
-                                            Item = itemBkiye
+                                            Item = itemBakiye
                                         });
 
                                     }
