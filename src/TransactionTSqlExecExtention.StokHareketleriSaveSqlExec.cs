@@ -50,7 +50,7 @@ public static partial class TransactionTSqlExecExtention
         list.Add(new TSqlExec
         {
             Command = DatabaseCommandHelper.TakeUpdateCommand(tentity),
-            Item = tentity as ModelCoreBase
+            Item = tentity
         });
 
 
@@ -58,9 +58,6 @@ public static partial class TransactionTSqlExecExtention
         #region silinmeli bakiye detayını oluşturuyor
 
         FenbenixStockOptions opt = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
-
-        // The same options object is also used under this name in the customer-account part below.
-        var stockoptions = opt as FenbenixStockOptions;
 
         // The stock movement built from the old line values is what gets reversed in the balance
         // tables.
@@ -160,22 +157,22 @@ public static partial class TransactionTSqlExecExtention
         //////yeni hareket detayını oluşturuyor
         #region yeni hareket detayını oluşturuyor
 
-        var stockhareket1 = await tentity.TransactionMasterDetayToStockHareketForDelete(oldmaster);
+        var newStockHareket = await tentity.TransactionMasterDetayToStockHareketForDelete(oldmaster);
 
         // The new movement replaces the stored one through a detail-only update rather than a
         // delete and insert, so the movement row keeps its identity.
-        stockhareket1.SetTokenForInsert(tokenInfo);
+        newStockHareket.SetTokenForInsert(tokenInfo);
         list.Add(new TSqlExec
         {
-            Command = DatabaseCommandHelper.TakeUpdateCommand(stockhareket1, UpdateSource.DetailOnly),
-            Item = stockhareket1 as ModelCoreBase
+            Command = DatabaseCommandHelper.TakeUpdateCommand(newStockHareket, UpdateSource.DetailOnly),
+            Item = newStockHareket
         });
 
         // The new movement is booked with the sign opposite to the reversal above, so for an
         // unchanged line the two steps add up to zero.
         if (oldmaster.TipId == 5)
         {
-            foreach (var item in await stockhareket1.StockHareketToBakiye(true))
+            foreach (var item in await newStockHareket.StockHareketToBakiye(true))
             {
                 item.SetTokenForInsert(tokenInfo);
                 list.Add(new TSqlExec
@@ -188,12 +185,12 @@ public static partial class TransactionTSqlExecExtention
             // Expiry-date balances for the new movement, only when the option is on.
             if (opt.SktKullanilsin)
             {
-                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket1.StockId });
-                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = newStockHareket.StockId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = newStockHareket.StockId, BirimId = newStockHareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
 
                 // Must use the same default unit and conversion row as the reversal so the two
                 // amounts land in the same TblStockBakiyeSkt row.
-                foreach (var item in await stockhareket1.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, true))
+                foreach (var item in await newStockHareket.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, true))
                 {
 
                     item.SetTokenForInsert(tokenInfo);
@@ -212,7 +209,7 @@ public static partial class TransactionTSqlExecExtention
         {
             // Non-5 TipId books the new movement with false, mirroring the true used for its
             // reversal.
-            foreach (var item in await stockhareket1.StockHareketToBakiye(false))
+            foreach (var item in await newStockHareket.StockHareketToBakiye(false))
             {
                 item.SetTokenForInsert(tokenInfo);
                 list.Add(new TSqlExec
@@ -225,11 +222,11 @@ public static partial class TransactionTSqlExecExtention
             // Same expiry-date booking for the non-5 TipId branch.
             if (opt.SktKullanilsin)
             {
-                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockhareket1.StockId });
-                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = stockhareket1.StockId, BirimId = stockhareket1.BirimId, ToBirimId = stock.VarsayilanBirimId });
+                var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = newStockHareket.StockId });
+                var birimdonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = newStockHareket.StockId, BirimId = newStockHareket.BirimId, ToBirimId = stock.VarsayilanBirimId });
 
                 // Uses false to mirror the true of the expiry reversal above.
-                foreach (var item in await stockhareket1.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, false))
+                foreach (var item in await newStockHareket.StockHareketToBakiyeSktDonusum(stock.VarsayilanBirimId.Value, birimdonusum, false))
                 {
 
                     item.SetTokenForInsert(tokenInfo);
@@ -261,7 +258,7 @@ public static partial class TransactionTSqlExecExtention
         {
             // When this option is set, no customer account entries are written at all for
             // IslemTipId 3 or 4.
-            if (!stockoptions.IrsaliyelerCariHareketeIslenmesin)
+            if (!opt.IrsaliyelerCariHareketeIslenmesin)
             {
 
                 // TipId 1 documents can also be excluded by the closed-invoice option checked
@@ -270,11 +267,11 @@ public static partial class TransactionTSqlExecExtention
                 {
                     // With the closed-invoice option set, TipId 1 documents of these types leave
                     // the customer account untouched.
-                    if (!stockoptions.KapaliFaturalarCariHareketeIslenmesin)
+                    if (!opt.KapaliFaturalarCariHareketeIslenmesin)
                     {
                         // With brand risk on, the document total is split by brand, and each
                         // brand's risk group gets its own customer entry and balance.
-                        if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                        if (opt.MarkaRiskeGoreCariHareketKaydedilsin)
                         {
                             // The list is filtered again in memory by IslemId and IslemTipiId
                             // so only movements of this document are grouped, whatever the query
@@ -310,10 +307,10 @@ public static partial class TransactionTSqlExecExtention
                             oldhareket.Add(shmodelold);
                             // One group per MarkaId; GenelToplam is the sum of Tutar for that
                             // brand, e.g. lines of 30 and 20 in one brand give 50.
-                            var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+                            var oldBrandTotals = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
 
                             List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
-                            foreach (var item in enaoldhareket)
+                            foreach (var item in oldBrandTotals)
                             {
                                 // The detail created here only carries the risk group of the brand
                                 // for the group's customer entry.
@@ -337,11 +334,11 @@ public static partial class TransactionTSqlExecExtention
 
                             // All customer entries already written for this document are fetched
                             // so that each can be removed and its balance reversed.
-                            var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
+                            var oldCariHarekets = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
-                            if (enaoldcariler.Any())
+                            if (oldCariHarekets.Any())
                             {
-                                foreach (var item in enaoldcariler)
+                                foreach (var item in oldCariHarekets)
                                 {
                                     // A temporary master is built from each stored entry so the
                                     // usual conversion produces an entry matching the stored one,
@@ -370,7 +367,7 @@ public static partial class TransactionTSqlExecExtention
                                         list.Add(new TSqlExec
                                         {
                                             Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
-                                            Item = oldcarihareket as ModelCoreBase
+                                            Item = oldcarihareket
                                         });
 
                                         // Passing true produces the reversing amounts for
@@ -392,7 +389,7 @@ public static partial class TransactionTSqlExecExtention
 
                             // The header takes the document's total, the sum of the brand totals; each
                             // risk group gets an entry of its own total.
-                            oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                            oldmaster.GenelToplam = oldBrandTotals.Sum(x => x.GenelToplam);
                             oldmaster.SetTokenForInsert(tokenInfo);
                             list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
 
@@ -444,9 +441,9 @@ public static partial class TransactionTSqlExecExtention
 
                             // Only stored lines with the same risk group as the customer entry
                             // take part in the recalculation.
-                            var enddetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
+                            var sameRiskDetails = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                             oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
-                            foreach (var item in enddetaylar)
+                            foreach (var item in sameRiskDetails)
                                 oldmaster.transactionDetailBases.Add(item);
 
                             // The edited line is added so the recalculated totals include its new
@@ -465,21 +462,21 @@ public static partial class TransactionTSqlExecExtention
 
                             // After recalculation the same conversion yields the entry with the
                             // new total.
-                            var z1 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
-                            if (z1.CariId > 0 && z1.Bakiye != 0 && z1.CariId > 0 && z1.Bakiye != 0)
+                            var recalculatedCariHareket = await oldmaster.TransactionMasterToCustomerHareket();
+                            if (recalculatedCariHareket.CariId > 0 && recalculatedCariHareket.Bakiye != 0)
                             {
-                                z1.SetTokenForInsert(tokenInfo);
+                                recalculatedCariHareket.SetTokenForInsert(tokenInfo);
                                 // The existing entry is updated in place (detail only) rather than
                                 // deleted and inserted again.
                                 list.Add(new TSqlExec
                                 {
-                                    Command = DatabaseCommandHelper.TakeUpdateCommand(z1, UpdateSource.DetailOnly),
-                                    Item = z1 as ModelCoreBase
+                                    Command = DatabaseCommandHelper.TakeUpdateCommand(recalculatedCariHareket, UpdateSource.DetailOnly),
+                                    Item = recalculatedCariHareket
                                 });
 
                                 // New amounts join the reversed ones; CustomerBakiyeToSumBakiye
                                 // merges them so an unchanged total yields a zero net change.
-                                customerhareketbakiye.AddRange(await z1.CustomerHareketToBakiye(false));
+                                customerhareketbakiye.AddRange(await recalculatedCariHareket.CustomerHareketToBakiye(false));
                             }
 
                             // One upsert per summed balance row.
@@ -500,7 +497,7 @@ public static partial class TransactionTSqlExecExtention
                 {
                     // Brand-risk split for TipId other than 1 within IslemTipId 3 and 4; same
                     // steps as the TipId 1 branch above.
-                    if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                    if (opt.MarkaRiskeGoreCariHareketKaydedilsin)
                     {
                         // Document movements filtered again in memory before grouping by brand.
                         var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId && x.IslemDetayId != tentity.Id).ToList();
@@ -532,10 +529,10 @@ public static partial class TransactionTSqlExecExtention
                         foreach (var x in oldhareket) x.MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = x.StockId })).MarkaId;
                         oldhareket.Add(shmodelold);
                         // Totals per brand, one later customer entry each.
-                        var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+                        var oldBrandTotals = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
 
                         List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
-                        foreach (var item in enaoldhareket)
+                        foreach (var item in oldBrandTotals)
                         {
                             var td = new TransactionDetailBase();
                             TransactionMasterBase m = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
@@ -556,11 +553,11 @@ public static partial class TransactionTSqlExecExtention
 
 
                         // Existing customer entries of this document, removed and reversed below.
-                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
+                        var oldCariHarekets = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
-                        if (enaoldcariler.Any())
+                        if (oldCariHarekets.Any())
                         {
-                            foreach (var item in enaoldcariler)
+                            foreach (var item in oldCariHarekets)
                             {
                                 // Rebuilds each stored entry so the delete command and the
                                 // reversing balance match it.
@@ -588,7 +585,7 @@ public static partial class TransactionTSqlExecExtention
                                     list.Add(new TSqlExec
                                     {
                                         Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
-                                        Item = oldcarihareket as ModelCoreBase
+                                        Item = oldcarihareket
                                     });
 
                                     // True reverses the stored amount in the balance table.
@@ -608,25 +605,25 @@ public static partial class TransactionTSqlExecExtention
 
                         // The header takes the document's total, the sum of the brand totals; each
                         // risk group gets an entry of its own total.
-                        oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                        oldmaster.GenelToplam = oldBrandTotals.Sum(x => x.GenelToplam);
                         oldmaster.SetTokenForInsert(tokenInfo);
                         list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
 
                         foreach (var item in oldHareketListesi)
                         {
-                            var endnewcarihareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
+                            var brandCariHareket = await item.TransactionMasterToCustomerHareket(item.transactionDetailBases.First().RiskId);
 
-                            if (endnewcarihareket.CariId > 0 && endnewcarihareket.Bakiye != 0)
+                            if (brandCariHareket.CariId > 0 && brandCariHareket.Bakiye != 0)
                             {
-                                endnewcarihareket.SetTokenForInsert(tokenInfo);
+                                brandCariHareket.SetTokenForInsert(tokenInfo);
                                 list.Add(new TSqlExec
                                 {
-                                    Command = DatabaseCommandHelper.TakeInsertCommand(endnewcarihareket).Replace("@IslemId", tentity.MasterId.ToString()),
-                                    Item = endnewcarihareket
+                                    Command = DatabaseCommandHelper.TakeInsertCommand(brandCariHareket).Replace("@IslemId", tentity.MasterId.ToString()),
+                                    Item = brandCariHareket
                                 });
 
                                 // False books the new amount against the reversals queued above.
-                                foreach (var item2 in await endnewcarihareket.CustomerHareketToBakiye(false))
+                                foreach (var item2 in await brandCariHareket.CustomerHareketToBakiye(false))
                                 {
                                     item2.SetTokenForInsert(tokenInfo);
                                     list.Add(new TSqlExec
@@ -655,9 +652,9 @@ public static partial class TransactionTSqlExecExtention
 
                         //Tutarlar belge deatylardan hsp ediliyor
 
-                        var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
+                        var sameRiskDetails = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                         oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
-                        foreach (var item in messy)
+                        foreach (var item in sameRiskDetails)
                             oldmaster.transactionDetailBases.Add(item);
 
                         // Adds the edited line with its new values to the totals.
@@ -675,20 +672,20 @@ public static partial class TransactionTSqlExecExtention
 
 
                         // Entry with the recalculated total, written over the existing one.
-                        var newcarihareket2 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
+                        var recalculatedCariHareket = await oldmaster.TransactionMasterToCustomerHareket();
 
-                        if (newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0 && newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0)
+                        if (recalculatedCariHareket.CariId > 0 && recalculatedCariHareket.Bakiye != 0)
                         {
-                            newcarihareket2.SetTokenForInsert(tokenInfo);
+                            recalculatedCariHareket.SetTokenForInsert(tokenInfo);
                             list.Add(new TSqlExec
                             {
-                                Command = DatabaseCommandHelper.TakeUpdateCommand(newcarihareket2, UpdateSource.DetailOnly),
-                                Item = newcarihareket2 as ModelCoreBase
+                                Command = DatabaseCommandHelper.TakeUpdateCommand(recalculatedCariHareket, UpdateSource.DetailOnly),
+                                Item = recalculatedCariHareket
                             });
 
                             // New amounts join the reversal; the merge below nets them per
                             // customer and risk group.
-                            customerhareketbakiye.AddRange(await newcarihareket2.CustomerHareketToBakiye(false));
+                            customerhareketbakiye.AddRange(await recalculatedCariHareket.CustomerHareketToBakiye(false));
                         }
 
                         // One upsert per merged balance row.
@@ -713,10 +710,10 @@ public static partial class TransactionTSqlExecExtention
             {
                 // When closed invoices are excluded, TipId 1 documents only have their existing
                 // entry removed, in the else branch below.
-                if (!stockoptions.KapaliFaturalarCariHareketeIslenmesin)
+                if (!opt.KapaliFaturalarCariHareketeIslenmesin)
                 {
                     // Brand-risk split, same steps as in the 3/4 branch.
-                    if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                    if (opt.MarkaRiskeGoreCariHareketKaydedilsin)
                     {
                         // Movements of this document, filtered again in memory.
                         var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId && x.IslemDetayId != tentity.Id).ToList();
@@ -747,10 +744,10 @@ public static partial class TransactionTSqlExecExtention
                         foreach (var x in oldhareket) x.MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = x.StockId })).MarkaId;
                         oldhareket.Add(shmodelold);
                         // One total per brand.
-                        var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+                        var oldBrandTotals = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
 
                         List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
-                        foreach (var item in enaoldhareket)
+                        foreach (var item in oldBrandTotals)
                         {
                             var td = new TransactionDetailBase();
                             TransactionMasterBase m = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
@@ -769,11 +766,11 @@ public static partial class TransactionTSqlExecExtention
                         }
 
                         // Stored customer entries to delete and reverse.
-                        var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
+                        var oldCariHarekets = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
-                        if (enaoldcariler.Any())
+                        if (oldCariHarekets.Any())
                         {
-                            foreach (var item in enaoldcariler)
+                            foreach (var item in oldCariHarekets)
                             {
                                 // Rebuilt entry matching the stored one for the delete and the
                                 // reversal.
@@ -799,7 +796,7 @@ public static partial class TransactionTSqlExecExtention
                                     list.Add(new TSqlExec
                                     {
                                         Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
-                                        Item = oldcarihareket as ModelCoreBase
+                                        Item = oldcarihareket
                                     });
 
                                     // True reverses the stored amount.
@@ -819,7 +816,7 @@ public static partial class TransactionTSqlExecExtention
 
                         // The header takes the document's total, the sum of the brand totals; each
                         // risk group gets an entry of its own total.
-                        oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                        oldmaster.GenelToplam = oldBrandTotals.Sum(x => x.GenelToplam);
                         oldmaster.SetTokenForInsert(tokenInfo);
                         list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
 
@@ -863,9 +860,9 @@ public static partial class TransactionTSqlExecExtention
 
                         // Only stored lines of the entry's risk group are recalculated, plus the
                         // edited line.
-                        var ennewdetaylar = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
+                        var sameRiskDetails = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                         oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
-                        foreach (var item in ennewdetaylar)
+                        foreach (var item in sameRiskDetails)
                             oldmaster.transactionDetailBases.Add(item);
 
                         oldmaster.transactionDetailBases.Add(tentity);
@@ -881,17 +878,17 @@ public static partial class TransactionTSqlExecExtention
                         });
 
                         // Entry with the new total, updated in place.
-                        var newcarihareket2 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
-                        if (newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0 && newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0)
+                        var recalculatedCariHareket = await oldmaster.TransactionMasterToCustomerHareket();
+                        if (recalculatedCariHareket.CariId > 0 && recalculatedCariHareket.Bakiye != 0)
                         {
-                            newcarihareket2.SetTokenForInsert(tokenInfo);
+                            recalculatedCariHareket.SetTokenForInsert(tokenInfo);
                             list.Add(new TSqlExec
                             {
-                                Command = DatabaseCommandHelper.TakeUpdateCommand(newcarihareket2, UpdateSource.DetailOnly),
-                                Item = newcarihareket2 as ModelCoreBase
+                                Command = DatabaseCommandHelper.TakeUpdateCommand(recalculatedCariHareket, UpdateSource.DetailOnly),
+                                Item = recalculatedCariHareket
                             });
 
-                            customerhareketbakiye.AddRange(await newcarihareket2.CustomerHareketToBakiye(false));
+                            customerhareketbakiye.AddRange(await recalculatedCariHareket.CustomerHareketToBakiye(false));
                         }
 
                         // Reversal and new amounts merged into one upsert per balance row.
@@ -943,7 +940,7 @@ public static partial class TransactionTSqlExecExtention
             else
             {
                 // Brand-risk split for the remaining TipId values.
-                if (stockoptions.MarkaRiskeGoreCariHareketKaydedilsin)
+                if (opt.MarkaRiskeGoreCariHareketKaydedilsin)
                 {
                     // Movements of this document, filtered again in memory.
                     var oldhareket = dbcontext.Listele<StockHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo).Result.AsEnumerable().Where(x => x.IslemId == tentity.MasterId && x.IslemTipiId == oldmaster.IslemTipId && x.IslemDetayId != tentity.Id).ToList();
@@ -975,10 +972,10 @@ public static partial class TransactionTSqlExecExtention
                     foreach (var x in oldhareket) x.MarkaId = (await dbcontext.FirstAsync<StockMaster>(new { Id = x.StockId })).MarkaId;
                     oldhareket.Add(shmodelold);
                     // One total per brand.
-                    var enaoldhareket = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
+                    var oldBrandTotals = oldhareket.GroupBy(x => new { x.MarkaId }, (key, group) => new { MarkaId = key.MarkaId, GenelToplam = group.Sum(x => x.Tutar) }).ToList();
 
                     List<TransactionMasterBase> oldHareketListesi = new List<TransactionMasterBase>();
-                    foreach (var item in enaoldhareket)
+                    foreach (var item in oldBrandTotals)
                     {
                         var td = new TransactionDetailBase();
                         TransactionMasterBase m = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
@@ -997,11 +994,11 @@ public static partial class TransactionTSqlExecExtention
                     }
 
                     // Stored customer entries of this document, removed and reversed below.
-                    var enaoldcariler = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
+                    var oldCariHarekets = await dbcontext.Listele<CustomerHareket>(new { IslemId = tentity.MasterId, IslemTipiId = oldmaster.IslemTipId }, tokenInfo);
 
-                    if (enaoldcariler.Any())
+                    if (oldCariHarekets.Any())
                     {
-                        foreach (var item in enaoldcariler)
+                        foreach (var item in oldCariHarekets)
                         {
                             // Rebuilt entry matching the stored one.
                             TransactionMasterBase m = new TransactionMasterBase
@@ -1026,7 +1023,7 @@ public static partial class TransactionTSqlExecExtention
                                 list.Add(new TSqlExec
                                 {
                                     Command = DatabaseCommandHelper.TakeDeleteCommand(oldcarihareket),
-                                    Item = oldcarihareket as ModelCoreBase
+                                    Item = oldcarihareket
                                 });
 
                                 // True reverses the stored balance.
@@ -1046,7 +1043,7 @@ public static partial class TransactionTSqlExecExtention
 
                     // The header takes the document's total, the sum of the brand totals; each
                     // risk group gets an entry of its own total.
-                    oldmaster.GenelToplam = enaoldhareket.Sum(x => x.GenelToplam);
+                    oldmaster.GenelToplam = oldBrandTotals.Sum(x => x.GenelToplam);
                     oldmaster.SetTokenForInsert(tokenInfo);
                     list.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeUpdateCommand(oldmaster), Item = oldmaster });
 
@@ -1090,9 +1087,9 @@ public static partial class TransactionTSqlExecExtention
 
                     // Only the other stored lines of the entry's risk group are used for
                     // recalculation here.
-                    var messy = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
+                    var sameRiskDetails = dbcontext.Listele<Tentity>(new { tentity.MasterId }).Result.Where(x => x.Id != tentity.Id && x.RiskId == newcarihareket.RiskId).ToList();
                     oldmaster.transactionDetailBases = new List<TransactionDetailBase>();
-                    foreach (var item in messy)
+                    foreach (var item in sameRiskDetails)
                         oldmaster.transactionDetailBases.Add(item);
 
                     // The edited line joins the recalculation with its new values.
@@ -1109,17 +1106,17 @@ public static partial class TransactionTSqlExecExtention
                     });
 
                     // Entry with the recalculated total, updated in place.
-                    var newcarihareket2 = await ((TransactionMasterBase)oldmaster).TransactionMasterToCustomerHareket();
-                    if (newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0 && newcarihareket2.CariId > 0 && newcarihareket2.Bakiye != 0)
+                    var recalculatedCariHareket = await oldmaster.TransactionMasterToCustomerHareket();
+                    if (recalculatedCariHareket.CariId > 0 && recalculatedCariHareket.Bakiye != 0)
                     {
-                        newcarihareket2.SetTokenForInsert(tokenInfo);
+                        recalculatedCariHareket.SetTokenForInsert(tokenInfo);
                         list.Add(new TSqlExec
                         {
-                            Command = DatabaseCommandHelper.TakeUpdateCommand(newcarihareket2, UpdateSource.DetailOnly),
-                            Item = newcarihareket2 as ModelCoreBase
+                            Command = DatabaseCommandHelper.TakeUpdateCommand(recalculatedCariHareket, UpdateSource.DetailOnly),
+                            Item = recalculatedCariHareket
                         });
 
-                        customerhareketbakiye.AddRange(await newcarihareket2.CustomerHareketToBakiye(false));
+                        customerhareketbakiye.AddRange(await recalculatedCariHareket.CustomerHareketToBakiye(false));
                     }
 
                     // Reversal and new amounts netted per customer and risk group.
