@@ -46,13 +46,10 @@ namespace GalbeLor.Stock.Context
 
             var paramsx = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
 
-            var master = await tentity.TransactionMasterToCustomerHareket();
-            var masterOld = await tentityold.TransactionMasterToCustomerHareket();
-
             // The old ledger entry is deleted and the new one inserted, so a change of customer or
             // amount moves the entry in one pass instead of being patched in place.
-            var deleteCustomerHareket = masterOld;
-            var insertCustomerHareket = master;
+            var insertCustomerHareket = await tentity.TransactionMasterToCustomerHareket();
+            var deleteCustomerHareket = await tentityold.TransactionMasterToCustomerHareket();
 
             var bakiyeList = new List<ModelToCustomerBakiye>();
 
@@ -123,7 +120,7 @@ namespace GalbeLor.Stock.Context
 
             // Bakiye is debit minus credit, e.g. Borc 150 and Alacak 100 give 50; a zero result
             // skips the extra balance rows.
-            master.Bakiye = master.Borc - master.Alacak;
+            insertCustomerHareket.Bakiye = insertCustomerHareket.Borc - insertCustomerHareket.Alacak;
 
             if (insertCustomerHareket.CariId > 0 && insertCustomerHareket.Bakiye != 0)
             {
@@ -132,9 +129,9 @@ namespace GalbeLor.Stock.Context
 
             // Rows are summed before commands are built, so each balance key is written by one
             // combined command.
-            var bakiyeList2 = await CariHareketExtentions.CustomerBakiyeToSumBakiye(bakiyeList);
+            var summedBakiyeList = await CariHareketExtentions.CustomerBakiyeToSumBakiye(bakiyeList);
 
-            foreach (var bakiye in bakiyeList2)
+            foreach (var bakiye in summedBakiyeList)
             {
                 bakiye.SetTokenForInsert(tokenInfo);
 

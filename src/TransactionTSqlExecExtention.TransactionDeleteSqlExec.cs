@@ -14,7 +14,7 @@ namespace GalbeLor.Stock.Context
         {
             var entityMaster = await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
 
-            var tret = new List<TSqlExec>();
+            var commands = new List<TSqlExec>();
 
             var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
 
@@ -22,14 +22,14 @@ namespace GalbeLor.Stock.Context
             // removed together with the line.
             var modelStockHareket = await tentity.TransactionMasterDetayToStockHareketForDelete<Tentity, Tentity2>(entityMaster);
             modelStockHareket.SetTokenForInsert(tokenInfo);
-            tret.Add(new TSqlExec
+            commands.Add(new TSqlExec
             {
                 Command = modelStockHareket.TakeDeleteCommand(default(DeleteSource)),
                 Item = modelStockHareket
             });
 
             tentity.SetTokenForInsert(tokenInfo);
-            tret.Add(new TSqlExec
+            commands.Add(new TSqlExec
             {
                 Command = tentity.TakeDeleteCommand(),
                 Item = tentity
@@ -37,7 +37,7 @@ namespace GalbeLor.Stock.Context
 
             // The reversal runs the other way for a count (TipId 5), as in StockTransactionsDelete;
             // the balance rows built here are what the loop adds back to the warehouse balances.
-            var modelStockBakiyes = await ((StockHareket)modelStockHareket).StockHareketToBakiye(entityMaster.TipId != 5);
+            var modelStockBakiyes = await modelStockHareket.StockHareketToBakiye(entityMaster.TipId != 5);
             foreach (var modelStockBakiye in modelStockBakiyes)
             {
                 modelStockBakiye.SetTokenForInsert(tokenInfo);
@@ -45,7 +45,7 @@ namespace GalbeLor.Stock.Context
                 // This is an upsert: it adds @Bakiye to the matching balance row, or creates the
                 // row with @Bakiye as its starting value when no row exists yet for that stock,
                 // unit, warehouse and company keys.
-                tret.Add(
+                commands.Add(
                     new TSqlExec
                     {
                         Command = @"if exists (select Id from TblStockBakiye 
@@ -97,7 +97,7 @@ end",
                     // A separate command is needed when Skt is null, because "Skt = @Skt" never
                     // matches a NULL column in SQL, so that row would never be found and a
                     // duplicate would be inserted each time.
-                    tret.Add(
+                    commands.Add(
                         new TSqlExec
                         {
                             Command = modelStockBakiyeSkt.Skt.HasValue ? @"if exists (select Id from TblStockBakiyeSkt 
@@ -164,7 +164,7 @@ end",
 
             // The commands are only built and returned here, in the order they were added; nothing
             // is executed.
-            return tret;
+            return commands;
         }
     }
 }

@@ -324,10 +324,7 @@ end",
                     // The operation type is set here, after conversion, so that the lookup at the
                     // start of the next save finds these movements.
                     stokHareket.IslemTipiId = tentity.IslemTipId;
-                    // The detail id is read by casting through object, because the generic
-                    // Tentity2 cannot be cast to ModelCoreBase directly. This throws
-                    // InvalidCastException if a detail type does not derive from ModelCoreBase.
-                    stokHareket.IslemDetayId = ((ModelCoreBase)(object)item).Id;
+                    stokHareket.IslemDetayId = item.Id;
 
                     stokHareket.SetTokenForInsert(tokenInfo);
 

@@ -39,7 +39,7 @@ public static partial class TransactionTSqlExecExtention
 
 		commands.Add(new TSqlExec { Command = tentity.TakeDeleteCommand(), Item = tentity });
 
-		var octaloptions = await OptionsOperationCache<Model.FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+		var options = await OptionsOperationCache<Model.FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
 
 		// Only TipId 5 passes false to the balance helpers; every other type passes true. The flag
 		// is what reverses the sign, so keep both branches in step when adding a type.
@@ -83,7 +83,7 @@ end", Item = item });
 
 			// The expiry-date balance is only touched when the option is on; otherwise only
 			// TblStockBakiye changes.
-			if (octaloptions.SktKullanilsin)
+			if (options.SktKullanilsin)
 			{
 				var stokmaster = await dbcontext.FirstAsync<Model.StockMaster>(new { Id = hareket.StockId });
 				var birimdonusum = await dbcontext.FirstAsync<Model.StockBirimDonusum>(new { StockId = hareket.StockId, BirimId = hareket.BirimId, ToBirimId = stokmaster.VarsayilanBirimId });
@@ -191,7 +191,7 @@ begin
 end", Item = item });				
 			}
 
-			if (octaloptions.SktKullanilsin)
+			if (options.SktKullanilsin)
 			{
 				var stokmaster = await dbcontext.FirstAsync<Model.StockMaster>(new { Id = hareket.StockId });
 				var birimdonusum = await dbcontext.FirstAsync<Model.StockBirimDonusum>(new { StockId = hareket.StockId, BirimId = hareket.BirimId, ToBirimId = stokmaster.VarsayilanBirimId });

@@ -37,7 +37,7 @@ namespace GalbeLor.Stock.Context.Helpers
 
                 });
 
-                var p = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+                var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
 
                 if (detailssofor != null)
                 {
@@ -62,7 +62,7 @@ namespace GalbeLor.Stock.Context.Helpers
                 await MCK_Operations.KullaniciKontrolEt(operationType);
 
 
-                var stharl = new List<StockHareket>();
+                var stockHarekets = new List<StockHareket>();
 
                 if (details != null)
                 {
@@ -83,7 +83,7 @@ namespace GalbeLor.Stock.Context.Helpers
 
                       // Stock movement commands follow their own line so that detail index i lines
                       // them up with the matching "RDetayId" + i output.
-                      sqlExec.AddRange( await OperationExtension.StockTransactionsInsert(m, tokenInfo, dbcontext,tentity,i,p));
+                      sqlExec.AddRange( await OperationExtension.StockTransactionsInsert(m, tokenInfo, dbcontext,tentity,i,options));
 
                         i++;
                     }

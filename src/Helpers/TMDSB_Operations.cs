@@ -12,7 +12,7 @@ namespace GalbeLor.Stock.Context.Helpers;
 
 public static partial class TMDSB_Operations
 {
-    private const string CustomerBalancaUpSert =
+    private const string CustomerBalanceUpsert =
         "if exists (select Id from TblCustomerBakiye \n" +
         "\t\t\twhere \n" +
         "\t\t\t\tCariId = @CariId AND\n" +
@@ -54,7 +54,7 @@ public static partial class TMDSB_Operations
         var sqlExec = new List<TSqlExec>();
         // Keeps the built stock rows so the brand-risk split in case 4 can total amounts per stock
         // without reading the details again.
-        var stharl = new List<StockHareket>();
+        var stockHarekets = new List<StockHareket>();
 
         #region Stock Operations
 
@@ -90,7 +90,7 @@ public static partial class TMDSB_Operations
             // Token fields are stamped before the insert command is generated, so they become part
             // of the command.
             stRecord.SetTokenForInsert(tokenInfo);
-            stharl.Add(stRecord);
+            stockHarekets.Add(stRecord);
             sqlExec.Add(new TSqlExec { Command = DatabaseCommandHelper.TakeInsertCommand(stRecord), Item = stRecord });
         }
 
@@ -102,7 +102,7 @@ public static partial class TMDSB_Operations
         // method returns just the stock and driver commands.
         if (tentity.IslemTipId == 3 || tentity.IslemTipId == 4)
         {
-            var p = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+            var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
             // Both branches look up the linked delivery note by IrsaliyeId, so a missing value
             // stops the whole build with an exception before any account command is added.
             if (!tentity.IrsaliyeId.HasIntValue()) throw new TelvenorException("Irsaliye Id Bos Olamaz,");
@@ -128,7 +128,7 @@ public static partial class TMDSB_Operations
                     // For TipId 1 both options must be off, for other types only the delivery-note
                     // option. For example, TipId 1 with only KapaliFaturalarCariHareketeIslenmesin
                     // set skips the customer work.
-                    var shouldTouchCustomer = tentity.TipId == 1 ? (!p.IrsaliyelerCariHareketeIslenmesin && !p.KapaliFaturalarCariHareketeIslenmesin) : !p.IrsaliyelerCariHareketeIslenmesin;
+                    var shouldTouchCustomer = tentity.TipId == 1 ? (!options.IrsaliyelerCariHareketeIslenmesin && !options.KapaliFaturalarCariHareketeIslenmesin) : !options.IrsaliyelerCariHareketeIslenmesin;
                     if (shouldTouchCustomer)
                     {
                         foreach (var existing in await dbcontext.Listele<CustomerHareket>(new
@@ -166,7 +166,7 @@ public static partial class TMDSB_Operations
                                 foreach (var b in balances)
                                 {
                                     b.SetTokenForInsert(tokenInfo);
-                                    sqlExec.Add(new TSqlExec { Command = CustomerBalancaUpSert, Item = b });
+                                    sqlExec.Add(new TSqlExec { Command = CustomerBalanceUpsert, Item = b });
                                 }
                             }
                         }
@@ -184,19 +184,19 @@ public static partial class TMDSB_Operations
                     {
                         // The outer condition is always true inside this switch, so the else
                         // branch is never taken here.
-                        shouldUpdateCari = !p.IrsaliyelerCariHareketeIslenmesin && (tentity.TipId != 1 || !p.KapaliFaturalarCariHareketeIslenmesin);
+                        shouldUpdateCari = !options.IrsaliyelerCariHareketeIslenmesin && (tentity.TipId != 1 || !options.KapaliFaturalarCariHareketeIslenmesin);
                     }
                     else
                     {
-                        shouldUpdateCari = tentity.TipId != 1 || !p.KapaliFaturalarCariHareketeIslenmesin;
+                        shouldUpdateCari = tentity.TipId != 1 || !options.KapaliFaturalarCariHareketeIslenmesin;
                     }
 
                     if (shouldUpdateCari)
                     {
-                        if (p.MarkaRiskeGoreCariHareketKaydedilsin)
+                        if (options.MarkaRiskeGoreCariHareketKaydedilsin)
                         {
                             var brandRows = new List<(long markaId, double tutar)>();
-                            foreach (var sh in stharl)
+                            foreach (var sh in stockHarekets)
                             {
                                 // This runs one query per stock line, and it expects the stock to
                                 // exist, because MarkaId is read without a null check.
@@ -260,7 +260,7 @@ public static partial class TMDSB_Operations
                                     foreach (var b in balances)
                                     {
                                         b.SetTokenForInsert(tokenInfo);
-                                        sqlExec.Add(new TSqlExec { Command = CustomerBalancaUpSert, Item = b });
+                                        sqlExec.Add(new TSqlExec { Command = CustomerBalanceUpsert, Item = b });
                                     }
                                 }
                             }
@@ -277,7 +277,7 @@ public static partial class TMDSB_Operations
                                 foreach (var b in balances)
                                 {
                                     b.SetTokenForInsert(tokenInfo);
-                                    sqlExec.Add(new TSqlExec { Command = CustomerBalancaUpSert, Item = b });
+                                    sqlExec.Add(new TSqlExec { Command = CustomerBalanceUpsert, Item = b });
                                 }
                             }
                         }
@@ -329,7 +329,7 @@ public static partial class TMDSB_Operations
 
         #region STOCK OPERATIONS
 
-        StockHareket tmp = new StockHareket()
+        StockHareket stockHareket = new StockHareket()
         {
             StockId = tentity.StockId,
             DepoId = tentity.DepoId,
@@ -353,11 +353,11 @@ public static partial class TMDSB_Operations
             StockSeriId = tentity.StockSeriId,
             AgirlikToplam = tentity.AgirlikNet,
         };
-        tmp.SetTokenForInsert(tokenInfo);
+        stockHareket.SetTokenForInsert(tokenInfo);
 
         #endregion
 
-        return await dbcontext.ExecuteAsync(new List<TSqlExec> { new() { Command = DatabaseCommandHelper.TakeInsertCommand(tmp), Item = tmp } }, true);
+        return await dbcontext.ExecuteAsync(new List<TSqlExec> { new() { Command = DatabaseCommandHelper.TakeInsertCommand(stockHareket), Item = stockHareket } }, true);
     }
 
     #endregion
