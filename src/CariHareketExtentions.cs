@@ -49,7 +49,7 @@ end";
         if (tentity.IslemTipId == 22 || tentity.IslemTipId == 1 || tentity.IslemTipId == 3)// Satış sipariş ya da satış
             borc = tentity.GenelToplam;
 
-        ModelToCustomerHareket ktErp = new ModelToCustomerHareket
+        ModelToCustomerHareket customerHareket = new ModelToCustomerHareket
         {
             IslemTipiId = tentity.IslemTipId,
             IslemId = tentity.Id,
@@ -66,8 +66,8 @@ end";
         };
         // Balance is debit minus credit. For example, a sale of 150 gives Bakiye 150, and a
         // purchase of 150 gives -150.
-        ktErp.Bakiye = ktErp.Borc - ktErp.Alacak;
-        return ktErp;
+        customerHareket.Bakiye = customerHareket.Borc - customerHareket.Alacak;
+        return customerHareket;
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ end";
         if (tentity.IslemTipId == 22 || tentity.IslemTipId == 1 || tentity.IslemTipId == 3)// Satış sipariş ya da satış
             borc = tentity.GenelToplam;
 
-        ModelToCustomerHareket ktErp = new ModelToCustomerHareket
+        ModelToCustomerHareket customerHareket = new ModelToCustomerHareket
         {
             IslemTipiId = tentity.IslemTipId,
             IslemId = tentity.Id,
@@ -100,14 +100,14 @@ end";
             BelgeNo = tentity.EntegreSeri + tentity.EntegreNo,
             RiskId = RiskId == null ? 0 : RiskId.Value
         };
-        ktErp.Bakiye = ktErp.Borc - ktErp.Alacak;
-        return ktErp;
+        customerHareket.Bakiye = customerHareket.Borc - customerHareket.Alacak;
+        return customerHareket;
     }
 
     public static async Task<ModelToCustomerHareket> TransactionMasterToCustomerHareket2<Tentity>(this Tentity tentity) where Tentity : CustomerHareket
     {
         await Task.Delay(TimeSpan.FromMilliseconds(1));
-        ModelToCustomerHareket ktErp = new ModelToCustomerHareket
+        ModelToCustomerHareket customerHareket = new ModelToCustomerHareket
         {
             IslemTipiId = tentity.IslemTipiId,
             IslemId = tentity.Id,
@@ -123,14 +123,14 @@ end";
             RiskId = tentity.RiskId == null ? 0 : tentity.RiskId.Value
         };
         // Recomputed from Borc and Alacak instead of copying the source Bakiye.
-        ktErp.Bakiye = ktErp.Borc - ktErp.Alacak;
-        return ktErp;
+        customerHareket.Bakiye = customerHareket.Borc - customerHareket.Alacak;
+        return customerHareket;
     }
 
     public static async Task<CustomerHareket> ModelToCustomerHareketToCustomerHareket(this ModelToCustomerHareket tentity)
     {
         await Task.Delay(TimeSpan.FromMilliseconds(1));
-        CustomerHareket ktErp = new CustomerHareket
+        CustomerHareket customerHareket = new CustomerHareket
         {
             IslemTipiId = tentity.IslemTipiId,
             IslemId = tentity.IslemId,
@@ -145,8 +145,8 @@ end";
             BelgeNo = tentity.BelgeNo,
             RiskId = tentity.RiskId
         };
-        ktErp.Bakiye = ktErp.Borc - ktErp.Alacak;
-        return ktErp;
+        customerHareket.Bakiye = customerHareket.Borc - customerHareket.Alacak;
+        return customerHareket;
     }
 
     /// <summary>
@@ -177,13 +177,12 @@ end";
     public static async Task<List<ModelToCustomerBakiye>> CustomerBakiyeToSumBakiye(this List<ModelToCustomerBakiye> CustBakiye)
     {
         await Task.Delay(TimeSpan.FromMilliseconds(1));
-        var temp = CustBakiye.GroupBy(t => new { t.CariId, t.RiskId }).Select(t => new ModelToCustomerBakiye
+        return CustBakiye.GroupBy(t => new { t.CariId, t.RiskId }).Select(t => new ModelToCustomerBakiye
         {
             CariId = t.Key.CariId,
             RiskId = t.Key.RiskId,
             Bakiye = t.Sum(k => k.Bakiye)
         }).Where(t => t.Bakiye != 0).ToList();
-        return temp;
     }
 
 }
