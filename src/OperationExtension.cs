@@ -33,8 +33,7 @@ namespace GalbeLor.Stock.Context
            // The master is loaded by MasterId only when the caller did not pass it. Passing it
            // saves a query per line in multi-line saves.
            tentity2 ??=await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
-            _ = tentity2 ;
-            var p = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+            var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
             if (tentity2 != null && tentity2.TipId == 5)
                 tersMi = true;
 
@@ -104,7 +103,7 @@ end",
             // Expiry balances are kept in the stock's default unit. The conversion row from the
             // line's unit to that default unit is loaded and handed to the builder. The StockId
             // check skips lines that have no stock.
-            if (p.SktKullanilsin && sthar.StockId > 0) 
+            if (options.SktKullanilsin && sthar.StockId > 0) 
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = sthar.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
@@ -200,8 +199,7 @@ end",
             List<TSqlExec> sqlExec = new List<TSqlExec>();
             bool tersMi = true;
             tentity2 ??= await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
-            _ = tentity2;
-            var p = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+            var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
             // Master type 5 flips the direction used for the reversal.
             if (tentity2.TipId == 5)
             { 
@@ -264,7 +262,7 @@ end",
                     );
 
             }
-            if (p.SktKullanilsin && sthar.StockId > 0)
+            if (options.SktKullanilsin && sthar.StockId > 0)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = sthar.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
@@ -355,9 +353,8 @@ end",
             List<TSqlExec> sqlExec = new List<TSqlExec>();
             bool tersMi = true;
             tentity2 ??= await dbcontext.FirstAsync<Tentity2>(new { Id = tentity.MasterId });
-            _ = tentity2;
 
-            var p = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+            var options = await OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
             if (tentity2.TipId == 5)
             {
                 tersMi = false;
@@ -411,7 +408,7 @@ end",
                     );
 
             }
-            if (p.SktKullanilsin && stockHarketi?.StockId > 0)
+            if (options.SktKullanilsin && stockHarketi?.StockId > 0)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHarketi.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
@@ -548,7 +545,7 @@ end",
             }
             // The expiry-date lookups are repeated for the new version, because the stock, unit or
             // warehouse may differ from the old line.
-            if (p.SktKullanilsin && stockHarketi.StockId > 0)
+            if (options.SktKullanilsin && stockHarketi.StockId > 0)
             {
                 var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = stockHarketi.StockId });
                 var donusum = await dbcontext.FirstAsync<StockBirimDonusum>(
@@ -646,15 +643,15 @@ end",
                 {
                     string islem = "";
 
-                    if (modulesEntities.IslemTipId == 1) islem = "SF";
-                    if (modulesEntities.IslemTipId == 3) islem = "SI";
-                    if (modulesEntities.IslemTipId == 2) islem = "AF";
-                    if (modulesEntities.IslemTipId == 4) islem = "AI";
-                    if (modulesEntities.IslemTipId == 8) islem = "DAT";
-                    if (modulesEntities.IslemTipId == 21) islem = "AG";
-                    if (modulesEntities.IslemTipId == 22) islem = "AC";
-                    if (modulesEntities.IslemTipId == 119) islem = "DG";
-                    if (modulesEntities.IslemTipId == 120) islem = "DC";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.SatisFaturasi) islem = "SF";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.SatisIrsaliyesi) islem = "SI";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.AlisFaturasi) islem = "AF";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.AlisIrsaliyesi) islem = "AI";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.VardiyaKapanisi) islem = "DAT";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.GirisSevkiyati) islem = "AG";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.CikisSevkiyati) islem = "AC";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.GiderTipGirisSevkiyati) islem = "DG";
+                    if (modulesEntities.IslemTipId == (long)IslemTipEnum.GiderTipCikisSevkiyati) islem = "DC";
                     if (param.StokHareketYonetilenEvrakTipleri.Contains(islem))
                     {
 

@@ -140,8 +140,8 @@ namespace GalbeLor.Stock.Context
             // option is not on.
             if ((stockOptions.GalbeLorIrsaliyesi != true) && (irsid != 0))
             {
-                var paramttyip = await tentity.ottypeid.DbToOtTypeAsync(dbcontext);
-                cariHarList = await paramttyip.InitializeCustomerHareketsInfo(dbcontext, confId: irsid, cariHarList, details);
+                var otType = await tentity.ottypeid.DbToOtTypeAsync(dbcontext);
+                cariHarList = await otType.InitializeCustomerHareketsInfo(dbcontext, confId: irsid, cariHarList, details);
             }
 
             var cariBakiList = await cariHarList.ModelToCariBakiye(dbcontext, tentity.firmano);
@@ -151,8 +151,8 @@ namespace GalbeLor.Stock.Context
 
             // Information tokens are built from the insert statements and cached before the final
             // save runs.
-            var harekrettoken = await dbcontext.GenerateInformationTokenAsync(hreksqtexec, txtid);
-            await dbcontext.InformationTokenCacheValue(harekrettoken);
+            var hareketToken = await dbcontext.GenerateInformationTokenAsync(hreksqtexec, txtid);
+            await dbcontext.InformationTokenCacheValue(hareketToken);
 
             var customerbakiyeslInsertlist = cariBakiList.ModelToCustomerBakiyeSQLInsert(dbcontext, true);
             sqlExecList.AddRange(customerbakiyeslInsertlist);
@@ -160,8 +160,8 @@ namespace GalbeLor.Stock.Context
             var custharsqtexec = cariHarList.ModelToCustomerHareketSQLInsert(dbcontext, txtid);
             sqlExecList.AddRange(custharsqtexec);
 
-            var customerharektetoken = await dbcontext.GenerateInformationTokenAsync(custharsqtexec, txtid);
-            await dbcontext.InformationTokenCacheValue(customerharektetoken);
+            var customerHareketToken = await dbcontext.GenerateInformationTokenAsync(custharsqtexec, txtid);
+            await dbcontext.InformationTokenCacheValue(customerHareketToken);
 
             // The list, emptied after the first save, now holds only the movement and customer
             // statements; the result minus the first return is what this method reports as the

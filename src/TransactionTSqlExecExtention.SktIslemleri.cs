@@ -441,7 +441,7 @@ end",
                     else
                         sktList.Add(new StockBakiyeSkt
                         {
-                            StockId = (long)befvaldetay.StockId,
+                            StockId = befvaldetay.StockId,
                             BirimId = stockbef.VarsayilanBirimId.Value,
                             DepoId = befvaldetay.CikisDepoId.Value,
                             Skt = item.Skt,
@@ -503,8 +503,8 @@ end",
             }
             if (param.SktKullanilsin)
             {
-                if (master.IslemTipId == 21 || master.IslemTipId == 2 || master.IslemTipId == 4
-                    || master.IslemTipId == 119)
+                if (master.IslemTipId == (long)IslemTipEnum.GirisSevkiyati || master.IslemTipId == (long)IslemTipEnum.AlisFaturasi || master.IslemTipId == (long)IslemTipEnum.AlisIrsaliyesi
+                    || master.IslemTipId == (long)IslemTipEnum.GiderTipGirisSevkiyati)
                 {
                     // Recorded in the stock's default unit, converted as CikisYaslandirmasktoneri does.
                     var stock = await dbcontext.FirstAsync<StockMaster>(new { Id = modulesEntities.StockId });
@@ -512,8 +512,8 @@ end",
                     modulesEntities.SonKulQuantities = $"{(modulesEntities.SonKulTar == null ? "null" : modulesEntities.SonKulTar.Value.ToString("yyyy-MM-dd"))}({Math.Round((modulesEntities.Miktar + modulesEntities.MFMiktar) / donusum.Deger, 4)})";
                 }
 
-                if (master.IslemTipId == 22 || master.IslemTipId == 1 || master.IslemTipId == 3 || master.IslemTipId == 8
-                    || master.IslemTipId == 120)
+                if (master.IslemTipId == (long)IslemTipEnum.CikisSevkiyati || master.IslemTipId == (long)IslemTipEnum.SatisFaturasi || master.IslemTipId == (long)IslemTipEnum.SatisIrsaliyesi || master.IslemTipId == (long)IslemTipEnum.VardiyaKapanisi
+                    || master.IslemTipId == (long)IslemTipEnum.GiderTipCikisSevkiyati)
                 {
                     await modulesEntities.CikisYaslandirmasktoneri(dbcontext, befvaldetay);
                 }
