@@ -271,29 +271,29 @@ namespace GalbeLor.Stock.Context
 
             // SubeId comes from the token's branch, so prices are always looked up for the
             // caller's branch.
-            var qveri = await dbcontext.QueryFirstOrDefaultAsync<GetPriceModel>(sql, new { StockId, BirimId, CariId, SubeId = tokenInfo.SubeKodu, Tip, date = date?.Date });
+            var priceModel = await dbcontext.QueryFirstOrDefaultAsync<GetPriceModel>(sql, new { StockId, BirimId, CariId, SubeId = tokenInfo.SubeKodu, Tip, date = date?.Date });
 
             // A missing row means the stock item was not found. Zeros are returned instead of null
             // so callers need no null check.
-            if (qveri == null)
+            if (priceModel == null)
             {
-                qveri = new GetPriceModel();
-                qveri.BrFiyat = 0;
-                qveri.Isk1 = 0;
-                qveri.Isk2 = 0;
-                qveri.Isk3 = 0;
-                qveri.Isk4 = 0;
-                qveri.Isk5 = 0;
-                qveri.Isk6 = 0;
-                qveri.Tip = Tip;
+                priceModel = new GetPriceModel();
+                priceModel.BrFiyat = 0;
+                priceModel.Isk1 = 0;
+                priceModel.Isk2 = 0;
+                priceModel.Isk3 = 0;
+                priceModel.Isk4 = 0;
+                priceModel.Isk5 = 0;
+                priceModel.Isk6 = 0;
+                priceModel.Tip = Tip;
             }
 
-            if (qveri?.StockId == 307 && qveri.Tip == 1 && qveri.BirimId == 2 && new HashSet<long> { 20299, 20300, 20301, 20350, 20308 }.Contains(tokenInfo.SubeKodu))
+            if (priceModel?.StockId == 307 && priceModel.Tip == 1 && priceModel.BirimId == 2 && new HashSet<long> { 20299, 20300, 20301, 20350, 20308 }.Contains(tokenInfo.SubeKodu))
             {
-                qveri.BrFiyat = 653.47;
+                priceModel.BrFiyat = 653.47;
             }
 
-            return qveri;
+            return priceModel;
         }
     }
 }

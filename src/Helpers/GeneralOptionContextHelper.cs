@@ -13,8 +13,7 @@ namespace GalbeLor.Stock.Context.Helpers
         public static async Task<bool> GetAnaFirmaCalismaModeliOption(TokenInfo tokenInfo, TSqlContext dbContext)
         {
             var generalParameter = await dbContext.QueryFirstOrDefaultAsync<OptionsModel>(@"SELECT * FROM TblOptions WHERE Modul = 'GalbeLor.General' AND Name = 'AnaFirmaCalismaModeli' AND IsletmeId = @IsletmeKodu AND FirmaId = @FirmaKodu AND SubeId = @SubeKodu", new { tokenInfo.IsletmeKodu, tokenInfo.FirmaKodu, tokenInfo.SubeKodu });
-            bool val = generalParameter != null ? bool.Parse(generalParameter.ParamValue) : false;
-            return val;
+            return generalParameter != null ? bool.Parse(generalParameter.ParamValue) : false;
         }
     }
 }
