@@ -27,10 +27,10 @@ namespace GalbeLor.Stock.Context
             List<TSqlExec> tSqlExecs = new List<TSqlExec>();
 
 
-            // param.SktKullanilsin decides whether the expiry-date balance table is kept alongside
+            // options.SktKullanilsin decides whether the expiry-date balance table is kept alongside
             // the plain balance table. It is checked the same way in both the reversal and the
             // new-movement passes, so both tables stay in step.
-            var param = await Telvenor.Helper.Services.Options.OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
+            var options = await Telvenor.Helper.Services.Options.OptionsOperationCache<FenbenixStockOptions>.GetParams(tokenInfo, dbcontext);
 
             // Old movements are found by the transaction id together with its operation type. This
             // matches the IslemTipiId written onto each new movement below, so the next save finds
@@ -60,9 +60,9 @@ namespace GalbeLor.Stock.Context
                     #region bakiye hareketleri
                     var bakiyeHar = await itemHareket.StockHareketToBakiye();
 
-                    foreach (var finansalHareket in bakiyeHar)
+                    foreach (var stockBakiye in bakiyeHar)
                     {
-                        finansalHareket.SetTokenForInsert(tokenInfo);
+                        stockBakiye.SetTokenForInsert(tokenInfo);
 
                         tSqlExecs.Add(new()
                         {
@@ -92,12 +92,12 @@ begin
    insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)
    values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)
 end",
-                            Item = finansalHareket
+                            Item = stockBakiye
                         });
                     }
                     #endregion
 
-                    if(param.SktKullanilsin)
+                    if(options.SktKullanilsin)
                     {
                         // The expiry balance is kept in the stock's default unit. A movement
                         // entered in another unit is converted through the StockBirimDonusum row
@@ -111,13 +111,13 @@ end",
 
                             .ToList();
 
-                        foreach (var finansalHareket in bakiyeDonusumSkt)
+                        foreach (var stockBakiye in bakiyeDonusumSkt)
                         {
-                            finansalHareket.SetTokenForInsert(tokenInfo);
+                            stockBakiye.SetTokenForInsert(tokenInfo);
 
                             tSqlExecs.Add(new()
                             {
-                                Command = finansalHareket.Skt==null ? @"if exists (select Id from TblStockBakiyeSkt 
+                                Command = stockBakiye.Skt==null ? @"if exists (select Id from TblStockBakiyeSkt 
 			where 
 				StockId = @StockId AND
 				BirimId = @BirimId AND
@@ -175,7 +175,7 @@ begin
    values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)
 end",
                                 
-                                Item = finansalHareket
+                                Item = stockBakiye
                             });
                         }
                     }
@@ -189,9 +189,9 @@ end",
                     // used for new movements of non-5/1 transactions.
                     var bakiyeHar = await itemHareket.StockHareketToBakiye(true);
 
-                    foreach (var finansalHareket in bakiyeHar)
+                    foreach (var stockBakiye in bakiyeHar)
                     {
-                        finansalHareket.SetTokenForInsert(tokenInfo);
+                        stockBakiye.SetTokenForInsert(tokenInfo);
 
                         tSqlExecs.Add(new()
                         {
@@ -221,12 +221,12 @@ begin
    insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)
    values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)
 end",
-                            Item = finansalHareket
+                            Item = stockBakiye
                         });
                     }
                     #endregion
 
-                    if (param.SktKullanilsin)
+                    if (options.SktKullanilsin)
                     {
                         var stockMaster = await dbcontext.FirstAsync<StockMaster>(new { Id = itemHareket.StockId });
                         var stockBirimDonusum = await dbcontext.FirstAsync<StockBirimDonusum>(new { StockId = itemHareket.StockId, BirimId = itemHareket.BirimId, ToBirimId = stockMaster.VarsayilanBirimId });
@@ -236,13 +236,13 @@ end",
 
                             .ToList();
 
-                        foreach (var finansalHareket in bakiyeDonusumSkt)
+                        foreach (var stockBakiye in bakiyeDonusumSkt)
                         {
-                            finansalHareket.SetTokenForInsert(tokenInfo);
+                            stockBakiye.SetTokenForInsert(tokenInfo);
 
                             tSqlExecs.Add(new()
                             {
-                                Command = finansalHareket.Skt == null ? @"if exists (select Id from TblStockBakiyeSkt 
+                                Command = stockBakiye.Skt == null ? @"if exists (select Id from TblStockBakiyeSkt 
 			where 
 				StockId = @StockId AND
 				BirimId = @BirimId AND
@@ -300,7 +300,7 @@ begin
    values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)
 end",
 
-                                Item = finansalHareket
+                                Item = stockBakiye
                             });
                         }
                     }
@@ -358,9 +358,9 @@ end",
                     // opposite of the default call used to reverse them above.
                     var bakiyeHar = await stockHareketItems.ToList().StockHareketToBakiye(true);
 
-                    foreach (var finansalHareket in bakiyeHar)
+                    foreach (var stockBakiye in bakiyeHar)
                     {
-                        finansalHareket.SetTokenForInsert(tokenInfo);
+                        stockBakiye.SetTokenForInsert(tokenInfo);
 
                         tSqlExecs.Add(new()
                         {
@@ -390,11 +390,11 @@ begin
    insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)
    values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)
 end",
-                            Item = finansalHareket
+                            Item = stockBakiye
                         });
                     }
 
-                    if(param.SktKullanilsin)
+                    if(options.SktKullanilsin)
                     {
                         foreach (var itemHareket in stockHareketItems)
                         {
@@ -406,13 +406,13 @@ end",
 
                                 .ToList();
 
-                            foreach (var finansalHareket in bakiyeDonusumSkt)
+                            foreach (var stockBakiye in bakiyeDonusumSkt)
                             {
-                                finansalHareket.SetTokenForInsert(tokenInfo);
+                                stockBakiye.SetTokenForInsert(tokenInfo);
 
                                 tSqlExecs.Add(new()
                                 {
-                                    Command = finansalHareket.Skt == null ? @"if exists (select Id from TblStockBakiyeSkt 
+                                    Command = stockBakiye.Skt == null ? @"if exists (select Id from TblStockBakiyeSkt 
 			where 
 				StockId = @StockId AND
 				BirimId = @BirimId AND
@@ -470,7 +470,7 @@ begin
    values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)
 end",
 
-                                    Item = finansalHareket
+                                    Item = stockBakiye
                                 });
                             }
                         }
@@ -483,9 +483,9 @@ end",
                     // the opposite of the true used for their reversal.
                     var bakiyeHar = await stockHareketItems.StockHareketToBakiye(false);
 
-                    foreach (var finansalHareket in bakiyeHar)
+                    foreach (var stockBakiye in bakiyeHar)
                     {
-                        finansalHareket.SetTokenForInsert(tokenInfo);
+                        stockBakiye.SetTokenForInsert(tokenInfo);
 
                         tSqlExecs.Add(new()
                         {
@@ -515,10 +515,10 @@ begin
    insert into TblStockBakiye (StockId,BirimId,DepoId,Bakiye,IsletmeId,FirmaId,SubeId)
    values (@StockId,@BirimId,@DepoId,@Bakiye,@IsletmeId,@FirmaId,@SubeId)
 end",
-                            Item = finansalHareket
+                            Item = stockBakiye
                         });
                     }
-                    if (param.SktKullanilsin)
+                    if (options.SktKullanilsin)
                     {
                         foreach (var itemHareket in stockHareketItems)
                         {
@@ -528,13 +528,13 @@ end",
 
                                 .ToList();
 
-                            foreach (var finansalHareket in bakiyeDonusumSkt)
+                            foreach (var stockBakiye in bakiyeDonusumSkt)
                             {
-                                finansalHareket.SetTokenForInsert(tokenInfo);
+                                stockBakiye.SetTokenForInsert(tokenInfo);
 
                                 tSqlExecs.Add(new()
                                 {
-                                    Command = finansalHareket.Skt == null ? @"if exists (select Id from TblStockBakiyeSkt 
+                                    Command = stockBakiye.Skt == null ? @"if exists (select Id from TblStockBakiyeSkt 
 			where 
 				StockId = @StockId AND
 				BirimId = @BirimId AND
@@ -594,7 +594,7 @@ begin
    values (@StockId,@BirimId,@DepoId,ROUND(@Bakiye,4),@IsletmeId,@FirmaId,@SubeId,@Skt)
 end",
 
-                                    Item = finansalHareket
+                                    Item = stockBakiye
                                 });
                             }
                         }

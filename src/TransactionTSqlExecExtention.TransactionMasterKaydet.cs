@@ -1184,22 +1184,22 @@ end",
                 // i makes the output parameter names unique: RDetayId0, RDetayId1 and so on. Each
                 // movement must pick up its own detail's new Id.
                 var i = 0;
-                foreach (var details2 in details)
+                foreach (var detail in details)
                 {
-                    details2.SetTokenForInsert(tokenInfo);
+                    detail.SetTokenForInsert(tokenInfo);
 
                     // The detail insert is rewritten to take its MasterId from the RMasterId
                     // output, because the master Id only exists once the batch runs.
                     sqlCommandList.Add(new TSqlExec()
                     {
-                        Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(details2).Replace("@MasterId", "@RMasterId"),
-                        Item = details2,
+                        Command = Telvenor.Data.DatabaseCommandHelper.TakeInsertCommand(detail).Replace("@MasterId", "@RMasterId"),
+                        Item = detail,
                         SqlOut = new TSqlOutParams { OutParamName = $"RDetayId{i}" }
                     });
 
                     // Each detail is turned into a stock movement of the same operation type as
                     // the document.
-                    var tbStockHareket = (await details2.TransactionMasterDetayToStockHareket<Tentity2, Tentity>(tentity));
+                    var tbStockHareket = (await detail.TransactionMasterDetayToStockHareket<Tentity2, Tentity>(tentity));
                     tbStockHareket.IslemTipiId = tentity.IslemTipId;
 
                     tbStockHareket.SetTokenForInsert(tokenInfo);
